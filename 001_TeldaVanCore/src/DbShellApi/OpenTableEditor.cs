@@ -1,0 +1,18 @@
+using TeldaVan.Core.MainWindow;
+using DbShell.Common;
+using DbShell.Core;
+using DbShell.Core.Utility;
+
+namespace TeldaVan.Core.DbShellApi
+{
+    /// <summary>
+    /// Script command that opens a new table editor.
+    /// </summary>
+    public class OpenTableEditor: RunnableBase
+    {
+        protected override void DoRun(IShellContext context)
+        {
+            MainWindowModel.Instance.NewTableEditor();
+        }
+    }
+}

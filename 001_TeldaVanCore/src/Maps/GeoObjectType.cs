@@ -1,0 +1,12 @@
+namespace TeldaVan.Core.Maps
+{
+	/// <summary>
+	/// Geometry kind drawn on a map.
+	/// </summary>
+	public enum GeoObjectType
+	{
+		Points,
+		Linestring,
+		Polygon
+	}
+}

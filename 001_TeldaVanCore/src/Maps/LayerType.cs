@@ -1,0 +1,11 @@
+namespace TeldaVan.Core.Maps
+{
+	/// <summary>
+	/// Source of a map layer.
+	/// </summary>
+	public enum LayerType
+	{
+		Grid,
+		Native
+	}
+}

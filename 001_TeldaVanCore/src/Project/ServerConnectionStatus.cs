@@ -1,0 +1,9 @@
+namespace TeldaVan.Core.Project
+{
+    public enum ServerConnectionStatus
+    {
+        Connecting,
+        Ok,
+        Error
+    }
+}

@@ -1,0 +1,10 @@
+namespace TeldaVan.Core.Utility
+{
+	/// <summary>
+	/// Update check behaviour at startup.
+	/// </summary>
+	public enum CheckNewVersionsEnum
+	{
+		DontCheck, CheckOnly, CheckAndDownload
+	}
+}

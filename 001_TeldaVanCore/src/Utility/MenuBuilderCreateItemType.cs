@@ -1,0 +1,10 @@
+namespace TeldaVan.Core.Utility
+{
+	/// <summary>
+	/// Kind of UI element a menu builder creates.
+	/// </summary>
+	public enum MenuBuilderCreateItemType
+	{
+		MenuItem, Ribbon, Toolbar
+	}
+}

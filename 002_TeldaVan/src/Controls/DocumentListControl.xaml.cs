@@ -1,0 +1,36 @@
+using System.Windows.Controls;
+using System.Windows.Input;
+using TeldaVan.Core.ContentModels;
+using TeldaVan.Core.Query;
+using TeldaVan.Core.TabularDataEditor;
+using TeldaVan.Core.Utility;
+using DbShell.Core.TextDocuments;
+using DbShell.Core.Utility;
+using DbShell.RelatedDataSync;
+using DbShell.RelatedDataSync.Core;
+using TeldaVan.Core.ContentModels.DetailsObjects;
+
+namespace TeldaVan.Controls
+{
+    public partial class DocumentListControl
+    {
+        public DocumentListControl()
+        {
+            InitializeComponent();
+        }
+
+        private void mnuOpening(object sender, ContextMenuEventArgs e)
+        {
+        }
+
+        private void btnMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            // Only a middle click closes the document. The Button's DataContext must be a
+            // DocumentViewModel, or the cast throws.
+            if (e.MiddleButton == MouseButtonState.Pressed)
+            {
+                ((DocumentViewModel)((Button)sender).DataContext).CloseDocument();
+            }
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using System.Windows;
+using System.Windows.Controls;
+using DbGui.Core.ModuleTable.Controls;
+
+namespace TeldaVan.Windows
+{
+    /// <summary>
+    /// Logique d'interaction pour ShowProcessWindow.xaml
+    /// </summary>
+    public partial class ShowProcessWindow 
+    {
+        public ShowProcessWindow()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Only closes; no DialogResult is set, so ShowDialog returns false.
+        /// </summary>
+        private void Button_Click_1(object sender, RoutedEventArgs e)
+        {
+            this.Close();
+        }
+    }
+}
