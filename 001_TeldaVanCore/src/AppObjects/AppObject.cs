@@ -13,10 +13,8 @@ namespace TeldaVan.Core.AppObjects
     using DbShell.Driver.Common.AbstractDb;
     using DbShell.Driver.Common.DbDiff;
     using DbShell.Driver.Common.Structure;
-    using DbShell.Driver.Common.UI.DbTree;
     using DbShell.Driver.Common.Utility;
     using DbShell.Core.Utility;
-    using DbShell.Driver.Common.UI.QueryDesign;
     using DbShell.Common;
 
     using TeldaVan.Core.ChangeSet;

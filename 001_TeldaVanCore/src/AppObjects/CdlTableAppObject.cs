@@ -21,7 +21,6 @@ using TeldaVan.Core.Project;
 using TeldaVan.Core.DetailsView;
 using TeldaVan.Core.MainWindow;
 using TeldaVan.Core.Widgets.WidgetModels;
-using TeldaVan.Core.Utility.Statistics;
 
 namespace TeldaVan.Core.AppObjects
 {

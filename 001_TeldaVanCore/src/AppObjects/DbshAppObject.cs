@@ -1,13 +1,10 @@
 #region Using directives
 
-using TeldaVan.Core.Data.ProjectItems;
 using TeldaVan.Core.Interfaces;
 using TeldaVan.Core.MainWindow;
 using DbShell.Driver.Common.AbstractDb;
 using TeldaVan.Core.Project;
 using TeldaVan.Core.ContentModels;
-using DbJob = DbShell.Core.Job.DbJob;
-using DbShell.Driver.Common.DbOperationTrees.Dbsh;
 using TeldaVan.Core.ProjectItems;
 
 #endregion

@@ -1,6 +1,5 @@
 #region Using directives
 
-using TeldaVan.Core.Data.ProjectItems;
 using TeldaVan.Core.Interfaces;
 using DbShell.Driver.Common.AbstractDb;
 using TeldaVan.Core.Utility;

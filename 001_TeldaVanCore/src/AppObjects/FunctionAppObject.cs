@@ -2,14 +2,8 @@
 
 using System.Linq;
 using TeldaVan.Core.Interfaces;
-using TeldaVan.Core.QueryDesigner.Results;
 using DbShell.Driver.Common.AbstractDb;
-using DbShell.Driver.Common.DbOperationTrees;
-using DbShell.Driver.Common.Model;
-using DbShell.Driver.Common.Model.Nodes;
 using DbShell.Driver.Common.Structure;
-using DbShell.Driver.Common.DbOperationTrees.SequenceNodes.DualExecutionProgressNodes;
-using DbShell.Driver.Common.AbstractDb.ModelDataSource;
 using TeldaVan.Core.Utility;
 using TeldaVan.Core.MainWindow;
 

@@ -1,14 +1,9 @@
 #region Using directives
 
-using TeldaVan.Core.Data.ProjectItems;
 using TeldaVan.Core.Interfaces;
 using TeldaVan.Core.MainWindow;
-using TeldaVan.Core.Query;
-using TeldaVan.Core.QueryDesigner.Results;
 using TeldaVan.Core.Widgets.WidgetMiners;
 using DbShell.Driver.Common.AbstractDb;
-using DbShell.Driver.Common.DbOperationTrees;
-using DbShell.Driver.Common.Model;
 using System.IO;
 using TeldaVan.Core.Utility;
 using TeldaVan.Core.ContentModels;

@@ -5,7 +5,6 @@ using TeldaVan.Core.Project;
 using TeldaVan.Core.ProjectItems;
 using TeldaVan.Core.Utility;
 using DbShell.Common;
-using DbShell.Common.Widgets;
 using DbShell.Driver.Common.AbstractDb;
 using DbShell.Driver.Common.Structure;
 using System;

@@ -1,16 +1,15 @@
 #region Using directives
 
 using System.Collections.Generic;
-using TeldaVan.Core.Data.ProjectItems;
 using TeldaVan.Core.Interfaces;
 using TeldaVan.Core.MainWindow;
-using TeldaVan.Core.QuickStart.WizardModels;
 using TeldaVan.Core.Widgets.UserWidgets;
 using TeldaVan.Core.Widgets.WidgetMiners;
 using DbShell.Driver.Common.AbstractDb;
 using DbShell.Driver.Common.Structure;
 using DbShell.Driver.Common.Utility;
 using TeldaVan.Core.Project;
+using TeldaVan.Core.Utility;
 
 #endregion
 

@@ -1,6 +1,5 @@
 #region Using directives
 
-using TeldaVan.Core.Data.ProjectItems;
 using TeldaVan.Core.Interfaces;
 using TeldaVan.Core.MainWindow;
 using TeldaVan.Core.Project;

@@ -10,9 +10,7 @@ using DbShell.Driver.Common.ChangeSet;
 using DbShell.Driver.Common.Structure;
 using TeldaVan.Core.MainWindow;
 using DbShell.Driver.Common.CommonDataLayer;
-using TeldaVan.Core.WorkerTasks;
 using DbShell.Driver.Common.Utility;
-using TeldaVan.Core.WorkerTasks.Impl;
 
 namespace TeldaVan.Core.ChangeSet
 {

@@ -1,8 +1,5 @@
-using DbShell.Driver.Common.CommonData;
 using System.Collections.Generic;
 using DbShell.Driver.Common.Structure;
-using DbShell.Driver.Common.Exceptions;
-using DbShell.Driver.Common.DatabaseReader;
 using DbShell.Driver.Common.ChangeSet;
 using DbShell.Driver.Common.CommonTypeSystem;
 using DbShell.Driver.Common.CommonDataLayer;

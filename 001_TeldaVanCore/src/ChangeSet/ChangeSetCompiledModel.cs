@@ -1,4 +1,3 @@
-using TeldaVan.Core.ChangeSet.Updater;
 using DbShell.Driver.Common.AbstractDb;
 using DbShell.Driver.Common.ChangeSet;
 using DbShell.Driver.Common.CommonDataLayer;

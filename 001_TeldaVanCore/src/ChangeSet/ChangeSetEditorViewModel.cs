@@ -14,7 +14,6 @@ using TeldaVan.Core.ProjectItems;
 using DbShell.Driver.Common.AbstractDb;
 using TeldaVan.Core.Project;
 using TeldaVan.Core.ContentModels;
-using TeldaVan.Core.Drawing;
 using System.Windows;
 
 namespace TeldaVan.Core.ChangeSet

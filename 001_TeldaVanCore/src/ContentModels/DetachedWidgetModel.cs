@@ -1,7 +1,6 @@
 using TeldaVan.Core.AppObjects;
 using TeldaVan.Core.Messages;
 using TeldaVan.Core.ProjectItems;
-using TeldaVan.Core.Reports;
 using TeldaVan.Core.Utility;
 using TeldaVan.Core.Widgets.WidgetModels;
 using TeldaVan.Core.Widgets;

@@ -7,7 +7,6 @@ using TeldaVan.Core.ProjectItems;
 using TeldaVan.Core.Settings;
 using TeldaVan.Core.Utility;
 using TeldaVan.Core.Utility.Injecting;
-using DbShell.Driver.Common.Agents;
 using DbShell.Driver.Common.Structure;
 using DbShell.Driver.Common.Utility;
 using Microsoft.Win32;

@@ -7,7 +7,6 @@ using TeldaVan.Core.ProjectItems;
 using TeldaVan.Core.Settings;
 using TeldaVan.Core.Utility;
 using TeldaVan.Core.Utility.Injecting;
-using DbShell.Driver.Common.Agents;
 using DbShell.Driver.Common.Structure;
 using DbShell.Driver.Common.Utility;
 using Microsoft.Win32;
@@ -26,7 +25,7 @@ namespace TeldaVan.Core.ContentModels
     /// the last save time, last autosave and last modification so it can autosave and can notice
     /// changes made outside the application.
     /// </summary>
-    public abstract class TextFileViewModel: ChangeSetDocumentViewModel
+    public abstract partial class TextFileViewModel: ChangeSetDocumentViewModel
     {
         /// <summary>
         /// Guards OnAppActivate against re-entry, since the confirm dialog can itself raise another

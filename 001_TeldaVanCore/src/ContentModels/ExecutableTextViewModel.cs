@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using TeldaVan.Core.MainWindow;
 using System.Windows.Input;
 using ICSharpCode.TreeView;
-using TeldaVan.Core.Serialization;
 using TeldaVan.Core.Interfaces;
 using System.Windows;
 using System.IO;

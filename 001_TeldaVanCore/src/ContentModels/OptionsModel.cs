@@ -1,9 +1,6 @@
-using TeldaVan.Core.Completion;
-using TeldaVan.Core.FormModels;
 using TeldaVan.Core.MainWindow;
 using TeldaVan.Core.Project;
 using TeldaVan.Core.Settings;
-using TeldaVan.Core.Settings.EditorItems;
 using TeldaVan.Core.Utility;
 using System;
 using System.Linq;
@@ -13,10 +10,8 @@ using System.Configuration;
 using System.Windows.Controls;
 using System.Windows.Input;
 using TeldaVan.Core.Maps;
-using DbShell.Driver.Common.ExecutorBase;
 using DbShell.Driver.Common.CommonDataLayer;
 using ICSharpCode.AvalonEdit.Highlighting.Xshd;
-using TeldaVan.Core.Resources;
 using GalaSoft.MvvmLight.Messaging;
 
 namespace TeldaVan.Core.ContentModels

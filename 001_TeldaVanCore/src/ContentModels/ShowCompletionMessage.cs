@@ -1,11 +1,9 @@
 using TeldaVan.Core.ChangeSet;
 using TeldaVan.Core.Interfaces;
-using TeldaVan.Core.WorkerTasks;
 using DbShell.Driver.Common;
 using DbShell.Driver.Common.DmlFramework;
 using DbShell.Driver.Common.Structure;
 using DbShell.Driver.Common.Utility;
-using TeldaVan.Core.FlexGrid;
 using TeldaVan.Core.GridView;
 using TeldaVan.Core.MainWindow;
 using TeldaVan.Core.ProjectItems;

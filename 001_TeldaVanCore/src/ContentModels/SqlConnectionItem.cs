@@ -10,14 +10,12 @@ using System.Data.SqlClient;
 using System.Windows;
 using System.Windows.Threading;
 using DbShell.Driver.Common.AbstractDb;
-using TeldaVan.Core.DbProvider;
 using TeldaVan.Core.Project;
 using TeldaVan.Core.ProjectItems;
 using TeldaVan.Core.Settings;
 using TeldaVan.Core.Utility;
 using GalaSoft.MvvmLight.Messaging;
 using TeldaVan.Core.Messages;
-using DbShell.Driver.Common.Managers;
 
 namespace TeldaVan.Core.ContentModels
 {

@@ -17,7 +17,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using DbShell.Driver.Common.AbstractDb;
-using TeldaVan.Core.DbProvider;
 using TeldaVan.Core.Project;
 using TeldaVan.Core.ProjectItems;
 using TeldaVan.Core.Settings;
@@ -25,7 +24,6 @@ using TeldaVan.Core.Utility;
 using GalaSoft.MvvmLight.Messaging;
 using TeldaVan.Core.Messages;
 using System.Collections.ObjectModel;
-using DbShell.Driver.Common.Managers;
 
 namespace TeldaVan.Core.ContentModels
 {

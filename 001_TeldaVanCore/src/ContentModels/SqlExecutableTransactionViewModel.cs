@@ -1,12 +1,8 @@
 using TeldaVan.Core.MainWindow;
 using TeldaVan.Core.Project;
 using TeldaVan.Core.ProjectItems;
-using TeldaVan.Core.Resources;
 using TeldaVan.Core.Settings;
 using TeldaVan.Core.Utility;
-using DbShell.Driver.Common.CompletionData;
-using DbShell.Driver.Common.Structs.Connections;
-using DbShell.Driver.Common.Structs.Connections.Arguments;
 using DbShell.Driver.Common.Utility;
 using GalaSoft.MvvmLight.Threading;
 using ICSharpCode.AvalonEdit.Document;
@@ -27,17 +23,9 @@ using Fluent;
 using DbShell.Driver.Common.CommonDataLayer;
 using TeldaVan.Core.Maps;
 using TeldaVan.Core.Interfaces;
-using TeldaVan.Core.CompletionData;
 using System.Windows.Controls;
-using DbShell.Driver.Common.EngineExtensibility;
-using TeldaVan.Core.FormModels;
-using AvUtil = ICSharpCode.AvalonEdit.Utils;
 using GalaSoft.MvvmLight.Messaging;
-using TeldaVan.Core.Settings.GeneralEditors;
-using DbShell.Spatial.ShapeFiles;
 using DotSpatial.Projections;
-using DbShell.Spatial.Extensions;
-using TeldaVan.Core.Aggregate;
 using TeldaVan.Core.DialogModels;
 
 namespace TeldaVan.Core.ContentModels

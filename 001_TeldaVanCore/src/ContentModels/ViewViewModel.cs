@@ -1,11 +1,9 @@
 using TeldaVan.Core.AppObjects;
-using TeldaVan.Core.Data;
 using TeldaVan.Core.GridView;
 using TeldaVan.Core.Interfaces;
 using TeldaVan.Core.Project;
 using TeldaVan.Core.ProjectItems;
 using TeldaVan.Core.Utility;
-using TeldaVan.Core.WorkerTasks;
 using DbShell.Driver.Common.Structure;
 using DbShell.Driver.Common.Utility;
 using TeldaVan.Core.MainWindow;

@@ -5,7 +5,6 @@ using TeldaVan.Core.Utility;
 using DbShell.Common;
 using DbShell.Core;
 using DbShell.Core.RazorModels;
-using DbShell.Core.SellEngine;
 using DbShell.Core.Utility;
 using DbShell.Driver.Common.AbstractDb;
 using System;

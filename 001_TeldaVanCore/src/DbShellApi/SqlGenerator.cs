@@ -5,10 +5,8 @@ using TeldaVan.Core.Utility;
 using DbShell.Common;
 using DbShell.Core;
 using DbShell.Core.RazorModels;
-using DbShell.Core.SellEngine;
 using DbShell.Core.Utility;
 using DbShell.Driver.Common.AbstractDb;
-using DbShell.Driver.Common.SyntaxTreeParser;
 
 namespace TeldaVan.Core.DbShellApi
 {

@@ -1,7 +1,7 @@
 using TeldaVan.Core.Utility;
 using DbShell.Driver.Common.AbstractDb;
 using DbShell.Driver.Common.Utility;
-using DbShell.Driver.Common.Utility.FilterParserTool;
+using static DbShell.Driver.Common.Utility.FilterParserTool;
 using System;
 using System.Xml;
 

@@ -9,7 +9,6 @@ using GalaSoft.MvvmLight.Messaging;
 using TeldaVan.Core.Messages;
 using TeldaVan.Core.AppObjects;
 using TeldaVan.Core.RelatedDataSync;
-using TeldaVan.Core.AppObjects.Folders;
 using DbShell.Driver.Common.Structure;
 using DbShell.Driver.Common.Utility;
 using TeldaVan.Core.Jobs;

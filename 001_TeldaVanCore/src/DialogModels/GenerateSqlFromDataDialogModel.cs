@@ -16,7 +16,6 @@ using System.IO;
 using Microsoft.Win32;
 using DbShell.Driver.SqlServer;
 using DbShell.Driver.Common.Utility;
-using DbShell.Common.Contexts.Standard;
 using DbShell.Common;
 using TeldaVan.Core.MainWindow;
 using GalaSoft.MvvmLight.Messaging;

@@ -1,7 +1,4 @@
 using TeldaVan.Core.ChangeSet;
-using TeldaVan.Core.Dialogs;
-using TeldaVan.Core.FileHandling;
-using TeldaVan.Core.FileHandling.Xml;
 using TeldaVan.Core.Messages;
 using TeldaVan.Core.Project;
 using TeldaVan.Core.ProjectItems;

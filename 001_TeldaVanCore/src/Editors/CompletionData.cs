@@ -7,7 +7,6 @@ using ICSharpCode.AvalonEdit.Editing;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using DbShell.Driver.Common.Structure;
-using DbShell.Driver.Common.Parser.ParseTreeSql;
 using DbShell.Driver.Common.Utility;
 using DbShell.Driver.Common.AbstractDb;
 using DbShell.Driver.Common.Sql;

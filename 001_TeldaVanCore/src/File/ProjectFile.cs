@@ -3,7 +3,7 @@ using System;
 using System.IO;
 using TeldaVan.Core.MainWindow;
 
-namespace TeldaVan.Core.File
+namespace TeldaVan.Core.Files
 {
     partial class ProjectFile : IDisposable
     {

@@ -1,9 +1,7 @@
 using TeldaVan.Core.AppObjects;
 using TeldaVan.Core.Project;
-using TeldaVan.Core.Window;
 using DbShell.DataSet.DataSetModels;
 using DbShell.Driver.Common.CommonDataLayer;
-using DbShell.Driver.Common.DatabaseObjects;
 using DbShell.Driver.Common.Structure;
 using DbShell.Driver.Common.Utility;
 using FastWpfGrid;

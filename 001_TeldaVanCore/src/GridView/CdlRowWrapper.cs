@@ -1,15 +1,7 @@
 using TeldaVan.Core.AppObjects;
-using TeldaVan.Core.DataFormat;
 using TeldaVan.Core.Project;
 using TeldaVan.Core.Utility;
-using TeldaVan.Core.Window;
-using DbShell.Driver.Common.AbstractDatalayer;
-using DbShell.Driver.Common.AbstractDumper;
 using DbShell.Driver.Common.CommonDataLayer;
-using DbShell.Driver.Common.CommonDataLayer.ColumnConverters;
-using DbShell.Driver.Common.DatabaseObjects;
-using DbShell.Driver.Common.DatabaseObjects.Intface;
-using DbShell.Driver.Common.DataFormat;
 using DbShell.Driver.Common.DmlFramework;
 using DbShell.Driver.Common.Structure;
 using DbShell.Driver.Common.Utility;

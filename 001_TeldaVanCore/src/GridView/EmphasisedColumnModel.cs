@@ -9,9 +9,7 @@ using TeldaVan.Core.DbShellApi;
 using TeldaVan.Core.Interfaces;
 using DbShell.Driver.Common.Utility;
 using System.Windows.Controls;
-using TeldaVan.Core.CustomFeatures;
 using TeldaVan.Core.DialogModels;
-using TeldaVan.Core.DataSerialization;
 using TeldaVan.Core.Filtering;
 
 namespace TeldaVan.Core.GridView

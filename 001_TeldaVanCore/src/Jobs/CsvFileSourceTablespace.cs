@@ -7,10 +7,7 @@ using DbShell.Core;
 using DbShell.Driver.Common;
 using System.ComponentModel;
 using System.IO;
-using DbShell.Driver.Common.CommonProject;
 using DbShell.Common;
-using DbShell.Driver.Common.CommonData;
-using DbShell.Common.Utility;
 using TeldaVan.Core.Utility;
 
 namespace TeldaVan.Core.Jobs

@@ -4,11 +4,8 @@ using DbShell.Driver.Common.Structure;
 using DbShell.Core;
 using DbShell.Driver.Common;
 using System.ComponentModel;
-using DbShell.Driver.Common.CommonProject;
 using DbShell.Common;
-using DbShell.Driver.Common.CommonData;
 using DbShell.Driver.Common.CommonDataLayer;
-using DbShell.Common.Utility;
 using TeldaVan.Core.Utility;
 
 

@@ -17,7 +17,6 @@ using System.IO;
 using DbShell.Driver.Sqlite;
 using DbShell.DataSet;
 using TeldaVan.Core.Settings;
-using TeldaVan.Core.Connections;
 
 namespace TeldaVan.Core.Jobs
 {

@@ -3,10 +3,7 @@ using DbShell.Core.Utility;
 using DbShell.Driver.Common.Structure;
 using DbShell.Core;
 using DbShell.Driver.Common;
-using DbShell.Driver.Common.CommonProject;
 using DbShell.Common;
-using DbShell.Driver.Common.CommonData;
-using DbShell.Common.Utility;
 using DbShell.Dbf;
 
 namespace TeldaVan.Core.Jobs

@@ -3,9 +3,7 @@ using DbShell.Core;
 using TeldaVan.Core.Utility;
 using DbShell.Driver.Common.Utility;
 using System.IO;
-using DbShell.Driver.Common.Base;
 using DbShell.Driver.Common.Structure;
-using DbShell.Driver.Common.RowDataExtractor;
 using TeldaVan.Core.Jobs;
 
 namespace TeldaVan.Core.Jobs

@@ -1,16 +1,9 @@
 using DbShell.Driver.Common.Structure;
 using DbShell.Common;
 using DbShell.Core;
-using DbShell.Driver.Common.Base;
-using DbShell.Driver.Common.RowDataExtractor;
 using DbShell.Driver.Common.Utility;
 using TeldaVan.Core.Utility;
-using DbShell.Driver.Common.Emitter;
-using DbShell.Driver.Common.Emitter.Model;
-using DbShell.Driver.Common.Parser;
-using DbShell.Driver.Common.Parser.ExprElement;
 using DbShell.RelatedDataSync;
-using System.Runtime.Caching;
 
 namespace TeldaVan.Core.Jobs
 {

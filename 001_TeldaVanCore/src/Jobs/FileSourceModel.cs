@@ -1,10 +1,8 @@
 using System;
 using System.Linq;
-using DbShell.Driver.FileTools.Tabular.Common;
 using DbShell.Driver.Common.Utility;
 using DbShell.Driver.Common.CommonDataLayer;
 using DbShell.Core;
-using DbShell.Driver.Common.Profiling;
 using DbShell.Common;
 using DbShell.Driver.Common.Structure;
 using TeldaVan.Core.Project;

@@ -9,7 +9,6 @@ using DbShell.Driver.Common.Utility;
 using DbShell.Driver.Common.CommonDataLayer;
 using DbShell.Core;
 using DbShell.Common;
-using DbShell.Driver.Common.Profiling;
 using System.IO;
 using DbShell.Driver.Common.Structure;
 using TeldaVan.Core.Project;

@@ -11,7 +11,6 @@ using System.Runtime.CompilerServices;
 using DbShell.Driver.Common.Structure;
 using TeldaVan.Core.Utility;
 using TeldaVan.Core.LocalDb;
-using TeldaVan.Core.UIHelpers;
 using TeldaVan.Core.Project;
 using TeldaVan.Core.DialogModels;
 using TeldaVan.Core.MainWindow;

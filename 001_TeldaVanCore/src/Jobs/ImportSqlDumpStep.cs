@@ -9,7 +9,6 @@ using System.Xml;
 using System.Collections.ObjectModel;
 using TeldaVan.Core.Settings;
 using DbShell.Core;
-using TeldaVan.Core.Connections;
 
 namespace TeldaVan.Core.Jobs
 {

@@ -4,16 +4,10 @@ using TeldaVan.Core.ProjectItems;
 using DbShell.Driver.Common.Utility;
 using TeldaVan.Core.MainWindow;
 using System.Windows;
-using TeldaVan.Core.Query;
 using TeldaVan.Core.Utility;
-using TeldaVan.Core.Favorites;
-using TeldaVan.Core.Help;
 using ICSharpCode.AvalonEdit.Document;
-using ICSharpCode.AvalonEdit.Search;
-using TeldaVan.Core.Completion;
 using Microsoft.Win32;
 using DbShell.Driver.Common;
-using TeldaVan.Core.Dump;
 using GalaSoft.MvvmLight.Messaging;
 
 namespace TeldaVan.Core.Jobs

@@ -4,14 +4,9 @@ using DbShell.Common;
 using System.Windows.Input;
 using System.Xml;
 using DbShell.Driver.Common.Utility;
-using TeldaVan.Core.Query;
 using System.Windows;
-using TeldaVan.Core.Completion;
-using TeldaVan.Core.Sql.Completion;
 using DbShell.Driver.Common.CommonDataLayer;
 using TeldaVan.Core.MainWindow;
-using TeldaVan.Core.Statistics;
-using DbShell.Driver.Common.Profiling;
 using TeldaVan.Core.Project;
 
 namespace TeldaVan.Core.Jobs

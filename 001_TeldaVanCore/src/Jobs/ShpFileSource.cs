@@ -7,7 +7,6 @@ using System.Linq;
 using System.ComponentModel;
 using DbShell.Driver.Common.Structure;
 using System.IO;
-using DbShell.Spatial.Model;
 using DbShell.Spatial;
 using DotSpatial.Projections;
 using DbShell.Common;

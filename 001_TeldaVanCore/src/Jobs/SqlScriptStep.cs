@@ -2,7 +2,6 @@ using TeldaVan.Core.DialogModels;
 using TeldaVan.Core.Project;
 using TeldaVan.Core.Settings;
 using DbShell.Core;
-using DbShell.Driver.BaseDriver;
 using DbShell.Driver.Common.Structure;
 using ICSharpCode.AvalonEdit.Document;
 using System;

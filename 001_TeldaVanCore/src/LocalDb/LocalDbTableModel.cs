@@ -15,7 +15,6 @@ using DbShell.Driver.Sqlite;
 using DbShell.Driver.SqlServer;
 using SC = DbShell.Core;
 using DriverUtility = DbShell.Driver.Common.Utility;
-using DbShell.Core.Utility.Visualization;
 using DbShell.Core.Utility;
 using System.Diagnostics;
 using log4net;

@@ -12,7 +12,6 @@ using TeldaVan.Core.LocalDb;
 using TeldaVan.Core.Maps;
 using TeldaVan.Core.Messages;
 using TeldaVan.Core.ModelSync;
-using TeldaVan.Core.MyProject;
 using TeldaVan.Core.Project;
 using TeldaVan.Core.ProjectItems;
 using TeldaVan.Core.QueryDesign;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using DbShell.Driver.Common.CommonDataLayer;
 using DbShell.Driver.Common.Structure;
-using DbShell.Driver.Common.Utility.QueryResultFormatting;
 using DbShell.Driver.Common.Utility;
 using System.Linq;
 

@@ -6,19 +6,16 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using System.Xml;
 using TeldaVan.Core.ContentModels;
-using TeldaVan.Core.Data.Databases;
 using TeldaVan.Core.MainWindow;
 using TeldaVan.Core.Project;
 using TeldaVan.Core.ProjectItems;
 using TeldaVan.Core.Utility;
 using DbShell.Common;
 using DbShell.Driver.Common.AbstractDb;
-using DbShell.Driver.Common.Scripting.Parser;
 using DbShell.Driver.Common.Utility;
 using System.IO;
 using TeldaVan.Core.Utility.Injecting;
 using GMap.NET.MapProviders;
-using IDatabaseStructure = DbShell.Common.IDatabaseStructure;
 
 namespace TeldaVan.Core.Maps
 {

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TeldaVan.Core.Project;
 using DbShell.Driver.Common.Structure;
-using TeldaVan.Core.Config;
-using TeldaVan.Core.Script;
 using System.Xml.Serialization;
 using DbShell.Driver.Common.Utility;
 using TeldaVan.Core.Utility;

@@ -7,7 +7,6 @@ using TeldaVan.Core.RelatedDataSync;
 using TeldaVan.Core.Utility;
 using DbShell.Driver.Common.Structure;
 using DbShell.Spatial;
-using DbShell.Spatial.Model;
 using DotSpatial.Data;
 using DotSpatial.Projections;
 using log4net;

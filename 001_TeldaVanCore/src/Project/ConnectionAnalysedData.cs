@@ -4,7 +4,6 @@ using DbShell.Driver.Common.AbstractDb;
 using System.Xml;
 using DbShell.Driver.Common.Structure;
 using DbShell.Driver.Common.Utility;
-using QuickGraph;
 
 namespace TeldaVan.Core.Project
 {

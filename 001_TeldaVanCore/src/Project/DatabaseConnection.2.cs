@@ -9,7 +9,6 @@ using System.Windows.Threading;
 using TeldaVan.Core.ContentModels;
 using TeldaVan.Core.MainWindow;
 using TeldaVan.Core.Messages;
-using TeldaVan.Core.Project.Share;
 using TeldaVan.Core.ProjectItems;
 using TeldaVan.Core.Relations;
 using TeldaVan.Core.Settings;
@@ -17,7 +16,6 @@ using TeldaVan.Core.Utility;
 using TeldaVan.Core.Utility.Injecting;
 using DbShell.Driver.Common;
 using DbShell.Driver.Common.AbstractDb;
-using DbShell.Driver.Common.QueryEngine;
 using DbShell.Driver.Common.Sql;
 using DbShell.Driver.Common.Structure;
 using DbShell.Driver.Common.Utility;
@@ -39,7 +37,7 @@ namespace TeldaVan.Core.Project
     /// timer ticks and UI messages run on the dispatcher thread, while the database work itself
     /// runs in Task.Run.
     /// </summary>
-    public class DatabaseConnection : DatabaseConnectionBase
+    public partial class DatabaseConnection : DatabaseConnectionBase
     {
         public ColumnFactorClassSet ColumnFactorClassSet;
 

@@ -3,10 +3,8 @@ using System.Data.Common;
 using DbShell.Driver.Common.Utility;
 using DbShell.Driver.Common.Structure;
 using TeldaVan.Core.Utility;
-using TeldaVan.Core.Project.Settings;
 using DbShell.Driver.Common.Sql;
 using TeldaVan.Core.MainWindow;
-using TeldaVan.Core.Exceptions;
 
 namespace TeldaVan.Core.Project
 {

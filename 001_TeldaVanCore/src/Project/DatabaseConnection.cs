@@ -1,11 +1,9 @@
 using TeldaVan.Core.MainWindow;
 using TeldaVan.Core.ProjectItems;
-using TeldaVan.Core.SaveData;
 using TeldaVan.Core.Utility;
 using DbShell.Common;
 using DbShell.Core;
 using DbShell.Driver.Common.AbstractDb;
-using DbShell.Driver.Common.DatabaseInstructions;
 using DbShell.Driver.Common.Structure;
 using Microsoft.Win32;
 using System.Data.Common;
@@ -18,7 +16,6 @@ using DbShell.Driver.Common.Utility;
 
 using TeldaVan.Core.Project;
 using System.Collections.Concurrent;
-using DbShell.Driver.Common.Models;
 
 namespace TeldaVan.Core.Project
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using TeldaVan.Core.Utility;
 using Ionic.Zip;
-using Ionic.Zlib;
 using DbShell.Driver.Common.Utility;
 using System.Xml.Linq;
 using System.Net;

@@ -1,4 +1,3 @@
-using DbShell.Core.Common;
 using TeldaVan.Core.ProjectItems;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using TeldaVan.Core.Project;
 using TeldaVan.Core.Relations;
 using TeldaVan.Core.Widgets.UserWidgets;
 using DbShell.Driver.Common.Utility;
-using DbShell.Driver.Common.Utility.String;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TeldaVan.Core.DesignerTools;
-using TeldaVan.Core.QueryDesign.Items;
 using DbShell.Driver.Common.DmlFramework;
-using DbShell.Driver.Common.Metadata;
 using GalaSoft.MvvmLight.Messaging;
 
 namespace TeldaVan.Core.QueryDesign

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using TeldaVan.Core.QueryDesign.Items;
 using DbShell.Driver.Common.DmlFramework;
-using DbShell.Driver.Common.Metadata;
 
 namespace TeldaVan.Core.QueryDesign
 {

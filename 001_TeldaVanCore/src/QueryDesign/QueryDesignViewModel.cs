@@ -9,16 +9,12 @@ using System.Xml;
 using DbShell.Driver.Common.Utility;
 using TeldaVan.Core.ProjectItems;
 using DbShell.Driver.Common.AbstractDb;
-using System.Runtime.Caching;
 using System.Timers;
 using TeldaVan.Core.Utility;
 using System.Windows;
 using TeldaVan.Core.Utility.Injecting;
 using System.Collections.ObjectModel;
 using System.Data;
-using DbShell.Driver.Common.DatabaseInfo;
-using TeldaVan.Core.CodeCompletion;
-using TeldaVan.Core.Tabs;
 using TeldaVan.Core.Messages;
 using TeldaVan.Core.AppObjects;
 

@@ -3,7 +3,6 @@ using DbShell.Driver.Common.Structure;
 using TeldaVan.Core.Utility;
 using TeldaVan.Core.DialogModels;
 using TeldaVan.Core.Project;
-using TeldaVan.Core.UIHelpers;
 using TeldaVan.Core.LocalDb;
 using DbShell.Driver.Common.AbstractDb;
 using DbShell.Driver.Common.Utility;

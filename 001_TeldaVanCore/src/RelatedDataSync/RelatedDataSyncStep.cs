@@ -21,7 +21,6 @@ using System.Windows;
 using DbShell.Driver.Common.Structure;
 using ICSharpCode.AvalonEdit.Document;
 using DbShell.Driver.SqlServer;
-using System.Runtime.Caching;
 
 namespace TeldaVan.Core.RelatedDataSync
 {

@@ -11,7 +11,6 @@ using TeldaVan.Core.ContentModels;
 using DbShell.Common;
 using DbShell.Core.Utility;
 using System.Xml;
-using DbShell.Driver.Common.Query;
 using Microsoft.Win32;
 using DbShell.Driver.Common.Utility;
 using System.Runtime.CompilerServices;

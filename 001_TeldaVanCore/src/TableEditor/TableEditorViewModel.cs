@@ -1,5 +1,3 @@
-using TeldaVan.Core.ContentViews;
-using TeldaVan.Core.Impl;
 using TeldaVan.Core.Project;
 using TeldaVan.Core.Utility;
 using TeldaVan.Core.Utility.Injecting;

@@ -133,14 +133,6 @@ namespace TeldaVan.Core.TreeModel
 			DoPerformFilter(enabled, true);
 		}
 	}
-	
-	public enum TreeMode
-	{
-		FullTree,
-		ChooseSingleConnection,
-		ChooseMultipleConnections,
-		
-	}
 
 	/// <summary>
 	/// Shared state for one tree: its mode, the selected database, and the checked databases in

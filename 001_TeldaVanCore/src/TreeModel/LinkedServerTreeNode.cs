@@ -1,5 +1,4 @@
 using TeldaVan.Core.AppObjects;
-using TeldaVan.Core.Driver;
 using TeldaVan.Core.Interfaces;
 using TeldaVan.Core.Project;
 using TeldaVan.Core.ProjectItems;

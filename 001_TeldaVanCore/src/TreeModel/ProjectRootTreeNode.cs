@@ -9,7 +9,6 @@ using TeldaVan.Core.ProjectItems;
 using TeldaVan.Core.QueryDesign;
 using TeldaVan.Core.RelatedDataSync;
 using TeldaVan.Core.SqlProfiler;
-using TeldaVan.Core.Widgets.ReferenceDiagramWidget;
 using TeldaVan.Core.Widgets.UserWidgets;
 using ICSharpCode.TreeView;
 using GalaSoft.MvvmLight.Messaging;

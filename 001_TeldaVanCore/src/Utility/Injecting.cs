@@ -1,7 +1,7 @@
 using TeldaVan.Core.Interfaces;
-using Microsoft.Practices.Unity;
+using Unity;
 
-namespace TeldaVan.Core.Utility
+namespace TeldaVan.Core
 {
     public static class Injecting
     {

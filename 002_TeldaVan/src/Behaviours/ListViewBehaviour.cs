@@ -18,6 +18,8 @@ using TeldaVan.Controls;
 
 namespace TeldaVan.Behaviours
 {
+	using GridView = System.Windows.Controls.GridView;
+
 	public class ListViewBehaviour
 	{
 		public static DependencyProperty GridViewSortPropertyNameProperty=DependencyProperty.RegisterAttached("GridViewSortPropertyName",typeof(string),typeof(App),new UIPropertyMetadata(null));

@@ -6,7 +6,6 @@ using TeldaVan.Core;
 using TeldaVan.Core.DialogModels;
 using TeldaVan.Core.TreeModel;
 using TeldaVan.Core.Utility;
-using TeldaVan.Core.ViewModels;
 using ICSharpCode.TreeView;
 using System.Windows.Threading;
 

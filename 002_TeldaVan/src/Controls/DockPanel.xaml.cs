@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using TeldaVan.Behaviours;
 using Xceed.Wpf.AvalonDock;
 using Xceed.Wpf.AvalonDock.Layout;
+using TeldaVan.Core;
 using TeldaVan.Core.Utility;
 using TeldaVan.Core.Interfaces;
 using TeldaVan.Core.ContentModels;

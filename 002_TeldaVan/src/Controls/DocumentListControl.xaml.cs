@@ -1,14 +1,9 @@
 using System.Windows.Controls;
 using System.Windows.Input;
 using TeldaVan.Core.ContentModels;
-using TeldaVan.Core.Query;
-using TeldaVan.Core.TabularDataEditor;
 using TeldaVan.Core.Utility;
-using DbShell.Core.TextDocuments;
 using DbShell.Core.Utility;
 using DbShell.RelatedDataSync;
-using DbShell.RelatedDataSync.Core;
-using TeldaVan.Core.ContentModels.DetailsObjects;
 
 namespace TeldaVan.Controls
 {

@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Windows;
 using TeldaVan.Behaviours;
 using TeldaVan.Core.Editors;
-using TeldaVan.Core.Formatting;
 using TeldaVan.Core.Interfaces;
 using System.Windows.Controls;
 using TeldaVan.Core.ContentModels;

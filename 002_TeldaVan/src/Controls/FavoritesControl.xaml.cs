@@ -1,15 +1,12 @@
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using TeldaVan.Core.AppObjects;
-using TeldaVan.Core.AppObjects.ScriptableObjects;
 using TeldaVan.Core.DialogModels;
 using TeldaVan.Core.ListModels;
 using TeldaVan.Core.MainWindow;
 using TeldaVan.Core.Project;
 using TeldaVan.Core.ProjectItems;
-using TeldaVan.Core.Query;
 using TeldaVan.Core.Utility;
-using TeldaVan.Core.Tools;
 using System.Windows;
 
 namespace TeldaVan.Controls

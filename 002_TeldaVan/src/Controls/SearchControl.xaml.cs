@@ -4,6 +4,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using TeldaVan.Core;
 using TeldaVan.Core.Utility;
 using System.Windows.Threading;
 using TeldaVan.Core.Filtering;

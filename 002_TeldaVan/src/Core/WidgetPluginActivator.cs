@@ -1,11 +1,8 @@
 using System;
 using GalaSoft.MvvmLight.Messaging;
 using TeldaVan.Core.PluginControl;
-using TeldaVan.Core.Widgets.Messages;
 using TeldaVan.Core.Widgets;
 using TeldaVan.Core.Widgets.WidgetModels;
-using TeldaVan.Core.CodeGen;
-using TeldaVan.Core.Widgets.Manager;
 
 namespace TeldaVan.Core
 {

@@ -2,7 +2,6 @@ namespace TeldaVan.DesignerTools
 {
     using System.Windows;
     using System.Windows.Controls;
-    using TeldaVan.Core.UI;
     using System.Windows.Input;
     using System.Windows.Threading;
     using TeldaVan.Core.DesignerTools;

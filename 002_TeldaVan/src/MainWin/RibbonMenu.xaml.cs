@@ -13,7 +13,6 @@ using TeldaVan.Core.Utility;
 using Fluent;
 using TeldaVan.Core.ContentModels;
 using TeldaVan.Core.QueryDesign;
-using Fluent.Extensions;
 using System.Windows.Threading;
 using TeldaVan.Core.ListModels;
 using TeldaVan.Core.ProjectItems;

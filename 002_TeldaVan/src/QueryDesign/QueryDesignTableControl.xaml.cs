@@ -3,14 +3,12 @@ using TeldaVan.Core;
 using TeldaVan.Core.DesignerTools;
 using TeldaVan.Core.QueryDesign;
 using TeldaVan.Core.Utility;
-using TeldaVan.FullTextIndex;
 using TeldaVan.GridView;
 using GalaSoft.MvvmLight.Messaging;
 using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Xceed.Wpf.AvalonDock.Controls;
 
 namespace TeldaVan.QueryDesign
 {

@@ -2,19 +2,13 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using DbUtils;
 using ICSharpCode.AvalonEdit.Document;
 using System.Windows.Input;
 using FastWpfGrid;
 using TeldaVan.Core.Widgets;
 using TeldaVan.Core.Widgets.WidgetModels;
-using DbGui.Common;
-using TeldaVan.Core.DragDrop;
 using DbShell.Core;
-using TeldaVan.Core.CodeGen;
-using TeldaVan.Core.RelatedDataSolution;
 using TeldaVan.Core;
-using TeldaVan.Core.Compilation;
 using TeldaVan.Core.Utility;
 
 namespace TeldaVan.Widgets

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DbUtils;
 using ICSharpCode.AvalonEdit.Document;
 using FastWpfGrid;
 using TeldaVan.Core.Widgets;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using TeldaVan.Core.Widgets;
-using DbUtils;
 using FastWpfGrid;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Highlighting;

@@ -4,10 +4,7 @@ namespace TeldaVan.Windows
     using System.Windows.Controls;
     using TeldaVan.Themes;
     using TeldaVan.Core.MainWindow;
-    using TeldaVan.Core.DataQuerying;
-    using TeldaVan.Core.Application;
     using TeldaVan.Core.ProjectItems;
-    using TeldaVan.Core.PropertiesSheet;
 
     /// <summary>
     /// Interaction logic for ConfirmDatabaseChangesWindow.xaml

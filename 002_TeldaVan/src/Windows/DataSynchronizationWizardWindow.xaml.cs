@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
-using Xceed.Wpf.Toolkit;
 using TeldaVan.Core.DialogModels;
 using TeldaVan.Core.Utility;
 using TeldaVan.Themes;

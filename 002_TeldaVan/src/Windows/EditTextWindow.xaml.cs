@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Xceed.Wpf.Toolkit;
-using TeldaVan.ViewModel;
 using ICSharpCode.AvalonEdit.Document;
 
 namespace TeldaVan.Windows

@@ -2,9 +2,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
-using Xceed.Wpf.Toolkit;
 using TeldaVan.Core.ContentModels;
-using TeldaVan.ViewModel;
 
 namespace TeldaVan.Windows
 {

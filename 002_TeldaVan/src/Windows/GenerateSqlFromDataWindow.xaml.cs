@@ -1,7 +1,5 @@
 using System.Windows.Controls;
 using System.Windows;
-using Xceed.Wpf.Toolkit;
-using TeldaVan.ViewModel;
 using GalaSoft.MvvmLight.Messaging;
 using TeldaVan.Core.Messages;
 

@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Collections.Generic;
-using Xceed.Wpf.Toolkit;
-using TeldaVan.ViewModel;
 
 namespace TeldaVan.Windows
 {

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DbGui.Core.ModuleTable.Controls;
 using TeldaVan.Core.DialogModels;
 
 namespace TeldaVan.Windows

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using DbGui.Core.ModuleTable.Controls;
 using TeldaVan.Core.DialogModels;
 using TeldaVan.Core.Utility;
 using TeldaVan.MainWin;

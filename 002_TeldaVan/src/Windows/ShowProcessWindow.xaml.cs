@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DbGui.Core.ModuleTable.Controls;
 
 namespace TeldaVan.Windows
 {

@@ -3,7 +3,6 @@ namespace TeldaVan.Windows
     using System.Windows;
     using System.Windows.Controls;
     using TeldaVan.Themes;
-    using TeldaVan.Core.TableEditors;
 
     /// <summary>
     /// Interaction logic for SplitOrMergeDataWindow.xaml

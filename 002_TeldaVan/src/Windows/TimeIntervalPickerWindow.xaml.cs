@@ -9,7 +9,6 @@ namespace TeldaVan.Windows
     using TeldaVan.Core.DialogModels;
     using GalaSoft.MvvmLight.Messaging;
     using TeldaVan.Core.Messages;
-    using TeldaVan.Core.GridView.DragActions;
 
     /// <summary>
     /// Interaction logic for TimeIntervalPickerWindow.xaml

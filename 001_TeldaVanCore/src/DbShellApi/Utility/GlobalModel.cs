@@ -2,7 +2,6 @@ using TeldaVan.Core.MainWindow;
 using TeldaVan.Core.Project;
 using DbShell.Common;
 using DbShell.Core;
-using DbShell.Driver.Common.DatabaseEntity;
 using DbShell.Driver.Common.Utility;
 
 namespace TeldaVan.Core.DbShellApi.Utility

@@ -1,26 +1,18 @@
 using System.Data.Common;
 using System.IO;
-using System.Runtime.Caching;
 using System.Security.Policy;
 using System.Windows;
 using DbShell.Common;
-using TeldaVan.Core.DataManagement;
-using TeldaVan.Core.File;
+using TeldaVan.Core.Files;
 using TeldaVan.Core.Jobs;
-using TeldaVan.Core.Loading;
 using TeldaVan.Core.MainWindow;
 using TeldaVan.Core.ProjectItems;
-using TeldaVan.Core.ConnectionWizard;
-using TeldaVan.Core.ContentManager;
 using TeldaVan.Core.ContentModels;
-using TeldaVan.Core.MainWindow.ItemTreeView.Nodes.ServerViewModel;
-using TeldaVan.Core.MainWindow.ItemTreeView.Utility;
 using TeldaVan.Core.Messages;
 using TeldaVan.Core.Project;
 using TeldaVan.Core.Utility;
 using TeldaVan.Core.Utility.Injecting;
 using GalaSoft.MvvmLight.Messaging;
-using Ionic.Zip;
 using Microsoft.Win32;
 
 namespace TeldaVan.Core.Utility.Injecting

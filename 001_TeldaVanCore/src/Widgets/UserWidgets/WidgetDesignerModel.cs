@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using TeldaVan.Core.AppObjects;
-using TeldaVan.Core.ComHandlers;
 using TeldaVan.Core.ContentModels;
 using TeldaVan.Core.Project;
 using TeldaVan.Core.ProjectItems;
