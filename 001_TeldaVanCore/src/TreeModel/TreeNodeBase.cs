@@ -138,7 +138,7 @@ namespace TeldaVan.Core.TreeModel
 
         public virtual void CreateMenu(IMenuBuilder mb)
         {
-            mb.AddObject(this, explicitOnly:true);
+            mb.AddObject(this, forceImplicitContainer:true);
             if (AppObject != null)
                 mb.AddObject(AppObject);
         }

@@ -5,6 +5,6 @@ namespace TeldaVan.Core.Utility
 	/// </summary>
 	public enum HelpTopic
 	{
-		None, Filters, GeoSQL
+		None, Filters, GeoSQL, AdvancedGraphics, Filtering
 	}
 }

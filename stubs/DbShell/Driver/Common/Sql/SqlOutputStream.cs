@@ -1,0 +1,34 @@
+// Stand-in for DbShell's SqlOutputStream: writes a dumper's commands to a TextWriter, each ended with the dialect's delimiter.
+using System.IO;
+using DbShell.Driver.Common.AbstractDb;
+
+namespace DbShell.Driver.Common.Sql
+{
+	public class SqlOutputStream : ISqlOutputStream
+	{
+		TextWriter _writer;
+		string _delimiter;
+
+		public SqlOutputStream(ISqlDialect dialect, TextWriter writer, SqlFormatProperties props)
+		{
+			_writer = writer;
+			_delimiter = dialect != null ? dialect.CommandDelimiter : ";\n";
+		}
+
+		/// <summary>Replaces the text written after each command (e.g. "" when the caller writes its own).</summary>
+		public void OverrideCommandDelimiter(string delimiter)
+		{
+			_delimiter = delimiter;
+		}
+
+		public void Write(string text)
+		{
+			_writer.Write(text);
+		}
+
+		public void EndCommand()
+		{
+			_writer.Write(_delimiter);
+		}
+	}
+}

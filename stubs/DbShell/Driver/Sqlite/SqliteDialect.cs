@@ -1,0 +1,49 @@
+// Stand-in for DbShell's SQLite dialect: "double quote" quoting, SQLite keywords, ";" between script commands, SQLite type affinities.
+using System;
+using DbShell.Driver.Common.AbstractDb;
+using DbShell.Driver.Common.Sql;
+
+namespace DbShell.Driver.Sqlite
+{
+	public enum SqliteDataType
+	{
+		Integer, Real, Text, Blob, Numeric,
+	}
+
+	public class SqliteDialect : SqlDialectBase
+	{
+		const string Keywords = @"ABORT ACTION ADD AFTER ALL ALTER ALWAYS ANALYZE AND AS ASC ATTACH AUTOINCREMENT BEFORE BEGIN BETWEEN BY CASCADE CASE CAST
+CHECK COLLATE COLUMN COMMIT CONFLICT CONSTRAINT CREATE CROSS CURRENT CURRENT_DATE CURRENT_TIME CURRENT_TIMESTAMP DATABASE DEFAULT DEFERRABLE
+DEFERRED DELETE DESC DETACH DISTINCT DO DROP EACH ELSE END ESCAPE EXCEPT EXCLUDE EXCLUSIVE EXISTS EXPLAIN FAIL FILTER FIRST FOLLOWING FOR FOREIGN
+FROM FULL GENERATED GLOB GROUP GROUPS HAVING IF IGNORE IMMEDIATE IN INDEX INDEXED INITIALLY INNER INSERT INSTEAD INTERSECT INTO IS ISNULL JOIN
+KEY LAST LEFT LIKE LIMIT MATCH MATERIALIZED NATURAL NO NOT NOTHING NOTNULL NULL NULLS OF OFFSET ON OR ORDER OTHERS OUTER OVER PARTITION PLAN
+PRAGMA PRECEDING PRIMARY QUERY RAISE RANGE RECURSIVE REFERENCES REGEXP REINDEX RELEASE RENAME REPLACE RESTRICT RETURNING RIGHT ROLLBACK ROW ROWS
+SAVEPOINT SELECT SET TABLE TEMP TEMPORARY THEN TIES TO TRANSACTION TRIGGER UNBOUNDED UNION UNIQUE UPDATE USING VACUUM VALUES VIEW VIRTUAL WHEN
+WHERE WINDOW WITH WITHOUT";
+
+		public SqliteDialect(IDatabaseFactory factory)
+			: base(factory, Keywords)
+		{
+		}
+
+		public override Type SpecificTypeEnum
+		{
+			get { return typeof(SqliteDataType); }
+		}
+
+		public override string CommandDelimiter
+		{
+			get { return ";\n"; }
+		}
+
+		protected override char QuoteBegin
+		{
+			get { return '"'; }
+		}
+
+		protected override char QuoteEnd
+		{
+			get { return '"'; }
+		}
+	}
+}
