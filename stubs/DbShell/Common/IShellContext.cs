@@ -12,7 +12,7 @@ namespace DbShell.Common
 
 	public interface IShellContext : IDisposable
 	{
-		/// <summary>Replaces $(name) / ${name} variables and {expression} placeholders in the text.</summary>
+		/// <summary>Replaces ${expression} and $(expression) placeholders (variables, members, operators) in the text; unknown plain names stay.</summary>
 		string Replace(string value);
 		/// <summary>Evaluates a C#-like expression over the variables (literals, variables, members, calls, operators).</summary>
 		object Evaluate(string expression);

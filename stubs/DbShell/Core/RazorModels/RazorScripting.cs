@@ -1,5 +1,6 @@
 // Stand-in for DbShell's Razor scripting: renders a Razor template text with a model, through RazorLight.
 using System;
+using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -32,7 +33,17 @@ namespace DbShell.Core.RazorModels
 			lock (_lock)
 			{
 				engine.Options.DynamicTemplates[key] = template;
-				page = engine.CompileTemplateAsync(key).GetAwaiter().GetResult();
+				try
+				{
+					page = engine.CompileTemplateAsync(key).GetAwaiter().GetResult();
+				}
+				catch (TemplateCompilationException ex)
+				{
+					// The program reports compile errors through RazorEngine's exception, one line per error.
+					throw new RazorEngine.Templating.TemplateCompilationException(ex.CompilationDiagnostics.Select(d => new CompilerError(null,
+						d.LineSpan.HasValue ? d.LineSpan.Value.StartLinePosition.Line + 1 : 0,
+						d.LineSpan.HasValue ? d.LineSpan.Value.StartLinePosition.Character + 1 : 0, "", d.ErrorMessage)));
+				}
 			}
 			if (init != null && page is IRazorTemplate tpl)
 			{
