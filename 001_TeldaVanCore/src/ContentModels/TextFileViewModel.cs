@@ -20,5 +20,18 @@ namespace TeldaVan.Core.ContentModels
 {
     partial class TextFileViewModel
     {
+        /// <summary>
+        /// A new project item of type T in the current project, for code that registers a file it
+        /// has written (ProjectItem.AddToProject).
+        /// </summary>
+        public static NewProjectItem<T> CreateNew<T>() where T : ContentBasedProjectItem
+        {
+            return new NewProjectItem<T> { ProjectItem = (T)System.Activator.CreateInstance(typeof(T), DatabaseProject.Instance) };
+        }
+
+        public class NewProjectItem<T> where T : ContentBasedProjectItem
+        {
+            public T ProjectItem;
+        }
     }
 }

@@ -11,7 +11,7 @@ namespace TeldaVan.Core.DbShellApi
     {
         protected override void DoRun(IShellContext context)
         {
-            MainWindowModel.Instance.NewChangeSetWindow(null);
+            MainWindowModel.Instance.NewChangeSetWindow();
         }
     }
 }

@@ -7,6 +7,7 @@ using DbShell.Core;
 using DbShell.Core.RazorModels;
 using DbShell.Core.Utility;
 using DbShell.Driver.Common.AbstractDb;
+using System;
 
 namespace TeldaVan.Core.DbShellApi
 {
@@ -19,6 +20,19 @@ namespace TeldaVan.Core.DbShellApi
         protected override void DoRun(IShellContext context)
         {
             ModuleManager.Instance.Add((ISqlGenerator)this);
+        }
+
+        /// <summary>
+        /// Renders this generator's template for obj into the dumper, with obj initializing the
+        /// template before parsing.
+        /// </summary>
+        public void GenerateSql(ISqlDumper dmp, AppObject obj, IShellContext context)
+        {
+            Action<IRazorTemplate, IShellContext> init = (tpl, ctx) =>
+            {
+                obj.InitializeTemplate(tpl);
+            };
+            RazorScripting.ParseRazor(LoadTemplate(context), dmp.WriteRaw, obj, init);
         }
     }
 }

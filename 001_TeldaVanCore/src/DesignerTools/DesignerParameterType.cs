@@ -13,5 +13,6 @@ namespace TeldaVan.Core.DesignerTools
 		String,
 		DateTime,
 		Interval,
+		Auto,
 	}
 }

@@ -266,7 +266,6 @@ namespace TeldaVan.Core.DialogModels
         protected virtual void DoNotifyChangedStatus()
         {
             NotifyChanged(nameof(StatusText));
-            NotifyChanged(nameof(Image));
             NotifyChanged(nameof(StatusImage));
             NotifyChanged(nameof(DurationText));
             NotifyChanged(nameof(ShowBusyIndicator));

@@ -199,11 +199,11 @@ namespace TeldaVan.Core.Editors
             {
                 foreach (var name in _analyser.TableNames)
                 {
-                    AddCompletionData(new CompletionData(this) { Priority = CompletionData.TablePririoty, Text = name.Name, ImagePath = "/Images/tablesmall.png", Insert = PartialInsert ? name.Name : GetFullName(name) });
+                    AddCompletionData(new CompletionData(this) { Priority = Editors.CompletionData.TablePririoty, Text = name.Name, ImagePath = "/Images/tablesmall.png", Insert = PartialInsert ? name.Name : GetFullName(name) });
                 }
                 foreach (var name in _analyser.ViewNames)
                 {
-                    AddCompletionData(new CompletionData(this) { Priority = CompletionData.TablePririoty, Text = name.Name, ImagePath = "/Images/viewsmall.png", Insert = PartialInsert ? name.Name : GetFullName(name) });
+                    AddCompletionData(new CompletionData(this) { Priority = Editors.CompletionData.TablePririoty, Text = name.Name, ImagePath = "/Images/viewsmall.png", Insert = PartialInsert ? name.Name : GetFullName(name) });
                 }
             }
         }
@@ -236,11 +236,11 @@ namespace TeldaVan.Core.Editors
                             starInsert += GetShortName(col.Name);
                         }
                     }
-                    AddCompletionData(new CompletionData(this) { Priority = CompletionData.ColumnPririoty, Text = starText, Insert = starInsert, ImagePath = "/Images/star_bluesmall.png" });
+                    AddCompletionData(new CompletionData(this) { Priority = Editors.CompletionData.ColumnPririoty, Text = starText, Insert = starInsert, ImagePath = "/Images/star_bluesmall.png" });
 
                     foreach (ColumnInfo col in matchItem.Structure.Columns)
                     {
-                        AddCompletionData(new CompletionData(this) { Priority = CompletionData.ColumnPririoty, Text = String.Format("{0} ({1})", col.Name, matchItem.FullName), Insert = PartialInsert ? col.Name : GetShortName(col.Name), ImagePath = "/Images/columnsmall.png" });
+                        AddCompletionData(new CompletionData(this) { Priority = Editors.CompletionData.ColumnPririoty, Text = String.Format("{0} ({1})", col.Name, matchItem.FullName), Insert = PartialInsert ? col.Name : GetShortName(col.Name), ImagePath = "/Images/columnsmall.png" });
                     }
                 }
             }
@@ -260,11 +260,11 @@ namespace TeldaVan.Core.Editors
                         var colIns = (qualifierContext ? (table.Alias ?? GetFullName(table.FullName)) + "." : "") + GetShortName(col.Name);
                         starInsert += colIns;
                     }
-                    AddCompletionData(new CompletionData(this) { Priority = CompletionData.ColumnPririoty, Text = starText, Insert = starInsert, ImagePath = "/Images/star_bluesmall.png" });
+                    AddCompletionData(new CompletionData(this) { Priority = Editors.CompletionData.ColumnPririoty, Text = starText, Insert = starInsert, ImagePath = "/Images/star_bluesmall.png" });
                     // Table or alias entries are added only where a qualifier can be written.
                     if (qualifierContext)
                     {
-                        AddCompletionData(new CompletionData(this) { Priority = CompletionData.TablePririoty, Text = table.Alias ?? table.FullName.Name, Insert = PartialInsert ? (table.Alias ?? table.FullName.Name) : (table.Alias ?? GetFullName(table.FullName)), ImagePath = _analyser.ViewNames.IndexOf(table.FullName) >= 0 ? "/Images/viewsmall.png" : "/Images/tablesmall.png" });
+                        AddCompletionData(new CompletionData(this) { Priority = Editors.CompletionData.TablePririoty, Text = table.Alias ?? table.FullName.Name, Insert = PartialInsert ? (table.Alias ?? table.FullName.Name) : (table.Alias ?? GetFullName(table.FullName)), ImagePath = _analyser.ViewNames.IndexOf(table.FullName) >= 0 ? "/Images/viewsmall.png" : "/Images/tablesmall.png" });
                     }
                     foreach (ColumnInfo col in table.Structure.Columns)
                     {
@@ -272,7 +272,7 @@ namespace TeldaVan.Core.Editors
                         // alias.
                         string text = String.Format("{0} ({1}{2})", col.Name, table.FullName, table.Alias != null ? ":" + table.Alias : "");
                         var insert = (qualifierContext ? (table.Alias ?? GetFullName(table.FullName)) + "." : "") + GetShortName(col.Name);
-                        AddCompletionData(new CompletionData(this) { Priority = CompletionData.ColumnPririoty, Text = text, Insert = PartialInsert ? col.Name : insert, ImagePath = "/Images/columnsmall.png" });
+                        AddCompletionData(new CompletionData(this) { Priority = Editors.CompletionData.ColumnPririoty, Text = text, Insert = PartialInsert ? col.Name : insert, ImagePath = "/Images/columnsmall.png" });
                     }
                 }
             }
@@ -327,7 +327,7 @@ namespace TeldaVan.Core.Editors
                                         // SqlFormat with the completion format settings.
                                         string scrText = String.Format("{0}.{1}={2}.{3}", lastWrittenTable.Alias ?? lastWrittenData.Name, col.ColumnName, table.Alias ?? data.Name, colSecond.ColumnName);
                                         var scrInsert = Project.DatabaseConnection.SqlFormat(_formatProps, "%s.%i = %s.%i", lastWrittenTable.Alias ?? GetFullName(lastWrittenData.FullName), col.ColumnName, table.Alias ?? GetFullName(data.FullName), colSecond.ColumnName);
-                                        AddCompletionData(new CompletionData(this) { Priority = CompletionData.JoinPririoty, Text = scrText, Insert = scrInsert, ImagePath = "/Images/joinsmall.png" });
+                                        AddCompletionData(new CompletionData(this) { Priority = Editors.CompletionData.JoinPririoty, Text = scrText, Insert = scrInsert, ImagePath = "/Images/joinsmall.png" });
                                     }
                                 }
                             }
@@ -361,7 +361,7 @@ namespace TeldaVan.Core.Editors
                             {
                                 string scrText = String.Format("{0} on {1}", table2.Name, col.ColumnName);
                                 var scrInsert = Project.DatabaseConnection.SqlFormat(_formatProps, "%f ^on %s.%i = %f.%i", table2.FullName, lastWrittenTable.Alias ?? GetFullName(tableToJoin.FullName), col.ColumnName, table2.FullName, col2.ColumnName);
-                                AddCompletionData(new CompletionData(this) { Priority = CompletionData.JoinPririoty, Text = scrText, Insert = scrInsert, ImagePath = "/Images/joinsmall.png" });
+                                AddCompletionData(new CompletionData(this) { Priority = Editors.CompletionData.JoinPririoty, Text = scrText, Insert = scrInsert, ImagePath = "/Images/joinsmall.png" });
                             }
                         }
                     }

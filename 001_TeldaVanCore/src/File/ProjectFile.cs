@@ -7,5 +7,6 @@ namespace TeldaVan.Core.Files
 {
     partial class ProjectFile : IDisposable
     {
+        public void Dispose() { GC.SuppressFinalize(this); }
     }
 }

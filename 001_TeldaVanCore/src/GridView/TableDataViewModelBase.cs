@@ -154,7 +154,7 @@ namespace TeldaVan.Core.GridView
                                 _fileData.Flush();
                                 _rowCount = rowCount;
 
-                                App.Current.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(LoadAddedStorageData));
+                                Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(LoadAddedStorageData));
 
                                 lastFlush = DateTime.Now;
                                 nflush = 0;
@@ -163,7 +163,7 @@ namespace TeldaVan.Core.GridView
                                 // visible, so later batches don't make columns jump.
                                 if (!triggeredAdjust)
                                 {
-                                    App.Current.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(() =>
+                                    Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(() =>
                                     {
                                         _grids.ForEach(x => x.HandleCommand(FastGridCellAddress.Empty, FastGridControl.AdjustColumnSizesCommand));
                                     }));
@@ -181,7 +181,7 @@ namespace TeldaVan.Core.GridView
                         // still get one size adjustment here.
                         if (!triggeredAdjust)
                         {
-                            App.Current.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(() =>
+                            Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(() =>
                                 {
                                     _grids.ForEach(x => x.HandleCommand(FastGridCellAddress.Empty, FastGridControl.AdjustColumnSizesCommand));
                                 }));

@@ -10,6 +10,7 @@ using System.Xml;
 using TeldaVan.Core.MainWindow;
 using DbShell.Driver.Common.Structure;
 using TeldaVan.Core.LocalDb;
+using DbShell.Common;
 using DbShell.Core;
 using TeldaVan.Core.Project;
 using DbShell.Core.Utility;

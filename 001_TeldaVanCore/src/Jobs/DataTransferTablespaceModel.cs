@@ -160,7 +160,7 @@ namespace TeldaVan.Core.Jobs
         /// One model may be the step's source, its target, or neither, so only the matching side is
         /// notified.
         /// </summary>
-        public virtual void NotifyChangedTablespace(bool commonSettings)
+        public virtual void NotifyChangedTablespace(bool commonSettings = false)
         {
             if (IsCurrentSource)
             {
@@ -208,6 +208,11 @@ namespace TeldaVan.Core.Jobs
     public class DataTransferTarget : DataTransferItemBase
     {
         protected readonly DataTransferMapping Mapping;
+
+        protected string OutputName
+        {
+            get { return Mapping.OutputName; }
+        }
 
         protected DataTransferTarget(DataTransferMapping mapping)
         {

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using TeldaVan.Core.ProjectItems;
 using DbShell.Driver.Common.Structure;
 using DbShell.Driver.Common.AbstractDb;
+using DbShell.Common;
 using DbShell.Core;
 using TeldaVan.Core.DialogModels;
 using DbShell.Driver.Common.Utility;

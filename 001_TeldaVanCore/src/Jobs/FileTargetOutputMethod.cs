@@ -6,6 +6,7 @@ namespace TeldaVan.Core.Jobs
 	public enum FileTargetOutputMethod
 	{
 		File,
-		ShowInWizard
+		ShowInWizard,
+		FixedFile
 	}
 }

@@ -8,6 +8,7 @@ using DbShell.Driver.Common.Utility;
 using System.Xml;
 using System.Collections.ObjectModel;
 using TeldaVan.Core.Settings;
+using DbShell.Common;
 using DbShell.Core;
 
 namespace TeldaVan.Core.Jobs

@@ -1,4 +1,5 @@
 using DbShell.Driver.Common.Structure;
+using DbShell.Driver.Common.Utility;
 using System;
 using System.Linq;
 

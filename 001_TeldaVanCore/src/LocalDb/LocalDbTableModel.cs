@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using TeldaVan.Core.ChangeSet;
 using TeldaVan.Core.ContentModels;
+using TeldaVan.Core.DialogModels;
 using TeldaVan.Core.Utility;
 using TeldaVan.Core.Utility.Injecting;
 using DbShell.Driver.Common.AbstractDb;

@@ -2,6 +2,7 @@ using TeldaVan.Core.AppObjects;
 using TeldaVan.Core.ChangeSet;
 using TeldaVan.Core.ContentModels;
 using TeldaVan.Core.DbShellApi;
+using TeldaVan.Core.DetailsView;
 using TeldaVan.Core.Diagrams;
 using TeldaVan.Core.DialogModels;
 using TeldaVan.Core.GridView;

@@ -15,5 +15,6 @@ namespace TeldaVan.Core.Maps
 		/// marker has column value which consits of multiple columns
 		/// </summary>
 		ColumnValue,
+		ColumnsKey,
 	}
 }

@@ -31,6 +31,16 @@ namespace TeldaVan.Core.Maps
         private CyclicStyleManager _fgManager = CyclicStyleManager.CreateColors();
         private CyclicStyleManager _bgManager = CyclicStyleManager.CreateColors();
 
+        /// <summary>
+        /// Adds an item drawn in the builder's default colours, marker and line style.
+        /// </summary>
+        public void AddItem(GeoObjectType? type, string id, double? latitude, double? longitude, string wkt,
+                            double lineWidth = 1, double markerRadius = 5, string orderKey = null, List<GeoInfoValue> info = null)
+        {
+            AddItem(type, id, latitude, longitude, wkt, _defForeground, _defBackground, info, _defMarker, _defLineStyle, lineWidth, markerRadius,
+                null, null, orderKey, null, null);
+        }
+
         public void AddItem(GeoObjectType? type, string id, double? latitude, double? longitude, string wkt, string foreground, string background, List<GeoInfoValue> infodata,
                             MarkerType marker, string lineStyle, double lineWidth, double markerSize,
                             string fgkey, string bgkey,

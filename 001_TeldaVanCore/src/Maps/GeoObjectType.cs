@@ -7,6 +7,8 @@ namespace TeldaVan.Core.Maps
 	{
 		Points,
 		Linestring,
-		Polygon
+		Polygon,
+		Line,
+		Point
 	}
 }

@@ -6,6 +6,7 @@ namespace TeldaVan.Core.Maps
 	public enum LayerType
 	{
 		Grid,
-		Native
+		Native,
+		Project
 	}
 }

@@ -65,7 +65,7 @@ namespace TeldaVan.Core.Maps
             src.OnAddedFile();
 
             MainWindowModel.Instance.NewRelatedDataSyncWindow(
-                conn: null, vm: vm, execute: false);
+                initRdsText: null, model: vm, allowReuse: false);
         }
         void ImportIntoDb()
         {

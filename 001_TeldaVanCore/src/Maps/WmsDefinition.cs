@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Threading.Tasks;
 using System.Xml;
 
 namespace TeldaVan.Core.Maps
@@ -46,6 +49,56 @@ namespace TeldaVan.Core.Maps
             if (bounds != null)
                 this.Bounds = new WmsBounds(bounds, nsmgr);
 
+        }
+    }
+
+    /// <summary>
+    /// Capabilities of a WMS 1.3.0 service: the named layers it serves, with their bounds.
+    /// </summary>
+    public class WmsDefinition
+    {
+        public const string WmsNamespace = "http://www.opengis.net/wms";
+
+        public string ServiceUrl;
+        public List<WmsLayer> Layers = new List<WmsLayer>();
+
+        /// <summary>
+        /// Reads every Layer element that has a Name; layers without one only group others.
+        /// </summary>
+        public WmsDefinition(string serviceUrl, XmlDocument capabilities)
+        {
+            ServiceUrl = serviceUrl;
+            var nsmgr = new XmlNamespaceManager(capabilities.NameTable);
+            nsmgr.AddNamespace("wms", WmsNamespace);
+            foreach (XmlElement xml in capabilities.SelectNodes("//wms:Layer[wms:Name]", nsmgr))
+            {
+                Layers.Add(new WmsLayer(this, xml, nsmgr));
+            }
+        }
+
+        /// <summary>
+        /// The service URL with the given request parameters appended, e.g. "http://host/wms?map=a" and
+        /// "REQUEST=GetMap" give "http://host/wms?map=a&amp;REQUEST=GetMap".
+        /// </summary>
+        public static string AppendQuery(string serviceUrl, string query)
+        {
+            if (!serviceUrl.Contains("?"))
+                return serviceUrl + "?" + query;
+            return serviceUrl.EndsWith("?") || serviceUrl.EndsWith("&") ? serviceUrl + query : serviceUrl + "&" + query;
+        }
+
+        /// <summary>
+        /// Downloads and parses the GetCapabilities document; network and XML errors are thrown.
+        /// </summary>
+        public static async Task<WmsDefinition> DownloadTask(string serviceUrl)
+        {
+            using (var http = new HttpClient())
+            {
+                var text = await http.GetStringAsync(AppendQuery(serviceUrl, "SERVICE=WMS&VERSION=1.3.0&REQUEST=GetCapabilities"));
+                var doc = new XmlDocument { XmlResolver = null };
+                doc.LoadXml(text);
+                return new WmsDefinition(serviceUrl, doc);
+            }
         }
     }
 }

@@ -46,6 +46,17 @@ namespace TeldaVan.Core.ProjectItems
             }
         }
 
+        /// <summary>
+        /// Makes the written file this item of the project under the given name; its text is saved
+        /// into the project folder.
+        /// </summary>
+        public void AddToProject(string fileName, string name)
+        {
+            Content = File.ReadAllText(fileName);
+            Name = name;
+            Project.AddProjectItem(this);
+        }
+
         public virtual string ContentPath
         {
             get { return FullPath; }

@@ -333,8 +333,8 @@ namespace TeldaVan.Core.QueryDesign
                 if (connection == null)
                 {
                     connection = Parent.Designer.GetDatabaseConnection();
-                    connection = connection.GetLinkedConnection(LinkedInfo);
-                    connitem = connection.Item;
+                    connection = ((DatabaseConnection)connection).GetLinkedConnection(LinkedInfo);
+                    connitem = ((DatabaseConnection)connection).Item;
                 }
                 var database = connection.Structure;
                 AppObject = null;

@@ -225,7 +225,7 @@ namespace TeldaVan.Core.QueryDesign
 
             // Anything other than a simple select is shown to the user for confirmation first, and
             // its output goes to the messages tab.
-            if (!CurrentSubquery.QueryType.Equals(SqlSelectType.Simple))
+            if (CurrentSubquery.QueryType != QueryDesignType.Select)
             {
                 if (!Dialog.ConfirmSql(sql, GetDatabaseConnection()))
                 {

@@ -615,7 +615,7 @@ namespace TeldaVan.Core.RelatedDataSync
                 if (!IncludeInSynchronization || !HasSyncKey)
                     return true;
 
-                return LifetimeModel.LifetimeMode != LifetimeMode.UpdateChanged;
+                return LifetimeModel.LifetimeMode != RdsLifetimeMode.Default;
             }
         }
         public string NameInfoText

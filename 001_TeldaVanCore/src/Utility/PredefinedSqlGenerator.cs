@@ -29,6 +29,16 @@ namespace TeldaVan.Core.Utility
             obj.GeneratePredefinedSqlTemplate(_name, dmp);
         }
 
+        /// <summary>
+        /// Suitable for the objects that offer this predefined template.
+        /// </summary>
+        public bool SuitableFor(AppObject obj, IShellContext context)
+        {
+            var templates = new HashSet<string>();
+            obj.GetPredefinedSqlTemplates(templates);
+            return templates.Contains(_name);
+        }
+
         public string DisplayName
         {
             get { return _name; }

@@ -31,9 +31,10 @@ namespace TeldaVan.Core.Utility
 
 
 		public virtual bool IsOkDialogEnabled { get { return true; } }
+		public virtual bool BackgroundProcessRunning { get { return false; } }
 		#region INotifyPropertyChanged
 		public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
-		public virtual void NotifyChanged(string propertyName)
+		public virtual void NotifyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
 		{
 			// Empty names are rejected too, so this cannot refresh all bindings at once.
 			if (string.IsNullOrEmpty(propertyName)) throw new ArgumentNullException("propertyName");

@@ -203,7 +203,7 @@ namespace TeldaVan.Core.Utility
         /// Keeps everything up to and including the first separator; with no separator, i equals
         /// Count and nothing is removed.
         /// </summary>
-        public static void DeleteMenuItemsAfterSeparator(ItemCollection items)
+        public static void DeleteMenuItemsAfterSeparator(this ItemCollection items)
         {
             int i = 0;
             while (i < items.Count)

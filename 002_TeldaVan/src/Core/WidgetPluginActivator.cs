@@ -1,5 +1,6 @@
 using System;
 using GalaSoft.MvvmLight.Messaging;
+using WPFExtensions.Messenging;
 using TeldaVan.Core.PluginControl;
 using TeldaVan.Core.Widgets;
 using TeldaVan.Core.Widgets.WidgetModels;

@@ -351,6 +351,15 @@ namespace TeldaVan.Core.Widgets.UserWidgets
 			((UserWidgetProjectItem)item).Definition = Widget.Clone();
 		}
 
+		/// <summary>
+		/// Opens the script the preview runs for its object (initialization, parameters, query) in a new SQL window.
+		/// </summary>
+		void GenerateSql()
+		{
+			var miner = new Widgets.WidgetMiners.UserWidgetMiner(this);
+			MainWindowModel.Instance.NewSqlWindow(miner.GetQuery(PreviewAppObjects[0], miner.GetCachedParameters(PreviewAppObjects)));
+		}
+
 		protected override int GetSqlErrorStartLine()
 		{
 			return -1;

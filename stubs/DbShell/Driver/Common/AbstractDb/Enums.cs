@@ -23,11 +23,6 @@ namespace DbShell.Driver.Common.AbstractDb
 		QuoteIfNecessary = WhenNeeded,
 	}
 
-	public enum SqlSelectType
-	{
-		Simple,
-	}
-
 	public enum TargetColumnMapMode
 	{
 		ByName,

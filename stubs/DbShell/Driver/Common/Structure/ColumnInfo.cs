@@ -22,6 +22,12 @@ namespace DbShell.Driver.Common.Structure
 		/// <summary>SQL type name without length, e.g. "nvarchar".</summary>
 		public string DataType { get; set; }
 		/// <summary>Character or byte length; -1 = max.</summary>
+		/// <summary>Position of the column in its table, from 0; -1 without a table.</summary>
+		public int ColumnOrder
+		{
+			get { return OwnerTable != null ? OwnerTable.Columns.IndexOf(this) : -1; }
+		}
+
 		public int Length { get; set; }
 		public int Precision { get; set; }
 		public int Scale { get; set; }

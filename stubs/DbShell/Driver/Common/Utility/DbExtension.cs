@@ -8,6 +8,14 @@ namespace DbShell.Driver.Common.Utility
 {
 	public static class DbExtension
 	{
+		/// <summary>Reads the rest of the reader's current result into a new table.</summary>
+		public static DataTable ToDataTable(this IDataReader reader)
+		{
+			var table = new DataTable();
+			table.Load(reader);
+			return table;
+		}
+
 		/// <summary>Runs the SQL on the open connection; returns the number of rows affected.</summary>
 		public static int ExecuteNonQuery(this DbConnection conn, string sql)
 		{

@@ -1,4 +1,5 @@
 // Stand-in for DbShell's TypeTool: common (database independent) type of a CDL storage type.
+using System;
 using DbShell.Driver.Common.CommonDataLayer;
 using DbShell.Driver.Common.CommonTypeSystem;
 
@@ -38,6 +39,27 @@ namespace DbShell.Driver.Common.Utility
 					return new DbTypeBinary { IsLong = true };
 			}
 			return new DbTypeString();
+		}
+
+		/// <summary>True for the integer, floating point and decimal types.</summary>
+		public static bool IsNumberType(this Type type)
+		{
+			switch (Type.GetTypeCode(type))
+			{
+				case TypeCode.Byte:
+				case TypeCode.SByte:
+				case TypeCode.Int16:
+				case TypeCode.UInt16:
+				case TypeCode.Int32:
+				case TypeCode.UInt32:
+				case TypeCode.Int64:
+				case TypeCode.UInt64:
+				case TypeCode.Single:
+				case TypeCode.Double:
+				case TypeCode.Decimal:
+					return true;
+			}
+			return false;
 		}
 	}
 }
