@@ -290,7 +290,7 @@ namespace TeldaVan.Core.LocalDb
 		{
 			if (_model == null)
 				return args[0];
-			if (args[0] == null)
+			if (args[0] == null || args[0] is DBNull)
 				return null;
 			try
 			{

@@ -47,7 +47,7 @@ namespace TeldaVan.Core.Utility
         /// <summary>
         /// Lazy depth-first walk; a null root yields nothing rather than throwing.
         /// </summary>
-        public static IEnumerable<T> FindVisualChildren<T>(DependencyObject depObj) where T : DependencyObject
+        public static IEnumerable<T> FindVisualChildren<T>(this DependencyObject depObj) where T : DependencyObject
         {
             if (depObj != null)
             {
@@ -231,7 +231,7 @@ namespace TeldaVan.Core.Utility
         /// Deferred to ApplicationIdle so focus is set after pending layout and rendering, when the
         /// control can accept it.
         /// </summary>
-        public static void DispatchFocus(UIElement ctrl)
+        public static void DispatchFocus(this UIElement ctrl)
         {
             System.Windows.Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new Action(() => { ctrl.Focus(); }));
         }

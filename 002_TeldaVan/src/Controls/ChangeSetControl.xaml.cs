@@ -3,6 +3,8 @@ using System.Windows.Controls;
 
 namespace TeldaVan.Controls
 {
+    using GridView = System.Windows.Controls.GridView;
+
     /// <summary>
     /// Interaction logic for ChangeSetControl.xaml
     /// </summary>

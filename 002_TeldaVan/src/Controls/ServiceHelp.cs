@@ -388,7 +388,7 @@ namespace TeldaVan.Controls
             if (!this._contentLoaded)
             {
                 this._contentLoaded = true;
-                Uri resourceLocator = new Uri("/teldavan;component/controls/localdbcontrol.xaml", UriKind.Relative);
+                Uri resourceLocator = new Uri("/TeldaVan;component/src/controls/localdbcontrol.xaml", UriKind.Relative);
                 System.Windows.Application.LoadComponent(this, resourceLocator);
             }
         }
@@ -662,7 +662,7 @@ namespace TeldaVan.Controls
             if (!this._contentLoaded)
             {
                 this._contentLoaded = true;
-                Uri resourceLocator = new Uri("/teldavan;component/controls/simpledatabasechoosecontrol.xaml", UriKind.Relative);
+                Uri resourceLocator = new Uri("/TeldaVan;component/src/controls/simpledatabasechoosecontrol.xaml", UriKind.Relative);
                 System.Windows.Application.LoadComponent(this, resourceLocator);
             }
         }
@@ -826,8 +826,11 @@ namespace TeldaVan.Controls
             if (!this._contentLoaded)
             {
                 this._contentLoaded = true;
-                Uri resourceLocator = new Uri("/teldavan;component/controls/selectconnectioncontrol.xaml", UriKind.Relative);
+                Uri resourceLocator = new Uri("/TeldaVan;component/src/controls/selectconnectioncontrol.xaml", UriKind.Relative);
                 System.Windows.Application.LoadComponent(this, resourceLocator);
+                // The XAML has no class of its own, so its named parts are connected here.
+                ((System.Windows.Markup.IComponentConnector)this).Connect(1, FindName("search"));
+                ((System.Windows.Markup.IComponentConnector)this).Connect(2, FindName("treeView1"));
             }
         }
 

@@ -20,6 +20,16 @@ namespace TeldaVan.Controls
 
         }
 
+        void HandleRowCountsLoaded(RowCountsLoaded obj)
+        {
+            // Row counts are shown in the tables' titles.
+            if (treeView1.Root == null) return;
+            foreach (var item in treeView1.Root.Children)
+            {
+                item.RaisePropertyChanged("Text");
+            }
+        }
+
         void HandleDetachOrAttachListView(DetachOrAttachListView obj)
         {
             // Every TablesControl receives this message, so only the one whose DataContext is the

@@ -75,7 +75,7 @@ namespace TeldaVan.QueryDesign
                         {
                             // By idle time another document may have become active, so focus is
                             // taken only if this model is still the active one.
-                            if (MainWindow.MainWindowModel.Instance.ActiveDocument == _bindedModel)
+                            if (Core.MainWindow.MainWindowModel.Instance.ActiveDocument == _bindedModel)
                                 {
                                     fakeButton.Focus();
                                 }

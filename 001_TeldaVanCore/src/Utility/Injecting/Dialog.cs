@@ -143,7 +143,7 @@ namespace TeldaVan.Core.Utility.Injecting
             Service.GenerateSqlFromData(model);
         }
 
-        public static void Info(string message)
+        public static void Info(this string message)
         {
             Service.Info(message);
         }
