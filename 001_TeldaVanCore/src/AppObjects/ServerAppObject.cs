@@ -30,7 +30,7 @@ namespace TeldaVan.Core.AppObjects
 
 		/// <summary>
 		/// Connection string to the server without a database, with the password and without the
-		/// application options (SqlClient here refuses "Asynchronous Processing").
+		/// application options.
 		/// </summary>
 		public string ConnectionString
 		{

@@ -2544,7 +2544,7 @@ namespace TeldaVan.Core.MainWindow
 
         private void OpenProjectInNewWindow(string path)
         {
-            Process.Start(System.Reflection.Assembly.GetEntryAssembly().Location,
+            Process.Start(System.Environment.ProcessPath,
                 $"--project \"{path}\"");
         }
 

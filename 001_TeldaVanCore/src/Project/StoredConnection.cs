@@ -519,7 +519,7 @@ namespace TeldaVan.Core.Project
             }
 
             if (includeAppSpecific)
-                res += ";MultipleActiveResultSets=true;Asynchronous Processing=true;Application Name=SDS";
+                res += ";MultipleActiveResultSets=true;Application Name=SDS";
 
             return res;
         }

@@ -228,7 +228,7 @@ namespace TeldaVan.Core.ProjectItems
             // command-line parsing in the new process.
             var param = string.Format(@"--connection ""{0}"" --database ""{1}"" -- linkedServer ""{2}""",
                                             EscapeArgument(ServerItemName), EscapeArgument(DatabaseName), EscapeArgument(LinkedServerName));
-            SysProcess.Start(System.Reflection.Assembly.GetEntryAssembly().Location, string.Format(@"--project ""{0}"" {1}",
+            SysProcess.Start(System.Environment.ProcessPath, string.Format(@"--project ""{0}"" {1}",
                                             EscapeArgument(DatabaseProject.Instance.FileName), param));
         }
 
