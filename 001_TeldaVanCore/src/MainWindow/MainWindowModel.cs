@@ -1685,9 +1685,9 @@ namespace TeldaVan.Core.MainWindow
             QuickRefreshCommand = new RelayCommand(p => QuickRefresh(), p => DbProject != null && CurrentConnection != null);
             ReloadProjectCommand = new RelayCommand(p => UpdateProject(), p => DbProject != null);
             AboutBoxCommand = new RelayCommand(p => Dialog.ShowAboutWindow(new AboutWindowViewModel()));
-            KeyboardShortcutsCommand = new RelayCommand(p => Process.Start(Path.Combine(Directories.DocsDirectory, "keyboard.html")));
+            KeyboardShortcutsCommand = new RelayCommand(p => Process.Start(new ProcessStartInfo(Path.Combine(Directories.DocsDirectory, "keyboard.html")) { UseShellExecute = true }));
             DataSynchronizationWizardCommand = new RelayCommand(p => DataSynchronizationWizard());
-            OpenWebCommand = new RelayCommand(p => Process.Start(p.ToString()));
+            OpenWebCommand = new RelayCommand(p => Process.Start(new ProcessStartInfo(p.ToString()) { UseShellExecute = true }));
             InstallNewVersionCommand = new RelayCommand(x => CheckAutoUpdate.InstallNewVersion());
             EditCurrentDatabaseConfigCommand = new RelayCommand(p => EditCurrentDatabaseConfig(), p => DbProject != null && CurrentConnection != null && !CurrentConnection.IsOnTheFly);
             IncludeCurrentDbInProjectCommand = new RelayCommand(p => IncludeCurrentDbInProject(), p => DbProject != null && CurrentConnection != null && CurrentConnection.IsOnTheFly);
@@ -1997,7 +1997,7 @@ namespace TeldaVan.Core.MainWindow
 
         private void ShowQuickSearch()
         {
-            ShowToolWindow("quickSearch");
+            ShowToolWindow("tables");
             Messenger.Default.Send(new FocusQuickSearchMessage());
         }
 

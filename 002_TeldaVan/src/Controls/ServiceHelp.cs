@@ -514,8 +514,11 @@ namespace TeldaVan.Controls
             if (!this._contentLoaded)
             {
                 this._contentLoaded = true;
-                Uri resourceLocator = new Uri("/teldavan;component/controls/searchindbcontrol.xaml", UriKind.Relative);
+                Uri resourceLocator = new Uri("/TeldaVan;component/src/controls/searchindbcontrol.xaml", UriKind.Relative);
                 System.Windows.Application.LoadComponent(this, resourceLocator);
+                // The XAML has no class of its own, so its named parts are connected here.
+                ((System.Windows.Markup.IComponentConnector)this).Connect(1, FindName("search"));
+                ((System.Windows.Markup.IComponentConnector)this).Connect(2, FindName("scroller"));
             }
         }
 
@@ -619,8 +622,10 @@ namespace TeldaVan.Controls
             if (!this._contentLoaded)
             {
                 this._contentLoaded = true;
-                Uri resourceLocator = new Uri("/teldavan;component/controls/searchinservercontrol.xaml", UriKind.Relative);
+                Uri resourceLocator = new Uri("/TeldaVan;component/src/controls/searchinservercontrol.xaml", UriKind.Relative);
                 System.Windows.Application.LoadComponent(this, resourceLocator);
+                ((System.Windows.Markup.IComponentConnector)this).Connect(1, FindName("search"));
+                ((System.Windows.Markup.IComponentConnector)this).Connect(2, FindName("scroller"));
             }
         }
 

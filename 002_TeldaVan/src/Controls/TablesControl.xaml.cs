@@ -17,6 +17,7 @@ namespace TeldaVan.Controls
             InitializeComponent();
             Messenger.Default.Register<RowCountsLoaded>(this, HandleRowCountsLoaded);
             Messenger.Default.Register<DetachOrAttachListView>(this, HandleDetachOrAttachListView);
+            Messenger.Default.Register<TeldaVan.Core.MainWindow.FocusQuickSearchMessage>(this, m => search.TextBox.Focus());
 
         }
 

@@ -37,6 +37,20 @@ namespace TeldaVan.DesignerTools
             // the message belongs to its own Model.
             GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<PlaceDesignerReferencesMessage>(this, InvokePlaceReferences);
             GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<PlaceDesignerTablesMessage>(this, InvokePlaceAddedTables);
+            GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<TeldaVan.Core.Diagrams.RelayoutDiagramMessage>(this, InvokeRelayout);
+        }
+
+        /// <summary>
+        /// Lays out all tables of the diagram shown here again, now that their sizes are known.
+        /// </summary>
+        private void InvokeRelayout(TeldaVan.Core.Diagrams.RelayoutDiagramMessage obj)
+        {
+            if (obj.Diagram == null || Model == null || obj.Diagram.Designer != Model)
+            {
+                return;
+            }
+
+            InvokePlaceAddedTables(new PlaceDesignerTablesMessage(Model, Model.TablesBase));
         }
 
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)

@@ -47,6 +47,24 @@ namespace TeldaVan.GridView
             // of reaching the grid's own copy handling.
             this.lbxColumns.CommandBindings.Add(
                 new CommandBinding(ApplicationCommands.Copy, OnExecutedCopyColumnsEx, OnCanExecuteCopyColumnsEx));
+            this.grid.CommandBindings.Add(new CommandBinding(ApplicationCommands.Copy, OnExecutedCopyCells));
+        }
+
+        /// <summary>
+        /// Copies the selected cells in the form chosen on the ribbon (SelectedCopyCommandId).
+        /// </summary>
+        private void OnExecutedCopyCells(object sender, ExecutedRoutedEventArgs e)
+        {
+            if (Model == null)
+                return;
+            switch (MainWindowModel.Instance.SelectedCopyCommandId)
+            {
+                case "with_headers": Model.Selection.CopyToClipboard(true); break;
+                case "csv_comma": Model.Selection.CopyToClipboardAsCsv(","); break;
+                case "csv_semicolor": Model.Selection.CopyToClipboardAsCsv(";"); break;
+                case "html_table": Model.Selection.CopyToClipboardAsHtml(); break;
+                default: Model.Selection.CopyToClipboard(false); break;
+            }
         }
 
         private static void OnCanExecuteCopyColumnsEx(object sender, CanExecuteRoutedEventArgs e)

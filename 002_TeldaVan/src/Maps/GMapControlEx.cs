@@ -199,7 +199,7 @@ namespace TeldaVan.Maps
             }
             // The exported file is opened with its associated application once the writers are
             // closed and the file is flushed.
-            System.Diagnostics.Process.Start(fileName);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(fileName) { UseShellExecute = true });
         }
 
         private GMapProvider FindMapProvider(string name)

@@ -63,7 +63,7 @@ namespace TeldaVan.Windows
 
         private void Button_Click_2(object sender, RoutedEventArgs e)
         {
-            System.Diagnostics.Process.Start("http://www.vendor.example/purchase");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://www.vendor.example/purchase") { UseShellExecute = true });
         }
     }
 }

@@ -18,7 +18,7 @@ namespace TeldaVan.Windows
         {
             // The link opens in the system's default handler. Marking the event handled keeps the
             // hyperlink from navigating inside the window.
-            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri));
+            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
             e.Handled = true;
         }
     }

@@ -66,12 +66,14 @@ namespace DbShell.Core
 					if (!DropIfExists)
 						throw new Exception("DBSH-00000 Table " + name + " already exists");
 					dmp.DropTable(existing, false);
+					dmp.EndCommand();
 					existing = null;
 				}
 				if (existing == null)
 				{
 					existing = CreateStructure(reader.Structure, name, factory);
 					dmp.CreateTable(existing);
+					dmp.EndCommand();
 					context.OutputMessage("Created table " + name);
 				}
 				TabularDatabaseObject.InsertRows(conn, factory, existing, reader, cleanTarget);

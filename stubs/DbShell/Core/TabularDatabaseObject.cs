@@ -85,7 +85,10 @@ namespace DbShell.Core
 		{
 			var dmp = factory.CreateDumper(new ConnectionSqlOutputStream(conn, null, factory.CreateDialect()), new SqlFormatProperties());
 			if (cleanTarget)
+			{
 				dmp.TruncateTable(table.FullName);
+				dmp.EndCommand();
+			}
 			bool identity = factory.DumperCaps.AllowIdentityInsert && table.Columns.Exists(c => c.AutoIncrement && reader.GetOrdinal(c.Name) >= 0);
 			if (identity)
 				dmp.AllowIdentityInsert(table.FullName, true);

@@ -193,7 +193,7 @@ namespace DbShell.Core.Runtime
 				}
 				return asm.GetType(fullName);
 			}
-			var ownTypes = own.GetExportedTypes().Where(t => t.Name == name && t.Namespace != null && t.Namespace.StartsWith("DbShell.") && IsCreatable(t)).ToList();
+			var ownTypes = LoadableTypes(own).Where(t => t.Name == name && t.Namespace != null && t.Namespace.StartsWith("DbShell.") && IsCreatable(t)).ToList();
 			var res = ownTypes.FirstOrDefault(t => t.Namespace == "DbShell.Core") ?? ownTypes.OrderBy(t => t.Namespace, StringComparer.Ordinal).FirstOrDefault();
 			if (res != null)
 			{
@@ -211,16 +211,36 @@ namespace DbShell.Core.Runtime
 				{
 					continue;
 				}
-				try
-				{
-					candidates.AddRange(asm.GetExportedTypes().Where(t => t.Name == name && IsCreatable(t)));
-				}
-				catch
-				{
-				}
+				candidates.AddRange(LoadableTypes(asm).Where(t => t.Name == name && IsCreatable(t)));
 			}
 			return candidates.FirstOrDefault(t => typeof(IRunnable).IsAssignableFrom(t) || typeof(ITabularDataSource).IsAssignableFrom(t) || typeof(ITabularDataTarget).IsAssignableFrom(t))
 				?? candidates.FirstOrDefault();
+		}
+
+		/// <summary>The public types of the assembly; when some can't load (a missing dependency), those that do.</summary>
+		static IEnumerable<Type> LoadableTypes(Assembly asm)
+		{
+			Type[] types;
+			try
+			{
+				return asm.GetExportedTypes();
+			}
+			catch (Exception)
+			{
+			}
+			try
+			{
+				types = asm.GetTypes();
+			}
+			catch (ReflectionTypeLoadException e)
+			{
+				types = e.Types;
+			}
+			catch (Exception)
+			{
+				return Type.EmptyTypes;
+			}
+			return types.Where(t => t != null && t.IsVisible);
 		}
 
 		static bool IsCreatable(Type type)

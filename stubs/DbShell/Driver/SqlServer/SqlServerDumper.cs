@@ -73,7 +73,7 @@ namespace DbShell.Driver.SqlServer
 
 		public override void TruncateTable(NameWithSchema table)
 		{
-			PutCmd("^truncate ^table %f", table);
+			Put("^truncate ^table %f", table);
 		}
 
 		protected override void WriteAutoIncrement(ColumnInfo col)
@@ -87,7 +87,7 @@ namespace DbShell.Driver.SqlServer
 			{
 				PutIfExists(table.FullName, "U");
 			}
-			PutCmd("^drop ^table %f", table.FullName);
+			Put("^drop ^table %f", table.FullName);
 		}
 
 		public override void RenameTable(TableInfo table, string newName)
@@ -120,25 +120,31 @@ namespace DbShell.Driver.SqlServer
 			var table = oldColumn.OwnerTable.FullName;
 			if (oldColumn.Name != newColumn.Name)
 			{
+				// ends its command itself
 				RenameColumn(oldColumn, newColumn.Name);
 			}
+			bool pending = false;
 			bool defaultChanged = oldColumn.DefaultValue != newColumn.DefaultValue || oldColumn.DefaultConstraint != newColumn.DefaultConstraint;
 			if (defaultChanged && oldColumn.DefaultConstraint != null)
 			{
-				PutCmd("^alter ^table %f ^drop ^constraint %i", table, oldColumn.DefaultConstraint);
+				Put("^alter ^table %f ^drop ^constraint %i", table, oldColumn.DefaultConstraint);
+				pending = true;
 			}
 			if (newColumn.ComputedExpression == null)
 			{
-				PutCmd("^alter ^table %f ^alter ^column %i %s %k", table, newColumn.Name, GetTypeText(newColumn), newColumn.NotNull ? "not null" : "null");
+				if (pending) EndCommand();
+				Put("^alter ^table %f ^alter ^column %i %s %k", table, newColumn.Name, GetTypeText(newColumn), newColumn.NotNull ? "not null" : "null");
+				pending = true;
 			}
 			if (defaultChanged && newColumn.DefaultValue != null)
 			{
+				if (pending) EndCommand();
 				Put("^alter ^table %f ^add ", table);
 				if (newColumn.DefaultConstraint != null)
 				{
 					Put("^constraint %i ", newColumn.DefaultConstraint);
 				}
-				PutCmd("^default %s ^for %i", newColumn.DefaultValue, newColumn.Name);
+				Put("^default %s ^for %i", newColumn.DefaultValue, newColumn.Name);
 			}
 		}
 
@@ -150,7 +156,7 @@ namespace DbShell.Driver.SqlServer
 			{
 				Put("^alter ^table %f ^add ^index %i ^hash (", index.OwnerTable.FullName, index.ConstraintName);
 				WriteIndexColumns(keyCols);
-				PutCmd(") ^with (^bucket_count = 1024)");
+				Put(") ^with (^bucket_count = 1024)");
 				return;
 			}
 			Put("^create ");
@@ -175,12 +181,11 @@ namespace DbShell.Driver.SqlServer
 			{
 				Put(" ^include (%,i)", included);
 			}
-			EndCommand();
 		}
 
 		public override void DropIndex(IndexInfo index)
 		{
-			PutCmd("^drop ^index %i ^on %f", index.ConstraintName, index.OwnerTable.FullName);
+			Put("^drop ^index %i ^on %f", index.ConstraintName, index.OwnerTable.FullName);
 		}
 
 		public override void RenameConstraint(ConstraintInfo constraint, string newName)
@@ -202,7 +207,7 @@ namespace DbShell.Driver.SqlServer
 			{
 				PutIfExists(view.FullName, "V");
 			}
-			PutCmd("^drop ^view %f", view.FullName);
+			Put("^drop ^view %f", view.FullName);
 		}
 
 		protected override void DropSqlObject(NamedObjectInfo obj, string kind, bool testIfExists)
@@ -211,7 +216,7 @@ namespace DbShell.Driver.SqlServer
 			{
 				PutIfExists(obj.FullName, null);
 			}
-			PutCmd("^drop %k %f", kind, obj.FullName);
+			Put("^drop %k %f", kind, obj.FullName);
 		}
 
 		protected override void RenameSqlObject(NamedObjectInfo obj, string newName)
@@ -221,7 +226,7 @@ namespace DbShell.Driver.SqlServer
 
 		protected override void ChangeSqlObjectSchema(NamedObjectInfo obj, string newSchema)
 		{
-			PutCmd("^alter ^schema %i ^transfer %s", newSchema, ObjectText(obj.FullName));
+			Put("^alter ^schema %i ^transfer %s", newSchema, ObjectText(obj.FullName));
 		}
 	}
 }

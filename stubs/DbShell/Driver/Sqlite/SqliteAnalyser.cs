@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using DbShell.Driver.Common.AbstractDb;
+using DbShell.Driver.Common.CommonTypeSystem;
 using DbShell.Driver.Common.Structure;
 
 namespace DbShell.Driver.Sqlite
@@ -75,8 +76,12 @@ namespace DbShell.Driver.Sqlite
 			Query("SELECT name, type, \"notnull\", dflt_value, pk FROM pragma_table_info(@p0) ORDER BY cid",
 				r =>
 				{
-					var col = new ColumnInfo(table) { Name = Str(r, 0), NotNull = Bool(r, 2), DefaultValue = Str(r, 3) };
+					// a primary key column is NOT NULL (pragma_table_info reports notnull=0 for INTEGER PRIMARY KEY)
+					var col = new ColumnInfo(table) { Name = Str(r, 0), NotNull = Bool(r, 2) || Int(r, 4) > 0, DefaultValue = Str(r, 3) };
 					SetColumnType(col, Str(r, 1));
+					// SQLite's text affinity (CHAR, CLOB, TEXT, not INT) is its ordinary, comparable string type
+					string t = (col.DataType ?? "").ToUpperInvariant();
+					if (!t.Contains("INT") && (t.Contains("CHAR") || t.Contains("CLOB") || t.Contains("TEXT"))) col.CommonType = new DbTypeString();
 					if (Int(r, 4) > 0) pkCols[Int(r, 4)] = col.Name;
 					table.Columns.Add(col);
 				}, table.Name);

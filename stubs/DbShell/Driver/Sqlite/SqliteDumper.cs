@@ -72,15 +72,18 @@ namespace DbShell.Driver.Sqlite
 			}
 			PutCmd("^drop ^table %f", table.FullName);
 			PutCmd("^alter ^table %f ^rename ^to %i", tmp, table.Name);
-			PutCmd("^pragma foreign_keys = ^on");
+			// the last command is left for the caller to end
+			Put("^pragma foreign_keys = ^on");
 			foreach (var index in constraints.OfType<IndexInfo>())
 			{
+				EndCommand();
 				CreateIndex(index);
 			}
 			if (table.OwnerDatabase != null)
 			{
 				foreach (var trigger in table.OwnerDatabase.Triggers.Where(x => x.RelatedObjectName != null && x.RelatedObjectName.Name == table.Name))
 				{
+					EndCommand();
 					CreateTrigger(trigger);
 				}
 			}
@@ -136,21 +139,26 @@ namespace DbShell.Driver.Sqlite
 			if (constraint is IndexInfo index)
 			{
 				DropIndex(index);
+				EndCommand();
 				CreateIndex((IndexInfo)renamed);
+				EndCommand();
 				return;
 			}
 			RebuildTable(constraint.OwnerTable, x => x == constraint || (x.GetType() == constraint.GetType() && x.ConstraintName == constraint.ConstraintName) ? renamed : x, null);
+			EndCommand();
 		}
 
 		public override void AlterView(ViewInfo view)
 		{
 			DropView(view, false);
+			EndCommand();
 			CreateView(view);
 		}
 
 		public override void AlterTrigger(TriggerInfo trigger)
 		{
 			DropTrigger(trigger, false);
+			EndCommand();
 			CreateTrigger(trigger);
 		}
 

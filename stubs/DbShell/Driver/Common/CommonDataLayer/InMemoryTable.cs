@@ -62,7 +62,7 @@ namespace DbShell.Driver.Common.CommonDataLayer
 					if (value == null)
 						continue;
 					var storage = TypeStorageExtension.FromValue(value);
-					v.SetAttribute("t", value is DateTimeOffset ? "DateTimeOffset" : storage.ToString());
+					v.SetAttribute("t", value is DateTimeOffset ? "DateTimeOffset" : value is TimeSpan ? "TimeSpan" : storage.ToString());
 					v.InnerText = FormatValue(value, storage);
 				}
 			}
@@ -90,6 +90,8 @@ namespace DbShell.Driver.Common.CommonDataLayer
 			var inv = CultureInfo.InvariantCulture;
 			if (v.GetAttribute("t") == "DateTimeOffset")
 				return DateTimeOffset.Parse(s, inv, DateTimeStyles.RoundtripKind);
+			if (v.GetAttribute("t") == "TimeSpan")
+				return TimeSpan.Parse(s, inv);
 			TypeStorage storage;
 			Enum.TryParse(v.GetAttribute("t"), out storage);
 			switch (storage)

@@ -100,6 +100,7 @@ namespace DbShell.Driver.Common.DbDiff
 					else AlterSqlObject(dmp, NewObject);
 					break;
 			}
+			dmp.EndCommand();
 		}
 
 		/// <summary>A rename of the column (and of its table) runs before, so the old column is addressed by its new name.</summary>
@@ -201,6 +202,7 @@ namespace DbShell.Driver.Common.DbDiff
 			bool sqlite = DmlFramework.DmlfCommandBase.IsSqlite(dmp);
 			if (sqlite) dmp.PutCmd("^pragma foreign_keys = OFF");
 			dmp.CreateTable(tmp);
+			dmp.EndCommand();
 			var pairs = RecreateNew.Columns
 				.Select(n => new { n, o = RecreateOld.Columns.FirstOrDefault(x => x.GroupId == n.GroupId) ?? RecreateOld.FindColumn(n.Name) })
 				.Where(x => x.o != null && x.n.ComputedExpression == null)
@@ -213,11 +215,13 @@ namespace DbShell.Driver.Common.DbDiff
 				if (identity) dmp.AllowIdentityInsert(tmp.FullName, false);
 			}
 			dmp.DropTable(RecreateOld, false);
+			dmp.EndCommand();
 			dmp.RenameTable(tmp, RecreateNew.Name);
 			if (sqlite) dmp.PutCmd("^pragma foreign_keys = ON");
 			foreach (var ix in RecreateNew.Indexes)
 			{
 				dmp.CreateIndex(ix);
+				dmp.EndCommand();
 			}
 		}
 	}

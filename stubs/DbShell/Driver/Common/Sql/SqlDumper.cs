@@ -309,6 +309,10 @@ namespace DbShell.Driver.Common.Sql
 		}
 
 		// ---- DDL shared by the dialects (standard syntax); dialect dumpers override what differs ----
+		// A method leaves ending its (last) command to the caller, as the program's callers call EndCommand after it;
+		// one that writes several commands ends all but the last. AllowIdentityInsert, the Rename* methods and
+		// Create/DropForeignKey end their commands themselves: the program also calls them without EndCommand
+		// (identity switches around inserts, RenameDatabaseObject, loops over references).
 
 		public virtual void AllowIdentityInsert(NameWithSchema table, bool allow)
 		{
@@ -316,15 +320,15 @@ namespace DbShell.Driver.Common.Sql
 
 		public virtual void TruncateTable(NameWithSchema table)
 		{
-			PutCmd("^delete ^from %f", table);
+			Put("^delete ^from %f", table);
 		}
 
 		public virtual void CreateTable(TableInfo table)
 		{
 			WriteCreateTable(table.FullName, table.Columns, table.PrimaryKey, table.Uniques, table.Checks, table.ForeignKeys);
-			EndCommand();
 			foreach (var index in table.Indexes)
 			{
+				EndCommand();
 				CreateIndex(index);
 			}
 		}
@@ -450,7 +454,7 @@ namespace DbShell.Driver.Common.Sql
 
 		public virtual void DropTable(TableInfo table, bool testIfExists)
 		{
-			PutCmd(testIfExists ? "^drop ^table ^if ^exists %f" : "^drop ^table %f", table.FullName);
+			Put(testIfExists ? "^drop ^table ^if ^exists %f" : "^drop ^table %f", table.FullName);
 		}
 
 		public virtual void RenameTable(TableInfo table, string newName)
@@ -467,12 +471,11 @@ namespace DbShell.Driver.Common.Sql
 		{
 			Put("^alter ^table %f ^add ", column.OwnerTable.FullName);
 			WriteColumnDefinition(column, null);
-			EndCommand();
 		}
 
 		public virtual void DropColumn(ColumnInfo column)
 		{
-			PutCmd("^alter ^table %f ^drop ^column %i", column.OwnerTable.FullName, column.Name);
+			Put("^alter ^table %f ^drop ^column %i", column.OwnerTable.FullName, column.Name);
 		}
 
 		public virtual void RenameColumn(ColumnInfo column, string newName)
@@ -498,11 +501,13 @@ namespace DbShell.Driver.Common.Sql
 		public virtual void CreateForeignKey(ForeignKeyInfo fk)
 		{
 			AddConstraint(fk);
+			EndCommand();
 		}
 
 		public virtual void DropForeignKey(ForeignKeyInfo fk)
 		{
 			DropConstraint(fk);
+			EndCommand();
 		}
 
 		public virtual void CreateCheck(CheckInfo check)
@@ -529,12 +534,11 @@ namespace DbShell.Driver.Common.Sql
 		{
 			Put("^alter ^table %f ^add ", cnt.OwnerTable.FullName);
 			WriteConstraintDefinition(cnt);
-			EndCommand();
 		}
 
 		protected virtual void DropConstraint(ConstraintInfo cnt)
 		{
-			PutCmd("^alter ^table %f ^drop ^constraint %i", cnt.OwnerTable.FullName, cnt.ConstraintName);
+			Put("^alter ^table %f ^drop ^constraint %i", cnt.OwnerTable.FullName, cnt.ConstraintName);
 		}
 
 		public virtual void CreateIndex(IndexInfo index)
@@ -542,7 +546,6 @@ namespace DbShell.Driver.Common.Sql
 			Put("^create%s ^index %i ^on %f (", index.IsUnique ? GetKeyword(" unique") : "", index.ConstraintName, index.OwnerTable.FullName);
 			WriteIndexColumns(index.Columns.Where(x => !x.IsIncluded));
 			Put(")");
-			EndCommand();
 		}
 
 		protected void WriteIndexColumns(IEnumerable<ColumnReference> cols)
@@ -561,7 +564,7 @@ namespace DbShell.Driver.Common.Sql
 
 		public virtual void DropIndex(IndexInfo index)
 		{
-			PutCmd("^drop ^index %f", new NameWithSchema(index.OwnerTable.Schema, index.ConstraintName));
+			Put("^drop ^index %f", new NameWithSchema(index.OwnerTable.Schema, index.ConstraintName));
 		}
 
 		public virtual void RenameConstraint(ConstraintInfo constraint, string newName)
@@ -580,7 +583,6 @@ namespace DbShell.Driver.Common.Sql
 		protected void WriteObjectSql(string sql)
 		{
 			WriteRaw((sql ?? "").Trim());
-			EndCommand();
 		}
 
 		public virtual void CreateView(ViewInfo view)
@@ -590,7 +592,7 @@ namespace DbShell.Driver.Common.Sql
 
 		public virtual void DropView(ViewInfo view, bool testIfExists)
 		{
-			PutCmd(testIfExists ? "^drop ^view ^if ^exists %f" : "^drop ^view %f", view.FullName);
+			Put(testIfExists ? "^drop ^view ^if ^exists %f" : "^drop ^view %f", view.FullName);
 		}
 
 		public virtual void AlterView(ViewInfo view)
@@ -685,7 +687,7 @@ namespace DbShell.Driver.Common.Sql
 
 		protected virtual void DropSqlObject(NamedObjectInfo obj, string kind, bool testIfExists)
 		{
-			PutCmd(testIfExists ? "^drop %k ^if ^exists %f" : "^drop %k %f", kind, obj.FullName);
+			Put(testIfExists ? "^drop %k ^if ^exists %f" : "^drop %k %f", kind, obj.FullName);
 		}
 
 		protected virtual void RenameSqlObject(NamedObjectInfo obj, string newName)

@@ -8,6 +8,7 @@ namespace DbShell.Driver.Common.Sql
 	{
 		TextWriter _writer;
 		string _delimiter;
+		bool _pending;
 
 		public SqlOutputStream(ISqlDialect dialect, TextWriter writer, SqlFormatProperties props)
 		{
@@ -24,10 +25,17 @@ namespace DbShell.Driver.Common.Sql
 		public void Write(string text)
 		{
 			_writer.Write(text);
+			_pending = _pending || !string.IsNullOrWhiteSpace(text);
 		}
 
+		/// <summary>Ends the command written since the last end; nothing when there is none (no empty batches).</summary>
 		public void EndCommand()
 		{
+			if (!_pending)
+			{
+				return;
+			}
+			_pending = false;
 			_writer.Write(_delimiter);
 		}
 	}

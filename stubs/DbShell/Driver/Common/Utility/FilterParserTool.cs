@@ -211,8 +211,51 @@ namespace DbShell.Driver.Common.Utility
 			DmlfConditionBase ParseLine(string line)
 			{
 				var items = SplitItems(line);
-				var conds = items.Select(ParseItem).ToList();
+				var conds = items.Select(x => Combine(SplitConditions(x).Select(ParseItem).ToList(), true)).ToList();
 				return Combine(conds, conds.All(x => x is DmlfNotCondition || x is DmlfNotEqualCondition || x is DmlfNotLikeCondition || x is DmlfIsNotNullCondition));
+			}
+
+			/// <summary>
+			/// Splits an item into conditions joined by AND (e.g. "&gt;=A &lt;=B", "abc* *xyz"): at spaces outside quotes and brackets,
+			/// before an operator or ! (and, for texts, around * patterns and quoted values), never after a lone operator or NOT.
+			/// </summary>
+			List<string> SplitConditions(string item)
+			{
+				// pieces between spaces, as [start, end) in item
+				var pieces = new List<int[]>();
+				char quote = '\0';
+				int start = -1;
+				for (int i = 0; i <= item.Length; i++)
+				{
+					char c = i < item.Length ? item[i] : ' ';
+					if (quote == '\0' && Char.IsWhiteSpace(c))
+					{
+						if (start >= 0) pieces.Add(new[] { start, i });
+						start = -1;
+						continue;
+					}
+					if (start < 0) start = i;
+					if (quote != '\0')
+					{
+						if (c == quote) quote = '\0';
+					}
+					else if (c == '\'' || c == '"') quote = c;
+					else if (c == '[') quote = ']';
+				}
+				if (start >= 0) pieces.Add(new[] { start, item.Length });
+				var groups = new List<int[]>();
+				foreach (var piece in pieces)
+				{
+					var last = groups.Count > 0 ? groups[groups.Count - 1] : null;
+					string prev = last != null ? item.Substring(last[0], last[1] - last[0]) : null;
+					char first = item[piece[0]];
+					bool lone = prev == null || prev.Trim('=', '<', '>', '!') == "" || prev.Equals("NOT", StringComparison.OrdinalIgnoreCase);
+					bool split = "=<>!".IndexOf(first) >= 0
+						|| (Type == ExpressionType.String && !lone && (first == '*' || prev.EndsWith("*") || prev.EndsWith("\"") || prev.EndsWith("'")));
+					if (lone && last != null || !split && last != null) last[1] = piece[1];
+					else groups.Add(new[] { piece[0], piece[1] });
+				}
+				return groups.Select(g => item.Substring(g[0], g[1] - g[0])).ToList();
 			}
 
 			static readonly string[] Operators = { "<>", "!=", ">=", "<=", "=", ">", "<" };
