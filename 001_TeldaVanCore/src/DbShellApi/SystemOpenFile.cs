@@ -14,7 +14,7 @@ namespace TeldaVan.Core.DbShellApi
         protected override void DoRun(IShellContext context)
         {
             // Opens the resolved path with the associated shell program.
-            Process.Start(context.ResolveFile(context.Replace(File), ResolveFileMode.ForExecute));
+            Process.Start(new ProcessStartInfo(context.ResolveFile(context.Replace(File), ResolveFileMode.ForExecute)) { UseShellExecute = true });
         }
     }
 }

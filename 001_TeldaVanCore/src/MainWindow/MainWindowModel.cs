@@ -1740,7 +1740,7 @@ namespace TeldaVan.Core.MainWindow
 
         void OpenProjectFolder()
         {
-            Process.Start(DbProject.ProjectFolder);
+            Process.Start(new ProcessStartInfo(DbProject.ProjectFolder) { UseShellExecute = true });
         }
 
         private void SwitchDatabase(DatabaseProjectItem database)

@@ -64,7 +64,7 @@ namespace TeldaVan.Windows
 
         private void wizard_Help(object sender, RoutedEventArgs e)
         {
-            Process.Start(Path.Combine(Directories.DocsDirectory, "datasync.html"));
+            Process.Start(new ProcessStartInfo(Path.Combine(Directories.DocsDirectory, "datasync.html")) { UseShellExecute = true });
         }
 
 
