@@ -1,9 +1,11 @@
 using TeldaVan.Core.AppObjects;
 using TeldaVan.Core.ContentModels;
+using TeldaVan.Core.DialogModels;
 using TeldaVan.Core.Messages;
 using TeldaVan.Core.Project;
 using TeldaVan.Core.ProjectItems;
 using DbShell.Common;
+using DbShell.DataSet.DataSetModels;
 using DbShell.Driver.Common.ChangeSet;
 using DbShell.Driver.Common.CommonDataLayer;
 using DbShell.Driver.Common.DmlFramework;
@@ -1274,18 +1276,17 @@ namespace TeldaVan.Core.GridView
         }
 
         /// <summary>
-        /// Link in a cell: the rows that the cell's value references are opened.
+        /// Link in a cell: the related data dialog opens on the rows that the cell's value keys.
         /// </summary>
         void OpenLink(int row, int column)
         {
             var cell = GetRow(row).Cells[column];
-            var reference = cell != null && cell.ColumnObject != null ? cell.ColumnObject.GetReference() : null;
-            if (reference == null || reference.TableDataAppObject == null || cell.Value == null)
+            var conn = GetDatabaseConnection();
+            if (cell == null || conn == null || conn.Structure == null)
                 return;
-            reference.TableDataAppObject.OpenData(new Dictionary<ColumnAppObject, string>
-            {
-                { reference, FilterParserTool.GetValueTestExpression(cell.Value, null) }
-            });
+            var model = new RelatedDataDialogModel(new DataSetModel(conn.Structure, conn.DatabaseFactory), conn);
+            model.LoadData(cell.GetDataSetReferences);
+            Injecting.Dialog.RelatedDataDialog(model);
         }
 
         #endregion
