@@ -58,6 +58,11 @@ namespace TeldaVan.Controls
 			if (seelctedNodes.Count == 1)
 				seelctedNodes[0].NotifySelected();
 
+			var tool = DataContext as TeldaVan.Core.ContentModels.ToolViewModel;
+			if (tool != null)
+				tool.ToolSelection = selected;
+			GlobalAppObjectSelection.SetItems(selected);
+
 			if (TreeSelectionChanged != null)
 				TreeSelectionChanged(this, EventArgs.Empty);
 		}
