@@ -1,4 +1,5 @@
 // Stand-in for DbShell's XAML-like script model: which property holds an element's content, and how values convert to and from text.
+using DbShell.Common;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -136,6 +137,10 @@ namespace DbShell.Core.Utility
 			if (typeof(Encoding).IsAssignableFrom(type))
 			{
 				return EncodingTypeConverter.EncodingFromWebName(text);
+			}
+			if ((type == typeof(ITabularDataSource) || type == typeof(ITabularDataTarget)) && text != null && text.StartsWith("${") && text.EndsWith("}"))
+			{
+				return new TabularDataExpression { Expression = text.Substring(2, text.Length - 3) };
 			}
 			if (type.IsEnum)
 			{
