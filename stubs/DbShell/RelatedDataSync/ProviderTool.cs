@@ -1,4 +1,4 @@
-// Stand-in helper of DbShell's sync and data-set commands: the database factory and an open connection for a provider string.
+// Stand-in for DbShell's provider lookup of its sync and data-set commands: the database factory and an open connection for a provider string.
 using System;
 using System.Data.Common;
 using DbShell.Driver.Common.AbstractDb;

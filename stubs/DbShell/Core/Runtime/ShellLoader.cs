@@ -223,13 +223,6 @@ namespace DbShell.Core.Runtime
 			Type[] types;
 			try
 			{
-				return asm.GetExportedTypes();
-			}
-			catch (Exception)
-			{
-			}
-			try
-			{
 				types = asm.GetTypes();
 			}
 			catch (ReflectionTypeLoadException e)

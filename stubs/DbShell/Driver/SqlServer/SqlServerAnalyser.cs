@@ -26,14 +26,16 @@ namespace DbShell.Driver.SqlServer
 		}
 
 		/// <summary>Prefix of the catalog views: "[server].[db]." for a linked server, "[db]." for an explicit database.</summary>
+		internal static string CatalogPrefix(string linkedServer, string database)
+		{
+			if (!String.IsNullOrEmpty(linkedServer)) return Quote(linkedServer) + "." + (String.IsNullOrEmpty(database) ? "" : Quote(database)) + ".";
+			if (!String.IsNullOrEmpty(database)) return Quote(database) + ".";
+			return "";
+		}
+
 		string P
 		{
-			get
-			{
-				if (!String.IsNullOrEmpty(LinkedServerName)) return Quote(LinkedServerName) + "." + (String.IsNullOrEmpty(DatabaseName) ? "" : Quote(DatabaseName)) + ".";
-				if (!String.IsNullOrEmpty(DatabaseName)) return Quote(DatabaseName) + ".";
-				return "";
-			}
+			get { return CatalogPrefix(LinkedServerName, DatabaseName); }
 		}
 
 		/// <summary>" AND column IN (ids)" when loading only some objects; the ids are integers read from the server.</summary>

@@ -1,26 +1,16 @@
-// Stand-in for DbShell's SqlServerDatabaseFactory: the SQL Server dialect, T-SQL dumper, server queries and table statistics.
-// Partial: the analyser, bulk inserter, data adapter and parsing service are created in another part.
+// Stand-in for DbShell's SqlServerDatabaseFactory: the SQL Server dialect, T-SQL dumper, analyser, connections, server queries and table statistics.
+using System.Data.Common;
 using DbShell.Driver.Common.AbstractDb;
 
 namespace DbShell.Driver.SqlServer
 {
-	public partial class SqlServerDatabaseFactory : IDatabaseFactory
+	public class SqlServerDatabaseFactory : DatabaseFactoryBase, IDatabaseFactory
 	{
 		public static readonly SqlServerDatabaseFactory Instance = new SqlServerDatabaseFactory();
 
 		public string[] Identifiers
 		{
 			get { return new[] { "sqlserver" }; }
-		}
-
-		public SqlDialectCaps DialectCaps
-		{
-			get { return new SqlDialectCaps(); }
-		}
-
-		public SqlDumperCaps DumperCaps
-		{
-			get { return new SqlDumperCaps(); }
 		}
 
 		public ISqlDialect CreateDialect()
@@ -41,6 +31,18 @@ namespace DbShell.Driver.SqlServer
 		public IStatisticsProvider CreateStatisticsProvider()
 		{
 			return new SqlServerStatisticsProvider();
+		}
+
+		public DatabaseAnalyser CreateAnalyser()
+		{
+			return new SqlServerAnalyser();
+		}
+
+		public DbConnection CreateConnection(string connectionString)
+		{
+#pragma warning disable CS0618 // the served SQL Server provider
+			return new System.Data.SqlClient.SqlConnection(connectionString);
+#pragma warning restore CS0618
 		}
 	}
 }

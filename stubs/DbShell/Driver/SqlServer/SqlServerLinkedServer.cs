@@ -3,6 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Linq;
+using DbShell.Driver.Common.Utility;
 
 namespace DbShell.Driver.SqlServer
 {
@@ -12,19 +14,7 @@ namespace DbShell.Driver.SqlServer
 
 		public static List<SqlServerLinkedServer> GetLinkedServers(DbConnection conn)
 		{
-			var res = new List<SqlServerLinkedServer>();
-			using (var cmd = conn.CreateCommand())
-			{
-				cmd.CommandText = "SELECT name FROM sys.servers WHERE is_linked = 1 ORDER BY name";
-				using (var reader = cmd.ExecuteReader())
-				{
-					while (reader.Read())
-					{
-						res.Add(new SqlServerLinkedServer { Name = reader.GetString(0) });
-					}
-				}
-			}
-			return res;
+			return conn.QueryStrings("SELECT name FROM sys.servers WHERE is_linked = 1 ORDER BY name").Select(x => new SqlServerLinkedServer { Name = x }).ToList();
 		}
 
 		public List<string> GetDatabases(DbConnection conn)

@@ -5,6 +5,7 @@ using System.Data.Common;
 using DbShell.Driver.Common.AbstractDb;
 using DbShell.Driver.Common.Statistics;
 using DbShell.Driver.Common.Structure;
+using DbShell.Driver.Common.Utility;
 
 namespace DbShell.Driver.SqlServer
 {
@@ -28,19 +29,7 @@ namespace DbShell.Driver.SqlServer
 
 		public List<string> GetDatabaseList()
 		{
-			var res = new List<string>();
-			using (var cmd = Connection.CreateCommand())
-			{
-				cmd.CommandText = "SELECT name FROM sys.databases ORDER BY name";
-				using (var reader = cmd.ExecuteReader())
-				{
-					while (reader.Read())
-					{
-						res.Add(reader.GetString(0));
-					}
-				}
-			}
-			return res;
+			return Connection.QueryStrings("SELECT name FROM sys.databases ORDER BY name");
 		}
 	}
 
@@ -48,15 +37,7 @@ namespace DbShell.Driver.SqlServer
 	{
 		public TableSizes GetTableSizes(DbConnection conn, LinkedDatabaseInfo linkedInfo)
 		{
-			string prefix = "";
-			if (linkedInfo != null && linkedInfo.IsLinkedServer)
-			{
-				prefix = "[" + linkedInfo.LinkedServerName.Replace("]", "]]") + "].[" + (linkedInfo.LinkedDatabaseName ?? "").Replace("]", "]]") + "].";
-			}
-			else if (linkedInfo != null && linkedInfo.IsExplicitDatabase)
-			{
-				prefix = "[" + linkedInfo.ExplicitDatabaseName.Replace("]", "]]") + "].";
-			}
+			string prefix = linkedInfo == null ? "" : SqlServerAnalyser.CatalogPrefix(linkedInfo.LinkedServerName, linkedInfo.IsLinkedServer ? linkedInfo.LinkedDatabaseName : linkedInfo.ExplicitDatabaseName);
 			var res = new TableSizes();
 			using (var cmd = conn.CreateCommand())
 			{

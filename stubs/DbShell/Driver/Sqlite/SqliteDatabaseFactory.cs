@@ -1,10 +1,10 @@
-// Stand-in for DbShell's SqliteDatabaseFactory: the SQLite dialect, its dumper, server queries and table statistics.
-// Partial: the analyser, bulk inserter, data adapter and parsing service are created in another part.
+// Stand-in for DbShell's SqliteDatabaseFactory: the SQLite dialect, its dumper, analyser, connections, server queries and table statistics.
+using System.Data.Common;
 using DbShell.Driver.Common.AbstractDb;
 
 namespace DbShell.Driver.Sqlite
 {
-	public partial class SqliteDatabaseFactory : IDatabaseFactory
+	public class SqliteDatabaseFactory : DatabaseFactoryBase, IDatabaseFactory
 	{
 		public static readonly SqliteDatabaseFactory Instance = new SqliteDatabaseFactory();
 
@@ -13,13 +13,13 @@ namespace DbShell.Driver.Sqlite
 			get { return new[] { "sqlite" }; }
 		}
 
-		public SqlDialectCaps DialectCaps
+		public override SqlDialectCaps DialectCaps
 		{
 			get { return new SqlDialectCaps { RowId = "rowid" }; }
 		}
 
 		/// <summary>SQLite changes columns and constraints only by rebuilding the table.</summary>
-		public SqlDumperCaps DumperCaps
+		public override SqlDumperCaps DumperCaps
 		{
 			get
 			{
@@ -57,6 +57,16 @@ namespace DbShell.Driver.Sqlite
 		public IStatisticsProvider CreateStatisticsProvider()
 		{
 			return new SqliteStatisticsProvider();
+		}
+
+		public DatabaseAnalyser CreateAnalyser()
+		{
+			return new SqliteAnalyser();
+		}
+
+		public DbConnection CreateConnection(string connectionString)
+		{
+			return new System.Data.SQLite.SQLiteConnection(connectionString);
 		}
 	}
 }

@@ -5,6 +5,7 @@ using System.Data.Common;
 using DbShell.Driver.Common.AbstractDb;
 using DbShell.Driver.Common.Statistics;
 using DbShell.Driver.Common.Structure;
+using DbShell.Driver.Common.Utility;
 
 namespace DbShell.Driver.Sqlite
 {
@@ -26,19 +27,7 @@ namespace DbShell.Driver.Sqlite
 		/// <summary>Names of the databases attached to the connection ("main", "temp", ...).</summary>
 		public List<string> GetDatabaseList()
 		{
-			var res = new List<string>();
-			using (var cmd = Connection.CreateCommand())
-			{
-				cmd.CommandText = "PRAGMA database_list";
-				using (var reader = cmd.ExecuteReader())
-				{
-					while (reader.Read())
-					{
-						res.Add(Convert.ToString(reader["name"]));
-					}
-				}
-			}
-			return res;
+			return Connection.QueryStrings("SELECT name FROM pragma_database_list ORDER BY seq");
 		}
 	}
 
@@ -47,20 +36,8 @@ namespace DbShell.Driver.Sqlite
 		/// <summary>Counts the rows of every table (keys have no schema).</summary>
 		public TableSizes GetTableSizes(DbConnection conn, LinkedDatabaseInfo linkedInfo)
 		{
-			var names = new List<string>();
-			using (var cmd = conn.CreateCommand())
-			{
-				cmd.CommandText = "SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite\\_%' ESCAPE '\\'";
-				using (var reader = cmd.ExecuteReader())
-				{
-					while (reader.Read())
-					{
-						names.Add(reader.GetString(0));
-					}
-				}
-			}
 			var res = new TableSizes();
-			foreach (var name in names)
+			foreach (var name in conn.QueryStrings("SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite\\_%' ESCAPE '\\'"))
 			{
 				using (var cmd = conn.CreateCommand())
 				{

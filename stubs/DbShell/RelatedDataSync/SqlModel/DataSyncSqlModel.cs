@@ -133,10 +133,7 @@ namespace DbShell.RelatedDataSync.SqlModel
 		/// <summary>Writes schema.name; a schema starting with (@NOQUOTE) is a template written as it is.</summary>
 		internal void PutName(ISqlDumper dmp, string schema, string name, LinkedDatabaseInfo linked)
 		{
-			if (linked != null && linked.IsLinkedServer)
-				dmp.Put("%i.%i.", linked.LinkedServerName, linked.LinkedDatabaseName ?? "");
-			else if (linked != null && linked.IsExplicitDatabase)
-				dmp.Put("%i.", linked.ExplicitDatabaseName);
+			DmlfSource.PutLinkedPrefix(dmp, linked);
 			if (schema != null && schema.StartsWith(NoQuotePrefix))
 				dmp.Put("%s.", schema.Substring(NoQuotePrefix.Length));
 			else if (!String.IsNullOrEmpty(schema) && !IsSqlite)

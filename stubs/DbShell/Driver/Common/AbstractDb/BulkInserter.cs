@@ -8,6 +8,15 @@ using DbShell.Driver.Common.Structure;
 
 namespace DbShell.Driver.Common.AbstractDb
 {
+	/// <summary>Copies the rows of a reader into an existing table.</summary>
+	public interface IBulkInserter
+	{
+		DbConnection Connection { get; set; }
+		TableInfo DestinationTable { get; set; }
+		IDatabaseFactory Factory { get; set; }
+		void Run(ICdlReader reader);
+	}
+
 	public class BulkInserter : IBulkInserter
 	{
 		public DbConnection Connection { get; set; }

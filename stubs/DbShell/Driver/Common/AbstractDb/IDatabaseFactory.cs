@@ -1,5 +1,4 @@
-// Stand-in for DbShell's IDatabaseFactory: creates the dialect, dumpers and helper services of one database engine.
-// Partial: members that create analysers, bulk inserters, data adapters and parsing services are declared in another part.
+// Stand-in for DbShell's IDatabaseFactory: creates the dialect, dumpers, connections and helper services of one database engine.
 using System.Collections.Generic;
 using System.Data.Common;
 using DbShell.Driver.Common.Statistics;
@@ -7,7 +6,7 @@ using DbShell.Driver.Common.Structure;
 
 namespace DbShell.Driver.Common.AbstractDb
 {
-	public partial interface IDatabaseFactory
+	public interface IDatabaseFactory
 	{
 		/// <summary>Provider names used in connection strings ("sqlserver://...").</summary>
 		string[] Identifiers { get; }
@@ -17,6 +16,12 @@ namespace DbShell.Driver.Common.AbstractDb
 		ISqlDumper CreateDumper(ISqlOutputStream stream, SqlFormatProperties props);
 		IDatabaseServerInterface CreateDatabaseServerInterface();
 		IStatisticsProvider CreateStatisticsProvider();
+		DatabaseAnalyser CreateAnalyser();
+		IBulkInserter CreateBulkInserter();
+		IDialectDataAdapter CreateDataAdapter();
+		ISqlParsingService CreateParsingService();
+		/// <summary>A new, closed connection of the engine's ADO.NET provider.</summary>
+		DbConnection CreateConnection(string connectionString);
 	}
 
 	/// <summary>Server-level queries on an open connection.</summary>

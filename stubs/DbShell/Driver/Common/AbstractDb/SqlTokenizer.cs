@@ -33,9 +33,6 @@ namespace DbShell.Driver.Common.AbstractDb
 		/// <summary>Zero-based line and column of the first character.</summary>
 		public int Line { get; set; }
 		public int Column { get; set; }
-		/// <summary>Offsets of the first and the last character in the text.</summary>
-		public int StartIndex { get; set; }
-		public int StopIndex { get; set; }
 		/// <summary>Whitespace and comments: not part of the statement's grammar.</summary>
 		public bool IsHidden => Type == SqlTokenType.Whitespace || Type == SqlTokenType.Comment;
 
@@ -163,7 +160,7 @@ namespace DbShell.Driver.Common.AbstractDb
 							break;
 					}
 				}
-				res.Add(new SqlToken { Type = type, Text = s.Substring(start, i - start), Line = line, Column = start - lineStart, StartIndex = start, StopIndex = i - 1 });
+				res.Add(new SqlToken { Type = type, Text = s.Substring(start, i - start), Line = line, Column = start - lineStart });
 				for (int j = start; j < i; j++)
 				{
 					if (s[j] == '\n' || (s[j] == '\r' && (j + 1 >= n || s[j + 1] != '\n')))

@@ -23,11 +23,6 @@ namespace DbShell.Driver.Common.CommonDataLayer
 			LoadStructure();
 		}
 
-		public IDataReader Reader
-		{
-			get { return _reader; }
-		}
-
 		public override TableInfo Structure
 		{
 			get { return _structure; }

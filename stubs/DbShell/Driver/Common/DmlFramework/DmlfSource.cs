@@ -28,19 +28,22 @@ namespace DbShell.Driver.Common.DmlFramework
 		/// <summary>The base table of a data grid's query, which correlated subqueries refer to.</summary>
 		public static readonly DmlfSource BaseTable = new DmlfSource { Alias = "basetbl" };
 
+		/// <summary>Writes "server.db." for a linked server, "db." for an explicit database, nothing otherwise.</summary>
+		internal static void PutLinkedPrefix(ISqlDumper dmp, LinkedDatabaseInfo linked)
+		{
+			if (linked != null && linked.IsLinkedServer)
+			{
+				dmp.Put("%i.%i.", linked.LinkedServerName, linked.LinkedDatabaseName ?? "");
+			}
+			else if (linked != null && linked.IsExplicitDatabase)
+			{
+				dmp.Put("%i.", linked.ExplicitDatabaseName);
+			}
+		}
+
 		void PutTableName(ISqlDumper dmp)
 		{
-			if (LinkedInfo != null)
-			{
-				if (!String.IsNullOrEmpty(LinkedInfo.LinkedServerName))
-				{
-					dmp.Put("%i.%i.", LinkedInfo.LinkedServerName, LinkedInfo.LinkedDatabaseName ?? "");
-				}
-				else if (!String.IsNullOrEmpty(LinkedInfo.ExplicitDatabaseName))
-				{
-					dmp.Put("%i.", LinkedInfo.ExplicitDatabaseName);
-				}
-			}
+			PutLinkedPrefix(dmp, LinkedInfo);
 			dmp.Put("%f", TableOrView);
 		}
 

@@ -22,9 +22,10 @@ namespace DbShell.Driver.Common.Sql
 		protected abstract char QuoteBegin { get; }
 		protected abstract char QuoteEnd { get; }
 
+		/// <summary>A keyword of the dialect, or one the application supplies through KeywordsProvider.</summary>
 		public bool IsKeyword(string word)
 		{
-			return _keywords.Contains(word);
+			return _keywords.Contains(word) || KeywordsProvider.QueryKeywords().Contains(word.ToUpperInvariant());
 		}
 
 		public string QuoteIdentifier(string ident)

@@ -1,7 +1,9 @@
 // Stand-in for DbShell's ADO.NET extension methods: executing SQL on a connection and reading a result's shape.
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using DbShell.Driver.Common.Structure;
 
 namespace DbShell.Driver.Common.Utility
@@ -24,6 +26,24 @@ namespace DbShell.Driver.Common.Utility
 				cmd.CommandText = sql;
 				return cmd.ExecuteNonQuery();
 			}
+		}
+
+		/// <summary>The first column of each row of the query's result, as text.</summary>
+		public static List<string> QueryStrings(this DbConnection conn, string sql)
+		{
+			var res = new List<string>();
+			using (var cmd = conn.CreateCommand())
+			{
+				cmd.CommandText = sql;
+				using (var reader = cmd.ExecuteReader())
+				{
+					while (reader.Read())
+					{
+						res.Add(Convert.ToString(reader.GetValue(0), CultureInfo.InvariantCulture));
+					}
+				}
+			}
+			return res;
 		}
 
 		/// <summary>ExecuteNonQuery that skips an empty (whitespace only) batch instead of failing.</summary>
