@@ -31,8 +31,7 @@ namespace TeldaVan.Core.DetailsView
         }
 
         /// <summary>
-        /// The miners sorted by group (first appearance), each group led by its title entry;
-        /// ungrouped miners come first.
+        /// The miners sorted by group (first appearance), each named group led by its title entry.
         /// </summary>
         public List<WidgetMinerBase> GetGroupedList()
         {

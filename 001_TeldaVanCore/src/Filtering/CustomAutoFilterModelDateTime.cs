@@ -22,18 +22,6 @@ namespace TeldaVan.Core.Filtering
             get { return _operators; }
         }
 
-        public DateTime? Date1
-        {
-            get { return ParseDate(Value1); }
-            set { Value1 = FormatDate(value); NotifyChanged("Date1"); }
-        }
-
-        public DateTime? Date2
-        {
-            get { return ParseDate(Value2); }
-            set { Value2 = FormatDate(value); NotifyChanged("Date2"); }
-        }
-
         private static DateTime? ParseDate(string value)
         {
             DateTime res;

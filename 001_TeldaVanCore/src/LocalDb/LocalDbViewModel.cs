@@ -159,7 +159,7 @@ namespace TeldaVan.Core.LocalDb
 		}
 
 		/// <summary>
-		/// Imports CSV, DBF, Excel (every sheet), shape and CDL files; the file name gives the table name.
+		/// Imports CSV, DBF, Excel (every sheet), shape, CDL and XML files; the file name gives the table name.
 		/// </summary>
 		public async Task AddDataFromFiles(string[] files)
 		{
@@ -185,6 +185,9 @@ namespace TeldaVan.Core.LocalDb
 							break;
 						case ".cdl":
 							sources.Add(new KeyValuePair<string, ITabularDataSource>(name, new DbShell.Core.CdlFile { Name = file }));
+							break;
+						case ".xml":
+							sources.Add(new KeyValuePair<string, ITabularDataSource>(name, new DbShell.Core.XmlReader { File = file, Instructions = DbShell.Core.XmlTableAnalyser.AnalyseFile(file, true) }));
 							break;
 						case ".xlsx":
 							((IRunnable)new DbShell.Excel.Open { File = file, Name = file }).Run(context);

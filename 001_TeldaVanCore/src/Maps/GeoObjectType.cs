@@ -8,7 +8,7 @@ namespace TeldaVan.Core.Maps
 		Points,
 		Linestring,
 		Polygon,
-		Line,
-		Point
+		Line = Linestring,
+		Point = Points
 	}
 }

@@ -692,8 +692,7 @@ namespace TeldaVan.Core.QueryDesign
 
         NameWithSchema ParseTargetTable()
         {
-            var parts = (TargetTableName ?? "").Split('.').Select(x => x.Trim().TrimStart('[').TrimEnd(']')).ToArray();
-            return parts.Length >= 2 ? new NameWithSchema(parts[parts.Length - 2], parts[parts.Length - 1]) : new NameWithSchema(parts[0]);
+            return NameWithSchema.Parse(TargetTableName?.Trim()) ?? new NameWithSchema("");
         }
 
         QueryDesignTable GetPrimaryTable()

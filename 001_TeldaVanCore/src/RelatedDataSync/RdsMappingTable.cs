@@ -605,8 +605,8 @@ namespace TeldaVan.Core.RelatedDataSync
         }
 
         /// <summary>
-        /// Excluded or keyless tables always count as non-default. Otherwise only UpdateChanged is
-        /// the default lifetime mode.
+        /// Excluded or keyless tables always count as non-default. Otherwise only Default is the
+        /// default lifetime mode.
         /// </summary>
         public bool IsNonDefaultLifetime
         {

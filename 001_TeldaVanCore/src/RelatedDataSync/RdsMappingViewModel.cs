@@ -54,6 +54,7 @@ namespace TeldaVan.Core.RelatedDataSync
 
         /// <summary>
         /// Adds the tables as sync targets; a table already present gets an alias, e.g. Orders2.
+        /// With a point, the new boxes are put there in a cascade; otherwise the view places them.
         /// </summary>
         public override void AddTables(IEnumerable<TableDataAppObject> tables, Point? pt = null)
         {
@@ -78,7 +79,8 @@ namespace TeldaVan.Core.RelatedDataSync
                 Items.Add(tbl);
                 added.Add(tbl);
             }
-            PlaceAddedTables(added);
+            if (pt == null)
+                PlaceAddedTables(added);
         }
 
         /// <summary>

@@ -34,11 +34,6 @@ namespace TeldaVan.Maps
             Shape = _path;
         }
 
-        public GeoObject GeoObject
-        {
-            get { return _obj; }
-        }
-
         public override void RegenerateShape(GMapControl map)
         {
             var origin = map.FromLatLngToLocal(Position);
@@ -61,7 +56,6 @@ namespace TeldaVan.Maps
                     }
                     break;
                 case GeoObjectType.Linestring:
-                case GeoObjectType.Line:
                     // The object's own segments, or those between its consecutive points where it has none.
                     var lines = _obj.Lines.Count > 0 ? _obj.Lines : _obj.Points.Skip(1).Select((p, i) => new GeoLine(_obj.Points[i], p)).ToList();
                     foreach (var line in lines)

@@ -16,13 +16,9 @@ namespace TeldaVan.Core.Widgets.WidgetModels
         public HexaCellWidgetModel(byte[] data, WidgetMinerBase widgetMiner, CellDataAppObject cell, List<AppObject> objects)
             : base(widgetMiner, objects)
         {
-            Data = data ?? new byte[0];
-            Cell = cell;
-            Document = new TextDocument { Text = FormatHex(Data) };
+            Document = new TextDocument { Text = FormatHex(data ?? new byte[0]) };
         }
 
-        public byte[] Data { get; private set; }
-        public CellDataAppObject Cell { get; private set; }
         public TextDocument Document { get; private set; }
 
         public static string FormatHex(byte[] data)

@@ -19,11 +19,9 @@ namespace TeldaVan.Core.Widgets.WidgetModels
             : base(widgetMiner, objects)
         {
             Image = image;
-            Cell = cell;
         }
 
         public System.Drawing.Image Image { get; private set; }
-        public CellDataAppObject Cell { get; private set; }
 
         public ImageSource ImageSource
         {

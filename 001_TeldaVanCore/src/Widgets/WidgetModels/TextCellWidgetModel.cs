@@ -7,13 +7,12 @@ using ICSharpCode.AvalonEdit.Document;
 namespace TeldaVan.Core.Widgets.WidgetModels
 {
     /// <summary>
-    /// Text of the selected cell, or of several single-line cells joined one per line (Cells and
-    /// Texts stay index-aligned).
+    /// Text of the selected cell, or of several single-line cells joined one per line.
     /// </summary>
     public class TextCellWidgetModel : WidgetModel
     {
         public TextCellWidgetModel(string text, WidgetMinerBase widgetMiner, CellDataAppObject cell, List<AppObject> objects)
-            : this(text, widgetMiner, new List<CellDataAppObject> { cell }, new List<string> { text }, objects)
+            : this(text, widgetMiner, null, null, objects)
         {
         }
 
@@ -21,12 +20,8 @@ namespace TeldaVan.Core.Widgets.WidgetModels
             : base(widgetMiner, objects)
         {
             Document = new TextDocument { Text = text ?? "" };
-            Cells = cells;
-            Texts = texts;
         }
 
         public TextDocument Document { get; private set; }
-        public List<CellDataAppObject> Cells { get; private set; }
-        public List<string> Texts { get; private set; }
     }
 }

@@ -15,10 +15,8 @@ namespace TeldaVan.Core.Widgets.WidgetModels
             : base(widgetMiner, objects)
         {
             Document = new TextDocument { Text = text ?? "" };
-            Cell = cell;
         }
 
         public TextDocument Document { get; private set; }
-        public CellDataAppObject Cell { get; private set; }
     }
 }
