@@ -16,27 +16,18 @@ namespace Fluent
 	public class RibbonControlSizeDefinition
 	{
 		/// <summary>
-		/// Reads up to three size names separated by commas or spaces: the size with plenty of
-		/// room, then with less, then with least; missing ones repeat the previous.
+		/// Reads one to three size names separated by commas or spaces: the size with plenty of
+		/// room, then with less, then with least. The ribbon here always has room, so only the first counts.
 		/// </summary>
 		public RibbonControlSizeDefinition(string definition)
 		{
 			string[] parts = (definition ?? "").Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			if (parts.Length == 0 || parts.Length > 3)
 				throw new FormatException("A size definition has one to three sizes: " + definition);
-			RibbonControlSize[] sizes = new RibbonControlSize[3];
-			for (int i = 0; i < 3; i++)
-				sizes[i] = i < parts.Length ? (RibbonControlSize)Enum.Parse(typeof(RibbonControlSize), parts[i], true) : sizes[i - 1];
-			Large = sizes[0];
-			Middle = sizes[1];
-			Small = sizes[2];
+			Large = (RibbonControlSize)Enum.Parse(typeof(RibbonControlSize), parts[0], true);
 		}
 
 		public RibbonControlSize Large { get; private set; }
-
-		public RibbonControlSize Middle { get; private set; }
-
-		public RibbonControlSize Small { get; private set; }
 
 		public static implicit operator RibbonControlSizeDefinition(string definition)
 		{

@@ -29,10 +29,6 @@ namespace Xceed.Wpf.AvalonDock
 
 		public static readonly DependencyProperty AnchorableHeaderTemplateProperty = DependencyProperty.Register("AnchorableHeaderTemplate", typeof(DataTemplate), typeof(DockingManager));
 
-		public static readonly DependencyProperty LayoutItemTemplateProperty = DependencyProperty.Register("LayoutItemTemplate", typeof(DataTemplate), typeof(DockingManager));
-
-		public static readonly DependencyProperty LayoutItemTemplateSelectorProperty = DependencyProperty.Register("LayoutItemTemplateSelector", typeof(DataTemplateSelector), typeof(DockingManager));
-
 		public static readonly DependencyProperty ThemeProperty = DependencyProperty.Register("Theme", typeof(Theme), typeof(DockingManager));
 
 		readonly Grid _root = new Grid();
@@ -95,19 +91,6 @@ namespace Xceed.Wpf.AvalonDock
 			set { SetValue(AnchorableHeaderTemplateProperty, value); }
 		}
 
-		/// <summary>View of a model; when neither this nor the selector is set, the model's implicit DataTemplate is used.</summary>
-		public DataTemplate LayoutItemTemplate
-		{
-			get { return (DataTemplate)GetValue(LayoutItemTemplateProperty); }
-			set { SetValue(LayoutItemTemplateProperty, value); }
-		}
-
-		public DataTemplateSelector LayoutItemTemplateSelector
-		{
-			get { return (DataTemplateSelector)GetValue(LayoutItemTemplateSelectorProperty); }
-			set { SetValue(LayoutItemTemplateSelectorProperty, value); }
-		}
-
 		public Theme Theme
 		{
 			get { return (Theme)GetValue(ThemeProperty); }
@@ -148,10 +131,9 @@ namespace Xceed.Wpf.AvalonDock
 			}
 			pane.ItemTemplate = new DataTemplate { VisualTree = header };
 
+			// The model is shown by its implicit DataTemplate.
 			FrameworkElementFactory view = new FrameworkElementFactory(typeof(ContentPresenter));
 			view.SetBinding(ContentPresenter.ContentProperty, new Binding("Content"));
-			view.SetBinding(ContentPresenter.ContentTemplateProperty, new Binding("LayoutItemTemplate") { Source = this });
-			view.SetBinding(ContentPresenter.ContentTemplateSelectorProperty, new Binding("LayoutItemTemplateSelector") { Source = this });
 			pane.ContentTemplate = new DataTemplate { VisualTree = view };
 
 			pane.SelectionChanged += (s, e) =>

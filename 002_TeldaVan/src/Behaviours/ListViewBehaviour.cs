@@ -559,23 +559,23 @@ namespace TeldaVan.Behaviours
 			e.Handled=true;
 		}
 
-        /// <summary>
-        /// The tree list's rebuild sends the same message before and after: the first time the list stops
-        /// passing its selection on and remembers it, the second time the selection is restored.
-        /// </summary>
-        public static void HandleAttachOrDetachListView<T>(ListView lv, Core.Messages.DetachOrAttachListView msg) where T : AppObject
-        {
-            msg.IsDetached = !msg.IsDetached;
-            lv.SelectionChanged -= lv_SelectionChanged;
-            if (msg.IsDetached)
-            {
-                msg.Selected = GetSelectedAppObjects(lv).OfType<T>().Cast<AppObject>().ToList();
-                return;
-            }
-            var items = lv.Items.OfType<TreeNodeBase>().Where(x => msg.Selected.Contains(x.AppObject)).ToList();
-            if (lv.SelectionMode == SelectionMode.Single) lv.SelectedItem = items.FirstOrDefault(); else items.ForEach(x => lv.SelectedItems.Add(x));
-            if (GetIsAppObjectList(lv)) lv.SelectionChanged += lv_SelectionChanged;
-        }
+		/// <summary>
+		/// The tree list's rebuild sends the same message before and after: the first time the list stops
+		/// passing its selection on and remembers it, the second time the selection is restored.
+		/// </summary>
+		public static void HandleAttachOrDetachListView<T>(ListView lv, Core.Messages.DetachOrAttachListView msg) where T : AppObject
+		{
+			msg.IsDetached = !msg.IsDetached;
+			lv.SelectionChanged -= lv_SelectionChanged;
+			if (msg.IsDetached)
+			{
+				msg.Selected = GetSelectedAppObjects(lv).OfType<T>().Cast<AppObject>().ToList();
+				return;
+			}
+			var items = lv.Items.OfType<TreeNodeBase>().Where(x => msg.Selected.Contains(x.AppObject)).ToList();
+			if (lv.SelectionMode == SelectionMode.Single) lv.SelectedItem = items.FirstOrDefault(); else items.ForEach(x => lv.SelectedItems.Add(x));
+			if (GetIsAppObjectList(lv)) lv.SelectionChanged += lv_SelectionChanged;
+		}
 
 		//向上查找容器,//can't find a common base for Visual and Visual3D
 		public static T VisualUpwardSearch<T>(DependencyObject source) where T : DependencyObject

@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Media;
 
 namespace TeldaVan.Behaviours
 {
@@ -13,9 +12,7 @@ namespace TeldaVan.Behaviours
         /// </summary>
         public static T GetVisualAncestor<T>(this DependencyObject element) where T : DependencyObject
         {
-            while (element != null && !(element is T))
-                element = element is Visual || element is System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(element) : LogicalTreeHelper.GetParent(element);
-            return (T)element;
+            return ListViewBehaviour.VisualUpwardSearch<T>(element);
         }
     }
 }

@@ -9,7 +9,7 @@ namespace TeldaVan.DesignerTools
     /// <summary>
     /// Lays out the diagram: places newly added tables in layers by their references (a table goes right
     /// of a table it is joined with, or into free space) and routes the reference lines between the
-    /// columns they join.
+    /// columns they join, as lines of horizontal and vertical segments.
     /// </summary>
     public class LayoutEngine
     {
@@ -17,17 +17,13 @@ namespace TeldaVan.DesignerTools
         {
             /// <summary>Lines of horizontal and vertical segments.</summary>
             Polygonal,
-            /// <summary>Straight lines between short horizontal ends.</summary>
-            Direct,
         }
 
-        private readonly LayoutAlgorithm _algorithm;
         private readonly Dictionary<DesignerTableBase, LayoutTable> _tables = new Dictionary<DesignerTableBase, LayoutTable>();
         private readonly List<DesignerReferenceBase> _references = new List<DesignerReferenceBase>();
 
         public LayoutEngine(LayoutAlgorithm algorithm)
         {
-            _algorithm = algorithm;
         }
 
         public LayoutTable AddTable(DesignerTableBase table, Rect rect)
@@ -137,8 +133,8 @@ namespace TeldaVan.DesignerTools
 
         /// <summary>
         /// Routes every reference from its column in the first table to its column in the second: out of the
-        /// facing sides (or both right sides when the tables are above one another), then, for the
-        /// polygonal layout, along a vertical bus; references sharing a bus are set apart by the bus width.
+        /// facing sides (or both right sides when the tables are above one another), then along a
+        /// vertical bus; references sharing a bus are set apart by the bus width.
         /// </summary>
         public void GenerateReferencePoints()
         {
@@ -154,22 +150,22 @@ namespace TeldaVan.DesignerTools
                 double y2 = t2.GetColumnY(col == null ? null : col.ColumnBase2);
                 double ext = LayoutConstants.PolygonExtensionWidth;
 
-                double x1, x2, bus, dir1, dir2;
+                double x1, x2, bus;
                 if (t2.Rect.Left >= t1.Rect.Right + 2 * ext)
                 {
-                    x1 = t1.Rect.Right; x2 = t2.Rect.Left; dir1 = 1; dir2 = -1;
+                    x1 = t1.Rect.Right; x2 = t2.Rect.Left;
                     bus = (x1 + x2) / 2;
                     reference.EndSide = "Left";
                 }
                 else if (t1.Rect.Left >= t2.Rect.Right + 2 * ext)
                 {
-                    x1 = t1.Rect.Left; x2 = t2.Rect.Right; dir1 = -1; dir2 = 1;
+                    x1 = t1.Rect.Left; x2 = t2.Rect.Right;
                     bus = (x1 + x2) / 2;
                     reference.EndSide = "Right";
                 }
                 else
                 {
-                    x1 = t1.Rect.Right; x2 = t2.Rect.Right; dir1 = 1; dir2 = 1;
+                    x1 = t1.Rect.Right; x2 = t2.Rect.Right;
                     bus = Math.Max(x1, x2) + ext;
                     reference.EndSide = "Right";
                 }
@@ -180,9 +176,7 @@ namespace TeldaVan.DesignerTools
                 busUse[key] = used + 1;
                 bus += (used % 2 == 0 ? 1 : -1) * ((used + 1) / 2) * LayoutConstants.PolygonBusWidth;
 
-                var points = _algorithm == LayoutAlgorithm.Polygonal
-                    ? new List<Point> { new Point(x1, y1), new Point(bus, y1), new Point(bus, y2), new Point(x2, y2) }
-                    : new List<Point> { new Point(x1, y1), new Point(x1 + dir1 * ext, y1), new Point(x2 + dir2 * ext, y2), new Point(x2, y2) };
+                var points = new List<Point> { new Point(x1, y1), new Point(bus, y1), new Point(bus, y2), new Point(x2, y2) };
                 var line = new ConnectionLine();
                 line.Points.AddRange(points);
                 reference.SetConnectioPoints(points, new List<ConnectionLine> { line });

@@ -10,25 +10,24 @@ namespace TeldaVan.DesignerTools
     /// </summary>
     public class LayoutTable
     {
+        /// <summary>
+        /// In the order of the table's ColumnsBase.
+        /// </summary>
+        private readonly List<double> _columnYs = new List<double>();
+
         public LayoutTable(DesignerTableBase table, Rect rect)
         {
             Table = table;
             Rect = rect;
-            ColumnYs = new List<double>();
         }
 
         public DesignerTableBase Table { get; private set; }
 
         public Rect Rect { get; set; }
 
-        /// <summary>
-        /// In the order of the table's ColumnsBase.
-        /// </summary>
-        public List<double> ColumnYs { get; private set; }
-
         public void AddColumnY(double y)
         {
-            ColumnYs.Add(y);
+            _columnYs.Add(y);
         }
 
         /// <summary>
@@ -37,9 +36,9 @@ namespace TeldaVan.DesignerTools
         public double GetColumnY(DesignerColumnBase column)
         {
             int index = column == null ? -1 : Table.ColumnsBase.IndexOf(column);
-            if (index < 0 || index >= ColumnYs.Count)
+            if (index < 0 || index >= _columnYs.Count)
                 return Rect.Top + Rect.Height / 2;
-            return Rect.Top + ColumnYs[index];
+            return Rect.Top + _columnYs[index];
         }
     }
 }

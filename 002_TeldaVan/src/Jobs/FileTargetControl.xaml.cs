@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
+using TeldaVan.Core.Jobs;
 
 namespace TeldaVan.Jobs
 {
@@ -20,8 +21,9 @@ namespace TeldaVan.Jobs
         /// </summary>
         private void OnBrowseFile(object sender, RoutedEventArgs e)
         {
-            // DialogFilter is the model's (e.g. "CSV files|*.csv"); it is read late-bound, as each file format has its own.
-            string filter = DataContext == null ? null : ((dynamic)DataContext).DialogFilter;
+            // Each file format has its own filter (e.g. "CSV files|*.csv").
+            var model = DataContext as FileTargetTablespaceModel;
+            string filter = model == null ? null : model.DialogFilter;
             var dlg = new SaveFileDialog { FileName = tbxFile.Text, Filter = filter ?? "All files (*.*)|*.*" };
             if (dlg.ShowDialog() == true)
                 SetText(tbxFile, dlg.FileName);

@@ -28,7 +28,7 @@ namespace TeldaVan.Maps
                 CornerRadius = new CornerRadius(3),
                 Padding = new Thickness(4, 2, 4, 2),
                 IsHitTestVisible = false,
-                Child = new TextBlock { Text = GeoInfoValue.GetInfoText(GeoInfoValue.GetFilteredList(info)) },
+                Child = new MapPopupControl { Text = GeoInfoValue.GetInfoText(GeoInfoValue.GetFilteredList(info)) },
             };
         }
 

@@ -17,7 +17,6 @@ namespace TeldaVan.Maps
         public GMapTextMarker(GeoTextList texts)
             : base(new PointLatLng(texts.Latitude, texts.Longitude))
         {
-            Texts = texts;
             var first = texts.First();
             Offset = new Point(6, -first.FontSize);
             Shape = new Border
@@ -33,8 +32,6 @@ namespace TeldaVan.Maps
                 },
             };
         }
-
-        public GeoTextList Texts { get; private set; }
 
         private static Brush ToBrush(string color, Brush fallback)
         {

@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.IO;
 using System.Windows;
 using TeldaVan.Core.DialogModels;
 using TeldaVan.Core.Utility;
@@ -64,7 +62,7 @@ namespace TeldaVan.Windows
 
         private void wizard_Help(object sender, RoutedEventArgs e)
         {
-            Process.Start(new ProcessStartInfo(Path.Combine(Directories.DocsDirectory, "datasync.html")) { UseShellExecute = true });
+            HelpSystem.OpenHelp("datasync");
         }
 
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using DbShell.Driver.Common.Structure;
 using log4net;
+using TeldaVan.Core;
 using TeldaVan.Core.ContentModels;
 using TeldaVan.Core.DialogModels;
 using TeldaVan.Core.Diagrams;
@@ -27,7 +28,7 @@ namespace TeldaVan.Windows
     public class DialogService : IDialogService
     {
         private static readonly ILog _log = LogManager.GetLogger(typeof(DialogService));
-        private const string Caption = "SQL Database Studio";
+        private const string Caption = AppInfo.AppLongName;
 
         /// <summary>
         /// Set when the user ticks "don't show errors" in the error window; errors in the hour

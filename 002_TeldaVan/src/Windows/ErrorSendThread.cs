@@ -17,7 +17,7 @@ namespace TeldaVan.Windows
     {
         private static readonly ILog _log = LogManager.GetLogger(typeof(ErrorSendThread));
 
-        public static string ReportsDirectory
+        private static string ReportsDirectory
         {
             get { return Path.Combine(Directories.AppDataDirectory, "error-reports"); }
         }

@@ -49,11 +49,6 @@ namespace ICSharpCode.AvalonEdit.Folding
 
 		public TextArea TextArea { get; private set; }
 
-		public IEnumerable<NewFolding> AllFoldings
-		{
-			get { return _foldings; }
-		}
-
 		/// <summary>
 		/// Replaces the foldings by newFoldings; when firstErrorOffset is not negative, the old foldings that
 		/// start after it (where the new parse could not reach) are kept.

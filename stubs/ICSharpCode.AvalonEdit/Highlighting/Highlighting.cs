@@ -1,5 +1,4 @@
 // Stand-in for AvalonEdit's highlighting model: IHighlightingDefinition, its named colours and the HighlightingManager registry.
-using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
@@ -30,26 +29,10 @@ namespace ICSharpCode.AvalonEdit.Highlighting
 	}
 
 	/// <summary>
-	/// Definitions by name, shared through Instance.
+	/// The shared registry handed to HighlightingLoader.Load; the program registers no definitions in it.
 	/// </summary>
 	public class HighlightingManager
 	{
-		readonly Dictionary<string, IHighlightingDefinition> _definitions = new Dictionary<string, IHighlightingDefinition>(StringComparer.OrdinalIgnoreCase);
-
 		public static HighlightingManager Instance { get; } = new HighlightingManager();
-
-		public void RegisterHighlighting(string name, string[] extensions, IHighlightingDefinition highlighting)
-		{
-			_definitions[name] = highlighting;
-		}
-
-		/// <summary>
-		/// Null when no definition has that name.
-		/// </summary>
-		public IHighlightingDefinition GetDefinition(string name)
-		{
-			IHighlightingDefinition definition;
-			return _definitions.TryGetValue(name, out definition) ? definition : null;
-		}
 	}
 }

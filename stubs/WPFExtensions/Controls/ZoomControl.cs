@@ -9,18 +9,11 @@ namespace WPFExtensions.Controls
 {
 	public class ZoomControl : ContentControl
 	{
-		public static readonly DependencyProperty ZoomProperty = DependencyProperty.Register("Zoom", typeof(double), typeof(ZoomControl),
-			new FrameworkPropertyMetadata(1.0, (d, e) => ((ZoomControl)d).ApplyZoom()));
+		double _zoom = 1;
 
 		public ZoomControl()
 		{
 			ClipToBounds = true;
-		}
-
-		public double Zoom
-		{
-			get { return (double)GetValue(ZoomProperty); }
-			set { SetValue(ZoomProperty, value); }
 		}
 
 		protected override void OnContentChanged(object oldContent, object newContent)
@@ -36,7 +29,8 @@ namespace WPFExtensions.Controls
 			base.OnPreviewMouseWheel(e);
 			if ((Keyboard.Modifiers & ModifierKeys.Control) == 0)
 				return;
-			Zoom = Math.Max(0.1, Math.Min(10, Zoom * (e.Delta > 0 ? 1.1 : 1 / 1.1)));
+			_zoom = Math.Max(0.1, Math.Min(10, _zoom * (e.Delta > 0 ? 1.1 : 1 / 1.1)));
+			ApplyZoom();
 			e.Handled = true;
 		}
 
@@ -44,7 +38,7 @@ namespace WPFExtensions.Controls
 		{
 			FrameworkElement content = Content as FrameworkElement;
 			if (content != null)
-				content.LayoutTransform = new ScaleTransform(Zoom, Zoom);
+				content.LayoutTransform = new ScaleTransform(_zoom, _zoom);
 		}
 	}
 }

@@ -14,11 +14,6 @@ namespace WPFExtensions.Messenging
 			get { return _messageHandlers; }
 		}
 
-		public void Dispatch(IMessageEnvelope envelope)
-		{
-			DispatchMessage(envelope);
-		}
-
 		/// <summary>
 		/// Gives the envelope to the enabled handler registered for its target type; an envelope
 		/// nobody takes is dropped.

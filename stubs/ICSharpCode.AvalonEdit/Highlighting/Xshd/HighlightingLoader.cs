@@ -13,8 +13,8 @@ namespace ICSharpCode.AvalonEdit.Highlighting.Xshd
 	{
 		/// <summary>
 		/// Reads a &lt;SyntaxDefinition name="..."&gt; document: its name and its &lt;Color&gt; entries
-		/// (name, foreground, background, fontWeight, fontStyle). An &lt;Import ruleSet="Other/..."&gt; takes the
-		/// colours of the definition "Other" registered in resolver that this file does not define itself.
+		/// (name, foreground, background, fontWeight, fontStyle). No definition is registered in resolver, so
+		/// an &lt;Import&gt; brings nothing in.
 		/// </summary>
 		public static IHighlightingDefinition Load(XmlReader reader, HighlightingManager resolver)
 		{
@@ -35,16 +35,6 @@ namespace ICSharpCode.AvalonEdit.Highlighting.Xshd
 					FontWeight = element.Attribute("fontWeight") == null ? (FontWeight?)null : (FontWeight)new FontWeightConverter().ConvertFromInvariantString((string)element.Attribute("fontWeight")),
 					FontStyle = element.Attribute("fontStyle") == null ? (FontStyle?)null : (FontStyle)new FontStyleConverter().ConvertFromInvariantString((string)element.Attribute("fontStyle")),
 				});
-			}
-			if (resolver != null)
-			{
-				foreach (var import in root.Descendants().Where(e => e.Name.LocalName == "Import"))
-				{
-					var ruleSet = (string)import.Attribute("ruleSet") ?? "";
-					var imported = ruleSet.Contains("/") ? resolver.GetDefinition(ruleSet.Substring(0, ruleSet.IndexOf('/'))) : null;
-					if (imported != null)
-						colors.AddRange(imported.NamedHighlightingColors.Where(c => !colors.Any(o => o.Name == c.Name)));
-				}
 			}
 			return new XshdHighlightingDefinition(name, colors);
 		}
