@@ -36,12 +36,13 @@ namespace TeldaVan
 
             var dialogs = new DialogService();
             Injecting.Container.RegisterInstance<IDialogService>(dialogs);
-            // Dialog.ConfirmSql asks through this message; unanswered, the SQL would not run.
+            // Dialog.ConfirmSql asks through this message; unanswered, the SQL would not run. The
+            // handler is a closure, so the messenger must hold it strongly.
             Messenger.Default.Register<ConfirmSqlMessage>(this, msg =>
             {
                 msg.Args.Result = dialogs.ConfirmSql(msg.Args.Sql, msg.Args.Connection);
                 msg.ReportHandled(true);
-            });
+            }, true);
 
             try
             {
@@ -78,9 +79,9 @@ namespace TeldaVan
         /// <summary>
         /// The form that MainWindowModel.OpenProjectInNewWindow and
         /// DatabaseProjectItem.OpenConnectionInNewWindow write: --project "file.dbm" --connection
-        /// "server item" --database "db" --linkedServer "name" ("-- linkedServer" counts too); an
-        /// empty value means none. Without --project the default project opens when the main
-        /// window is to open at start; otherwise the backstage lets the user choose.
+        /// "server item" --database "db" --linkedServer "name"; an empty value means none. Without
+        /// --project the default project opens when the main window is to open at start; otherwise
+        /// the backstage lets the user choose.
         /// </summary>
         private static void ReadCommandLine(string[] args, MainWindowModel model)
         {
@@ -89,8 +90,6 @@ namespace TeldaVan
                 if (!args[i].StartsWith("--"))
                     continue;
                 string name = args[i].Substring(2);
-                if (name == "" && i + 1 < args.Length)
-                    name = args[++i];
                 if (i + 1 >= args.Length)
                     break;
                 string value = args[++i];

@@ -40,12 +40,10 @@ namespace TeldaVan.Core.ContentModels
         int _currentTabIndex;
         int _partStartLine;
 
-        public ICommand ExecuteQueryCommand { get; private set; }
         public ICommand UseRegionCommand { get; private set; }
 
         public SqlViewModel()
         {
-            ExecuteQueryCommand = new RelayCommand(p => ExecuteQuery(), p => ExecuteQueryEnabled());
             UseRegionCommand = new RelayCommand(p => ExecuteRegion(p?.ToString()), p => ExecuteQueryEnabled());
         }
 

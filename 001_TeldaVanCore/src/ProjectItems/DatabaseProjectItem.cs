@@ -226,7 +226,7 @@ namespace TeldaVan.Core.ProjectItems
         {
             // Each value is quoted and escaped so backslashes and quotes survive Windows
             // command-line parsing in the new process.
-            var param = string.Format(@"--connection ""{0}"" --database ""{1}"" -- linkedServer ""{2}""",
+            var param = string.Format(@"--connection ""{0}"" --database ""{1}"" --linkedServer ""{2}""",
                                             EscapeArgument(ServerItemName), EscapeArgument(DatabaseName), EscapeArgument(LinkedServerName));
             SysProcess.Start(System.Environment.ProcessPath, string.Format(@"--project ""{0}"" {1}",
                                             EscapeArgument(DatabaseProject.Instance.FileName), param));

@@ -32,7 +32,7 @@ namespace TeldaVan.MainWin
 
         /// <summary>
         /// The layout and the open documents are saved first; then, as when closing a project, the
-        /// user may keep the window open instead of losing changes or breaking a transaction.
+        /// user may keep the window open instead of losing changes or the documents' connections.
         /// </summary>
         private void Window_Closing(object sender, CancelEventArgs e)
         {
