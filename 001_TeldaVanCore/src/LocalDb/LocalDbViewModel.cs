@@ -27,7 +27,6 @@ namespace TeldaVan.Core.LocalDb
 	public class LocalDbViewModel : SqliteDbDocumentModelBase
 	{
 		LocalDbTableModel _currentTable;
-		string _waitMessage;
 
 		public ObservableCollection<LocalDbTableModel> Tables { get; private set; }
 		public ICommand RefreshCommand { get; private set; }
@@ -71,20 +70,11 @@ namespace TeldaVan.Core.LocalDb
 
 		public TableViewModel CurrentTableModel => CurrentTable?.TableModel;
 
-		public string WaitMessage => _waitMessage;
+		public bool IsWaiting => WaitMessageVisible;
 
-		public bool IsWaiting => _waitMessage != null;
-
-		public void SetWaitMessage(string message)
+		protected override void WaitMessageChanged()
 		{
-			_waitMessage = message;
-			NotifyChanged("WaitMessage");
 			NotifyChanged("IsWaiting");
-		}
-
-		public void ClearWaitMessage()
-		{
-			SetWaitMessage(null);
 		}
 
 		public override string Image => "/Images/localdb_small.png";

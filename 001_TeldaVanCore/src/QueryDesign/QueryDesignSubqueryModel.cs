@@ -933,28 +933,21 @@ namespace TeldaVan.Core.QueryDesign
         }
 
         /// <summary>
-        /// The column's filter and join condition with its placeholders replaced by the column's
-        /// expression (the parsed condition stands for the column by a DmlfPlaceholderExpression).
+        /// The column's join condition and filter, parsed on the column's expression; the column's
+        /// own parsed conditions are cached with a placeholder for it and stay untouched.
         /// </summary>
         static DmlfConditionBase CreateColumnCondition(QueryComputedColumn col)
         {
-            var cond = col.BasedOn.FilterAndJoinCondition;
-            if (cond == null)
-                return null;
-            var expr = col.BasedOn.CreateExpression();
-            foreach (var node in DmlfBase.ExtractNodes<DmlfBinaryCondition>(cond))
-            {
-                if (node.LeftExpr is DmlfPlaceholderExpression) node.LeftExpr = expr;
-                if (node.RightExpr is DmlfPlaceholderExpression) node.RightExpr = expr;
-            }
-            foreach (var node in DmlfBase.ExtractNodes<DmlfIsNullCondition>(cond))
-                if (node.Expr is DmlfPlaceholderExpression) node.Expr = expr;
-            foreach (var node in DmlfBase.ExtractNodes<DmlfBetweenCondition>(cond))
-                if (node.Expr is DmlfPlaceholderExpression) node.Expr = expr;
-            foreach (var node in DmlfBase.ExtractNodes<DmlfFuncCallExpression>(cond))
-                for (int i = 0; i < node.Arguments.Count; i++)
-                    if (node.Arguments[i] is DmlfPlaceholderExpression) node.Arguments[i] = expr;
-            return cond;
+            var column = col.BasedOn;
+            var expr = column.CreateExpression();
+            var join = String.IsNullOrEmpty(column.JoinConditionFilter) ? null : FilterParserTool.ParseFilterExpression(column.CommonType, expr, column.JoinConditionFilter);
+            var filter = column.ParseFilter(expr);
+            if (join == null || filter == null)
+                return join ?? filter;
+            var and = new DmlfAndCondition();
+            and.Conditions.Add(join);
+            and.Conditions.Add(filter);
+            return and;
         }
 
         #endregion

@@ -46,6 +46,20 @@ namespace DbShell.Driver.Sqlite
 			base.WriteColumnDefinition(col, pk);
 		}
 
+		/// <summary>SQLite takes no "max" length: nvarchar(max) is written as nvarchar.</summary>
+		protected override string GetTypeText(ColumnInfo col)
+		{
+			return col.LengthDisplay == "max" ? col.DataType : base.GetTypeText(col);
+		}
+
+		/// <summary>A rebuild earlier in the same script may have made the index already.</summary>
+		public override void CreateIndex(IndexInfo index)
+		{
+			Put(index.IsUnique ? "^create ^unique ^index ^if ^not ^exists %i ^on %f (" : "^create ^index ^if ^not ^exists %i ^on %f (", index.ConstraintName, index.OwnerTable.FullName);
+			WriteIndexColumns(index.Columns.Where(x => !x.IsIncluded));
+			Put(")");
+		}
+
 		/// <summary>
 		/// Rebuilds a table as SQLite prescribes: create the new form under a temporary name, copy the rows, drop the old table,
 		/// rename the new one, then recreate its indexes and triggers. map returns the constraint to keep (or null to drop it);

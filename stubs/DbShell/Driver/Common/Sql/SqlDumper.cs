@@ -367,7 +367,7 @@ namespace DbShell.Driver.Common.Sql
 			return false;
 		}
 
-		protected string GetTypeText(ColumnInfo col)
+		protected virtual string GetTypeText(ColumnInfo col)
 		{
 			string len = col.LengthDisplay;
 			return len != "" && !(col.DataType ?? "").Contains("(") ? col.DataType + "(" + len + ")" : col.DataType;
