@@ -322,15 +322,19 @@ namespace TeldaVan.Core.GridView
                 foreach (int index in _primaryKey)
                     DefaultSort.Add(new DmlfSortOrderItem { Expr = Select.Columns[index].Expr, OrderType = DmlfSortOrderType.Ascending });
             }
-            else if (Select.Columns.Count > 0)
+            else
             {
-                DefaultSort.Add(new DmlfSortOrderItem { Expr = Select.Columns[0].Expr, OrderType = DmlfSortOrderType.Ascending });
+                // SQL Server can't sort text, ntext, xml or spatial values.
+                var first = Columns.FirstOrDefault(x => x.IsDataLength || DbTypeBase.IsComparable(x.CommonType));
+                if (first != null)
+                    DefaultSort.Add(new DmlfSortOrderItem { Expr = first.ResultExpression, OrderType = DmlfSortOrderType.Ascending });
             }
             Arrange(null, null);
         }
 
         /// <summary>
-        /// Sort used when the user chose none: the primary key, or the first column.
+        /// Sort used when the user chose none: the primary key, or the first column that can be
+        /// sorted (none when no column can).
         /// </summary>
         public DmlfSortOrderCollection DefaultSort { get; private set; }
 

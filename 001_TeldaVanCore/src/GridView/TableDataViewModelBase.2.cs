@@ -172,6 +172,13 @@ namespace TeldaVan.Core.GridView
                 _displayColumns = null;
                 if (_display != null)
                 {
+                    // Filters are parsed again on the new select: its joins and result indexes may
+                    // differ.
+                    foreach (var filters in new[] { _columnFilters, _emphasizedFilters })
+                    {
+                        foreach (var path in filters.Keys.Where(x => _display.GetColumnByUniquePath(x) != null).ToList())
+                            DoSetFilter(path, filters[path].Expression, filters);
+                    }
                     _displayColumns = new List<DisplayColumnModel>();
                     foreach (var column in _display.Columns)
                     {
@@ -425,6 +432,17 @@ namespace TeldaVan.Core.GridView
             NotifyRefresh();
             NotifyRowsText();
             if (_rowCount != null)
+                SetLoadStatus();
+        }
+
+        /// <summary>
+        /// The status bar shows the error of the last load, otherwise the loading state.
+        /// </summary>
+        void SetLoadStatus()
+        {
+            if (_dataError != null)
+                StatusText = "Error: " + _dataError.Message;
+            else
                 SetStatusReadyOrLoadingPages();
         }
 
@@ -460,7 +478,7 @@ namespace TeldaVan.Core.GridView
             }
             NotifyRefresh();
             NotifyRowsText();
-            SetStatusReadyOrLoadingPages();
+            SetLoadStatus();
         }
 
         /// <summary>
@@ -479,6 +497,10 @@ namespace TeldaVan.Core.GridView
             {
                 select.Columns.AddRange(_display.Select.Columns);
                 select.OrderBy = BuildSort();
+                // Rows tied on the chosen column keep the key order, so pages neither repeat nor
+                // skip rows.
+                if (select.OrderBy != null && select.OrderBy != _display.DefaultSort)
+                    select.OrderBy.AddRange(_display.DefaultSort.Where(x => select.OrderBy.All(y => y.Expr != x.Expr)).ToList());
             }
             select.Where = new DmlfWhere { Condition = BuildFilter() };
             InvokePostProcessSelect(select);
@@ -499,7 +521,7 @@ namespace TeldaVan.Core.GridView
 
         /// <summary>
         /// The page reader runs off the UI thread and reads the source current when it runs; a page
-        /// read while the view changed is read again.
+        /// read (or failed) while the view changed is read again.
         /// </summary>
         protected Func<int, TableDataModelPage> GetLoadPageFunc()
         {
@@ -508,7 +530,15 @@ namespace TeldaVan.Core.GridView
                 while (true)
                 {
                     int version = _loadVersion;
-                    var res = Mode == SourceMode.Storage ? LoadStoragePage(page) : LoadDatabasePage(page);
+                    TableDataModelPage res;
+                    try
+                    {
+                        res = Mode == SourceMode.Storage ? LoadStoragePage(page) : LoadDatabasePage(page);
+                    }
+                    catch (Exception) when (version != _loadVersion)
+                    {
+                        continue;
+                    }
                     if (version == _loadVersion)
                     {
                         res.ApplyChangesFromChangeSet(CompiledChangeSet, false, _display, this);
@@ -839,6 +869,7 @@ namespace TeldaVan.Core.GridView
             _ownsOfflineData = true;
             OfflineContentObsolete = false;
             StatusText = "Loading offline data...";
+            Exception error = null;
             try
             {
                 await LoadOfflineContent();
@@ -846,14 +877,19 @@ namespace TeldaVan.Core.GridView
             catch (Exception ex)
             {
                 _log.Error("DBSH-00104 error loading offline data", ex);
-                _dataError = ex;
+                error = ex;
             }
             finally
             {
                 IsLoadingOfflineContent = false;
             }
             DataViewChanged();
-            if (_fileData != null && !_loadedOffline)
+            if (error != null)
+            {
+                _dataError = error;
+                SetLoadStatus();
+            }
+            else if (_fileData != null && !_loadedOffline)
                 StatusText = "Offline data are incomplete";
         }
 
@@ -997,8 +1033,15 @@ namespace TeldaVan.Core.GridView
             foreach (var filter in _columnFilters)
             {
                 var fcol = _display.GetColumnByUniquePath(filter.Key);
-                if (fcol != null && fcol.TableColumn != null && !fcol.UniquePath.Contains("/"))
+                if (fcol != null && fcol.TableColumn != null && !fcol.UniquePath.Contains("/") && !fcol.IsDataLength)
                     conditions.Add(new ChangeSetCondition { Column = fcol.TableColumn.Name, Expression = filter.Value.Expression });
+            }
+            // The change set keeps conditions on the table's own values only; without the other
+            // filters the update would reach rows that the grid does not show.
+            if (SqlFilter != null || FilterStorage != null || conditions.Count < _columnFilters.Keys.Count(x => _display.GetColumnByUniquePath(x) != null))
+            {
+                Injecting.Dialog.Error("Only filters on the table's own columns can select the rows to update; remove the SQL filter and filters on joined or binary columns.");
+                return;
             }
             cs.BatchUpdateRows(column.ResultIndex.Value, value == "NULL" ? null : value, conditions);
         }
