@@ -131,9 +131,9 @@ namespace Xceed.Wpf.AvalonDock
 			}
 			pane.ItemTemplate = new DataTemplate { VisualTree = header };
 
-			// The model is shown by its implicit DataTemplate.
+			// The model is shown by its implicit DataTemplate, in a view of its own that lives as long as its tab.
 			FrameworkElementFactory view = new FrameworkElementFactory(typeof(ContentPresenter));
-			view.SetBinding(ContentPresenter.ContentProperty, new Binding("Content"));
+			view.SetBinding(ContentPresenter.ContentProperty, new Binding("View"));
 			pane.ContentTemplate = new DataTemplate { VisualTree = view };
 
 			pane.SelectionChanged += (s, e) =>

@@ -5,6 +5,15 @@ namespace Xceed.Wpf.AvalonDock.Layout
 	{
 		/// <summary>The item of DocumentsSource or AnchorablesSource that this element shows.</summary>
 		public object Content { get; internal set; }
+
+		System.Windows.Controls.ContentPresenter _view;
+
+		/// <summary>The element showing Content by its implicit DataTemplate; one per element, so each document keeps its own
+		/// view (and the view's state) while other tabs are shown.</summary>
+		public System.Windows.Controls.ContentPresenter View
+		{
+			get { return _view ?? (_view = new System.Windows.Controls.ContentPresenter { Content = Content }); }
+		}
 	}
 
 	public class LayoutDocument : LayoutContent
