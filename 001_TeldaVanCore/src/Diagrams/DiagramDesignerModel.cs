@@ -47,7 +47,7 @@ namespace TeldaVan.Core.Diagrams
             var added = new List<DiagramTable>();
             foreach (var info in tables.Where(x => x != null))
             {
-                if (FindTable(info.FullName) != null || added.Any(x => x.Table == info))
+                if (FindTable(info.FullName) != null)
                     continue;
                 var table = new DiagramTable(this, info);
                 if (pt.HasValue)
@@ -202,7 +202,6 @@ namespace TeldaVan.Core.Diagrams
     public class DiagramReference : DesignerReferenceBase
     {
         readonly DiagramDesignerModel _designer;
-        readonly List<DesignerReferenceColumnBase> _columns = new List<DesignerReferenceColumnBase>();
         List<Tuple<string, string>> _columnNames = new List<Tuple<string, string>>();
 
         public DiagramReference(DiagramDesignerModel designer)
@@ -224,7 +223,6 @@ namespace TeldaVan.Core.Diagrams
         public void AddColumns(string column1, string column2)
         {
             _columnNames.Add(Tuple.Create(column1, column2));
-            _columns.Clear();
         }
 
         [XmlElem]
@@ -234,26 +232,21 @@ namespace TeldaVan.Core.Diagrams
             set
             {
                 _columnNames = (value ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Split('=')).Where(x => x.Length == 2).Select(x => Tuple.Create(x[0], x[1])).ToList();
-                _columns.Clear();
             }
         }
 
         /// <summary>
-        /// Column pairs resolved in the two boxes when first read; a side whose column is gone is null.
+        /// Column pairs resolved in the two boxes on each read, so boxes filled later (when the
+        /// structure loads) are found; a side whose column is gone is null.
         /// </summary>
         public override List<DesignerReferenceColumnBase> ColumnsBase
         {
             get
             {
-                if (_columns.Count == 0 && TableBase1 != null && TableBase2 != null)
-                {
-                    foreach (var pair in _columnNames)
-                    {
-                        _columns.Add(new DiagramReferenceColumn(TableBase1.ColumnsBase.FirstOrDefault(x => x.ColumnName == pair.Item1),
-                            TableBase2.ColumnsBase.FirstOrDefault(x => x.ColumnName == pair.Item2)));
-                    }
-                }
-                return _columns;
+                if (TableBase1 == null || TableBase2 == null)
+                    return new List<DesignerReferenceColumnBase>();
+                return _columnNames.Select(pair => (DesignerReferenceColumnBase)new DiagramReferenceColumn(TableBase1.ColumnsBase.FirstOrDefault(x => x.ColumnName == pair.Item1),
+                    TableBase2.ColumnsBase.FirstOrDefault(x => x.ColumnName == pair.Item2))).ToList();
             }
         }
     }

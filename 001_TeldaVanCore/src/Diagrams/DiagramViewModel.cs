@@ -167,6 +167,17 @@ namespace TeldaVan.Core.Diagrams
             Unmodify();
         }
 
+        /// <summary>
+        /// Boxes loaded before the structure was there find their tables now.
+        /// </summary>
+        public override void HandleStructureChanged()
+        {
+            base.HandleStructureChanged();
+            foreach (var table in Tables.Where(x => x.Table == null))
+                table.FillFromDatabase();
+            ChangedTables();
+        }
+
         public override void Close()
         {
             base.Close();

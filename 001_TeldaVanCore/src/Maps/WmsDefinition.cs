@@ -59,15 +59,13 @@ namespace TeldaVan.Core.Maps
     {
         public const string WmsNamespace = "http://www.opengis.net/wms";
 
-        public string ServiceUrl;
         public List<WmsLayer> Layers = new List<WmsLayer>();
 
         /// <summary>
         /// Reads every Layer element that has a Name; layers without one only group others.
         /// </summary>
-        public WmsDefinition(string serviceUrl, XmlDocument capabilities)
+        public WmsDefinition(XmlDocument capabilities)
         {
-            ServiceUrl = serviceUrl;
             var nsmgr = new XmlNamespaceManager(capabilities.NameTable);
             nsmgr.AddNamespace("wms", WmsNamespace);
             foreach (XmlElement xml in capabilities.SelectNodes("//wms:Layer[wms:Name]", nsmgr))
@@ -97,7 +95,7 @@ namespace TeldaVan.Core.Maps
                 var text = await http.GetStringAsync(AppendQuery(serviceUrl, "SERVICE=WMS&VERSION=1.3.0&REQUEST=GetCapabilities"));
                 var doc = new XmlDocument { XmlResolver = null };
                 doc.LoadXml(text);
-                return new WmsDefinition(serviceUrl, doc);
+                return new WmsDefinition(doc);
             }
         }
     }

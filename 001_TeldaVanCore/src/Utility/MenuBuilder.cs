@@ -16,12 +16,12 @@ namespace TeldaVan.Core.Utility
     /// Builds a context menu for one or more objects. Entries come from IExplicitMenuContainer.CreateMenu
     /// and from [PopupMenu] methods, shown when every [PopupMenuVisible] method for the path returns
     /// true and enabled when every [PopupMenuEnabled] method does. Entries with the same path from
-    /// several objects merge into one: a NativeMulti method runs once with all the objects, a
-    /// Sequencable one runs on each object in turn, and a SingleOnly one is hidden when more than
-    /// one object offers it. "/" in a path makes a submenu. Within a level, groups are ordered by
-    /// group weight and then name, with separators between them, and items by weight and then by
-    /// the order they were added. An entry with a RequiredFeature runs only when the licence has
-    /// the feature; otherwise the not-supported dialog appears.
+    /// several objects merge into one: a NativeMulti method runs once with all the objects that
+    /// offer it, a Sequencable one runs on each object in turn, and a SingleOnly one is hidden when
+    /// more than one object offers it. "/" in a path makes a submenu. Within a level, groups are
+    /// ordered by group weight and then name, with separators between them, and items by weight
+    /// and then by the order they were added. An entry for which any object names a RequiredFeature
+    /// runs only when the licence has the feature; otherwise the not-supported dialog appears.
     /// </summary>
     public class MenuBuilder : IMenuBuilder
     {
@@ -125,10 +125,12 @@ namespace TeldaVan.Core.Utility
                     cmd.Weight = attr.Weight;
                     cmd.Group = attr.GroupName ?? DefaultGroup;
                     cmd.GroupWeight = attr.GroupWeight;
-                    cmd.RequiredFeature = attr.RequiredFeature;
                     cmd.IsDefault = attr.IsDefault;
                     cmd.MultiMode = attr.MultiMode;
                 }
+                // The entry needs the licence feature of any object that asks for one.
+                if (String.IsNullOrEmpty(cmd.RequiredFeature))
+                    cmd.RequiredFeature = attr.RequiredFeature;
                 cmd.Targets.Add(new KeyValuePair<object, MethodInfo>(obj, method));
                 if (!TestMethods<PopupMenuEnabledAttribute>(obj, methods, attr.Path, x => x.Path))
                     cmd.IsEnabled = false;
@@ -312,16 +314,19 @@ namespace TeldaVan.Core.Utility
                 cmd.Action();
             if (cmd.MultiAction != null)
                 cmd.MultiAction(cmd.BaseObjects.ToArray());
-            if (cmd.Targets.Count == 0)
-                return;
-            var first = cmd.Targets[0];
-            if (first.Value.GetParameters().Length == 1)
+            // Each method runs with the objects that offer it: a method taking the selection once,
+            // any other once per object.
+            foreach (var group in cmd.Targets.GroupBy(x => x.Value.MethodHandle))
             {
-                Invoke(first.Value, first.Key, new object[] { cmd.Targets.Select(x => x.Key).ToArray() });
-                return;
+                var first = group.First();
+                if (first.Value.GetParameters().Length == 1)
+                {
+                    Invoke(first.Value, first.Key, new object[] { group.Select(x => x.Key).ToArray() });
+                    continue;
+                }
+                foreach (var target in group)
+                    Invoke(target.Value, target.Key, null);
             }
-            foreach (var target in cmd.Targets)
-                Invoke(target.Value, target.Key, null);
         }
 
         /// <summary>

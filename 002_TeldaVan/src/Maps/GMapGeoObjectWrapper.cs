@@ -56,14 +56,13 @@ namespace TeldaVan.Maps
                     }
                     break;
                 case GeoObjectType.Linestring:
-                    // The object's own segments, or those between its consecutive points where it has none.
-                    var lines = _obj.Lines.Count > 0 ? _obj.Lines : _obj.Points.Skip(1).Select((p, i) => new GeoLine(_obj.Points[i], p)).ToList();
-                    foreach (var line in lines)
+                    foreach (var line in _obj.Lines)
                     {
                         Point a = local(line.A), b = local(line.B);
-                        // A segment shared with other objects is moved sideways by its share of line widths.
+                        // A segment shared with other objects is moved sideways by its share of line widths,
+                        // measured along the register's direction of the segment, whichever way this object runs.
                         double shift = _lines == null ? 0 : _lines.GetShift(line, _obj.Identifier) * lineWidth;
-                        var dir = b - a;
+                        var dir = line.NormalizeDirection() == line ? b - a : a - b;
                         if (shift != 0 && dir.Length > 0)
                         {
                             var normal = new Vector(-dir.Y, dir.X) / dir.Length * shift;
@@ -87,7 +86,7 @@ namespace TeldaVan.Maps
             _path.Data = geometry;
             _path.Fill = control != null ? control.GetSolidBrush(_obj.RealBackground) : _obj.BackgroundBrush;
             _path.Stroke = control != null ? control.GetSolidBrush(_obj.RealForeground) : _obj.ForegroundBrush;
-            _path.StrokeThickness = _obj.GeoType == GeoObjectType.Points || _obj.GeoType == GeoObjectType.Point ? (_highlighted ? 2 : 1) : lineWidth;
+            _path.StrokeThickness = _obj.GeoType == GeoObjectType.Points ? (_highlighted ? 2 : 1) : lineWidth;
             _path.StrokeDashArray = _obj.LineDashArray ?? new DoubleCollection();
             _path.Opacity = _obj.GeoType == GeoObjectType.Polygon ? 0.6 : 1;
         }
