@@ -9,8 +9,8 @@ using TeldaVan.Core.Utility;
 namespace TeldaVan.Core.RelatedDataSync
 {
     /// <summary>
-    /// A source table of a data synchronization, with its columns; the checked, materialized and
-    /// parameter settings are kept in the step.
+    /// A source table of a data synchronization, with its columns; the checked and materialized
+    /// settings are kept in the step.
     /// </summary>
     public class RdsSourceTableModel : ViewModelBase
     {
@@ -21,9 +21,13 @@ namespace TeldaVan.Core.RelatedDataSync
         public TableInfo Structure { get; private set; }
         public List<RdsSourceColumnModel> Columns { get; private set; } = new List<RdsSourceColumnModel>();
 
+        /// <summary>
+        /// A database table is named in the quoted form the flat tables and the wizard give as
+        /// source names, e.g. dbo.Orders becomes [dbo].[Orders].
+        /// </summary>
         public RdsSourceTableModel(string name, RelatedDataSyncStep step, Func<ITabularDataSource> createSource, TableInfo structure)
         {
-            Name = name;
+            Name = step.Source is Jobs.DatabaseDataTransferTablespace ? NameWithSchema.Parse(name)?.ToStructuredString() ?? name : name;
             Step = step;
             _createSource = createSource;
             Structure = structure;
@@ -46,16 +50,6 @@ namespace TeldaVan.Core.RelatedDataSync
             {
                 Step.SetTableMaterialized(this, value);
                 NotifyChanged("Materialize");
-            }
-        }
-
-        public string ParameterName
-        {
-            get { return Step.GetSourceParameter(this); }
-            set
-            {
-                Step.SetSourceParameter(this, value);
-                NotifyChanged("ParameterName");
             }
         }
 

@@ -938,7 +938,7 @@ namespace TeldaVan.Core.RelatedDataSync
                 {
                     foreach (var item in (Source as DatabaseDataTransferTablespace).ExportedItems)
                     {
-                        if (ModifiedSourceTables.Any(x => x.TableName == item.Name && x.IsChecked))
+                        if (ModifiedSourceTables.Any(x => NameWithSchema.Parse(x.TableName) == NameWithSchema.Parse(item.Name) && x.IsChecked))
                         {
                             var nm = NameWithSchema.Parse(item.Name);
                             if (nm.Schema == oldSchema)
@@ -971,7 +971,7 @@ namespace TeldaVan.Core.RelatedDataSync
                 {
                     foreach (var item in (Source as DatabaseDataTransferTablespace).ExportedItems)
                     {
-                        if (ModifiedSourceTables.Any(x => x.TableName == item.Name && x.IsChecked))
+                        if (ModifiedSourceTables.Any(x => NameWithSchema.Parse(x.TableName) == NameWithSchema.Parse(item.Name) && x.IsChecked))
                         {
                             lst.Add(NameWithSchema.Parse(item.Name));
                         }

@@ -8,7 +8,7 @@ namespace DbShell.RelatedDataSync
 {
 	/// <summary>
 	/// A source of a sync. SQL reachable from the target connection is given by TableName/TableSchema (with LinkedInfo) or Query;
-	/// otherwise DataSource is read (a table on the same connection is referenced directly, other rows are embedded in the script).
+	/// otherwise DataSource is read (a table or view of the same server is referenced directly, other rows are embedded in the script).
 	/// </summary>
 	public class Source
 	{

@@ -134,7 +134,7 @@ namespace DbShell.RelatedDataSync.SqlModel
 		internal void PutName(ISqlDumper dmp, string schema, string name, LinkedDatabaseInfo linked)
 		{
 			DmlfSource.PutLinkedPrefix(dmp, linked);
-			if (schema != null && schema.StartsWith(NoQuotePrefix))
+			if (IsTemplate(schema))
 				dmp.Put("%s.", schema.Substring(NoQuotePrefix.Length));
 			else if (!String.IsNullOrEmpty(schema) && !IsSqlite)
 				dmp.Put("%i.", schema);
@@ -145,7 +145,41 @@ namespace DbShell.RelatedDataSync.SqlModel
 
 		internal void PutTargetName(ISqlDumper dmp, Target target)
 		{
-			PutName(dmp, target.TableSchema, target.TableName, target.LinkedInfo);
+			PutName(dmp, target.TableSchema, target.TableName, GetTargetLinkedInfo(target));
+		}
+
+		static bool IsTemplate(string schema)
+		{
+			return schema != null && schema.StartsWith(NoQuotePrefix);
+		}
+
+		/// <summary>
+		/// False when an object of the given connection can't be read by SQL on the sync's connection (another server);
+		/// else linked tells how it is named there: unchanged in the same database, else with its database, e.g. [db2].[dbo].[t].
+		/// </summary>
+		bool IsReachable(string connection, ref LinkedDatabaseInfo linked)
+		{
+			if (connection == null || connection == _providerString)
+				return true;
+			if (_providerString == null || IsSqlite)
+				return false;
+			var own = new NormalizedDatabaseConnectionInfo(new DatabaseConnectionInfoHolder { ConnectionString = _providerString });
+			var other = new NormalizedDatabaseConnectionInfo(new DatabaseConnectionInfoHolder { ConnectionString = connection });
+			if (own.ServerConnectionString != other.ServerConnectionString)
+				return false;
+			if ((linked == null || !linked.IsLinkedServer) && !String.Equals(own.DatabaseName, other.DatabaseName, StringComparison.OrdinalIgnoreCase))
+				linked = new LinkedDatabaseInfo { ExplicitDatabaseName = other.DatabaseName };
+			return true;
+		}
+
+		/// <summary>A template schema stands for the whole prefix (database included), so it takes no linked info.</summary>
+		LinkedDatabaseInfo GetTargetLinkedInfo(Target target)
+		{
+			if (IsTemplate(target.TableSchema))
+				return null;
+			var linked = target.LinkedInfo;
+			IsReachable(target.Connection, ref linked);
+			return linked;
 		}
 
 		string NameToString(string schema, string name, LinkedDatabaseInfo linked)
@@ -158,9 +192,9 @@ namespace DbShell.RelatedDataSync.SqlModel
 		/// <summary>The table of a target as a join source; template schemas are written through a subquery.</summary>
 		internal DmlfSource CreateTargetSource(Target target, string alias)
 		{
-			var res = new DmlfSource { TableOrView = target.FullName, LinkedInfo = target.LinkedInfo, Alias = alias };
-			if (target.TableSchema != null && target.TableSchema.StartsWith(NoQuotePrefix))
-				res.SubQueryString = "SELECT * FROM " + NameToString(target.TableSchema, target.TableName, target.LinkedInfo);
+			var res = new DmlfSource { TableOrView = target.FullName, LinkedInfo = GetTargetLinkedInfo(target), Alias = alias };
+			if (IsTemplate(target.TableSchema))
+				res.SubQueryString = "SELECT * FROM " + NameToString(target.TableSchema, target.TableName, null);
 			return res;
 		}
 
@@ -188,7 +222,10 @@ namespace DbShell.RelatedDataSync.SqlModel
 					res.Columns[c.Alias] = c.Name;
 			}
 
-			var table = src.DataSource as DbShell.Core.Table;
+			// a table or view of the sync's server is read in place
+			var dbobj = src.DataSource as DbShell.Core.TabularDatabaseObject;
+			var objName = src.DataSource is DbShell.Core.Table t ? new NameWithSchema(t.Schema, t.Name) : src.DataSource is DbShell.Core.View v ? new NameWithSchema(v.Schema, v.Name) : null;
+			var linked = dbobj?.LinkedInfo;
 			string schema = Sync.SourceSchemaTemplate;
 			if (src.TableName != null)
 			{
@@ -200,17 +237,17 @@ namespace DbShell.RelatedDataSync.SqlModel
 				res.TableName = src.Alias ?? "query";
 				res.Source = new DmlfSource { SubQueryString = Context != null ? Context.Replace(src.Query) : src.Query };
 			}
-			else if (table != null && (table.Connection == null || table.Connection == _providerString))
+			else if (objName != null && IsReachable(dbobj.Connection, ref linked))
 			{
-				res.TableName = new NameWithSchema(table.Schema, table.Name).ToString();
-				res.Source = new DmlfSource { TableOrView = new NameWithSchema(schema ?? table.Schema, table.Name), LinkedInfo = table.LinkedInfo };
+				res.TableName = objName.ToString();
+				res.Source = new DmlfSource { TableOrView = new NameWithSchema(schema ?? objName.Schema, objName.Name), LinkedInfo = IsTemplate(schema) ? null : linked };
 			}
 			else
 			{
 				res.TableName = src.Alias ?? "data";
 				res.Source = new DmlfSource { SubQueryString = _compileOnly || src.DataSource == null ? GetEmptyQuery(res.Columns.Values) : GetDataQuery(src.DataSource) };
 			}
-			if (res.Source.TableOrView?.Schema != null && res.Source.TableOrView.Schema.StartsWith(NoQuotePrefix))
+			if (IsTemplate(res.Source.TableOrView?.Schema))
 				res.Source.SubQueryString = "SELECT * FROM " + NameToString(res.Source.TableOrView.Schema, res.Source.TableOrView.Name, res.Source.LinkedInfo);
 			if (src.Materialize && !IsSqlite)
 			{

@@ -191,10 +191,14 @@ namespace DbShell.RelatedDataSync.SqlModel
 				srcq.Columns.Add(new DmlfResultField { Expr = new DmlfSqlValueExpression { Value = "1" }, Alias = "__one" });
 			foreach (var src in SourceJoinModel.Sources)
 			{
+				// a source left-joined to the primary one is filtered in its join, so the primary rows without a match stay
+				var leftJoin = SourceJoinModel.SourceToRefsJoin.Relations.FirstOrDefault(r => r.JoinType == DmlfJoinType.Left && r.Reference.Alias == src.SqlAlias);
 				foreach (var sc in src.Dbsh.Columns.Where(c => !String.IsNullOrWhiteSpace(c.Filter)))
 				{
 					var cond = FilterParserTool.ParseFilterExpression(sc.FilterType, new DmlfColumnRefExpression { Column = new DmlfColumnRef { ColumnName = sc.Name, Source = new DmlfSource { Alias = src.SqlAlias } } }, sc.Filter);
-					if (cond != null)
+					if (cond != null && leftJoin != null)
+						leftJoin.Conditions.Add(cond);
+					else if (cond != null)
 						srcq.AddAndCondition(cond);
 				}
 			}

@@ -277,7 +277,7 @@ namespace DbShell.Driver.Common.DbDiff
 					if (table == null) continue;
 					foreach (var cnt in table.Constraints.Where(x => UsesColumn(x, col.Name)).ToList())
 					{
-						DropAndRecreate(cnt, op.Action == DbDiffActionType.Alter ? FindNewVersion(cnt) : null);
+						DropAndRecreate(cnt, op.Action == DbDiffActionType.Alter ? FindNewVersion(cnt, ((ColumnInfo)op.NewObject).OwnerTable) : null);
 					}
 					foreach (var fk in ReferencesTo(table).Where(fk => fk.RefColumns.Any(x => String.Equals(x.RefColumnName, col.Name, StringComparison.OrdinalIgnoreCase))).ToList())
 					{
@@ -303,17 +303,12 @@ namespace DbShell.Driver.Common.DbDiff
 			}
 		}
 
-		/// <summary>Version of a constraint in the new table of the plan (same GroupId), null when it is dropped.</summary>
-		ConstraintInfo FindNewVersion(ConstraintInfo cnt)
+		/// <summary>Version of a constraint in the new table (same GroupId, else same kind and name), null when it is dropped.</summary>
+		static ConstraintInfo FindNewVersion(ConstraintInfo cnt, TableInfo newTable)
 		{
-			foreach (var op in Operations)
-			{
-				var newTable = (op.NewObject as ColumnInfo)?.OwnerTable;
-				if (newTable == null) continue;
-				var res = newTable.Constraints.FirstOrDefault(x => x.GroupId == cnt.GroupId);
-				if (res != null) return res;
-			}
-			return null;
+			if (newTable == null) return null;
+			return newTable.Constraints.FirstOrDefault(x => x.GroupId == cnt.GroupId)
+				?? newTable.Constraints.FirstOrDefault(x => x.ObjectType == cnt.ObjectType && cnt.ConstraintName != null && String.Equals(x.ConstraintName, cnt.ConstraintName, StringComparison.OrdinalIgnoreCase));
 		}
 
 		void DropAndRecreate(ConstraintInfo oldCnt, ConstraintInfo newCnt)

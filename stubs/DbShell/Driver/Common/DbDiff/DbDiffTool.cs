@@ -98,11 +98,13 @@ namespace DbShell.Driver.Common.DbDiff
 				&& (a.ComputedExpression ?? "") == (b.ComputedExpression ?? "") && (a.DefaultValue ?? "") == (b.DefaultValue ?? "");
 		}
 
-		/// <summary>Column names compared through their GroupIds, so renamed columns still match.</summary>
-		static string ColumnKey(TableInfo table, string name)
+		/// <summary>Column a of ta is paired with column b of tb (by GroupId, then name), so renamed columns still match.</summary>
+		static bool SameColumn(TableInfo ta, string a, TableInfo tb, string b)
 		{
-			var col = table?.FindColumn(name);
-			return col != null ? col.GroupId : name;
+			var cb = tb?.FindColumn(b);
+			if (ta == null || cb == null) return String.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+			var ca = Pair(ta.Columns, cb, x => x.Name);
+			return ca != null && String.Equals(ca.Name, a, StringComparison.OrdinalIgnoreCase);
 		}
 
 		static bool ConstraintsEqual(ConstraintInfo a, ConstraintInfo b, TableInfo ta, TableInfo tb)
@@ -112,7 +114,7 @@ namespace DbShell.Driver.Common.DbDiff
 				if (ca.Columns.Count != cb.Columns.Count) return false;
 				for (int i = 0; i < ca.Columns.Count; i++)
 				{
-					if (ColumnKey(ta, ca.Columns[i].RefColumnName) != ColumnKey(tb, cb.Columns[i].RefColumnName)) return false;
+					if (!SameColumn(ta, ca.Columns[i].RefColumnName, tb, cb.Columns[i].RefColumnName)) return false;
 					if (ca.Columns[i].IsDescending != cb.Columns[i].IsDescending || ca.Columns[i].IsIncluded != cb.Columns[i].IsIncluded) return false;
 				}
 			}
