@@ -7,6 +7,6 @@ namespace TeldaVan.Core.Jobs
 	{
 		File,
 		ShowInWizard,
-		FixedFile
+		FixedFile = File
 	}
 }

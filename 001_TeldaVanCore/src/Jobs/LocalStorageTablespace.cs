@@ -112,13 +112,14 @@ namespace TeldaVan.Core.Jobs
 
         public override ITabularDataSource CreateDbShellSource(DataTransferMapping map, JobErrorList errors, string fileNameOverride = null)
         {
-            // The name is forced to the .cdl extension, so "orders.csv" becomes "orders.cdl".
-            return new CdlFile() { Name = Path.ChangeExtension(map.InputName, ".cdl") };
+            // The name is forced to the .cdl extension, so "orders.csv" becomes "orders.cdl" in the
+            // project folder.
+            return new CdlFile() { Name = Path.Combine(DatabaseProject.Instance.ProjectFolder, Path.ChangeExtension(map.InputName, ".cdl")) };
         }
 
         public override ITabularDataTarget CreateDbShelTarget(DataTransferMapping map, JobErrorList errors, CopyTable copy)
         {
-            return new CdlFile() { Name = Path.ChangeExtension(map.OutputName, ".cdl") };
+            return new CdlFile() { Name = Path.Combine(DatabaseProject.Instance.ProjectFolder, Path.ChangeExtension(map.OutputName, ".cdl")) };
         }
 
         public override DataTransferSource CreateSource(DataTransferMapping mapping)

@@ -24,7 +24,7 @@ namespace DbShell.Core
 		{
 			if (Source == null || Target == null)
 				throw new Exception("DBSH-00000 CopyTable: source or target is not defined");
-			context.OutputMessage(String.Format("Copying {0} to {1}", Source, Target));
+			context.OutputMessage(String.Format("Copying {0} to {1}", context.Replace(Source.ToString()), context.Replace(Target.ToString())));
 			using (ICdlReader input = Source.CreateReader(context))
 			{
 				ICdlReader reader = input;

@@ -32,5 +32,10 @@ namespace DbShell.Core.Utility
 		{
 			((ITabularDataTarget)Evaluate(context)).WriteRows(reader, context, cleanTarget, allowBulkCopy);
 		}
+
+		public override string ToString()
+		{
+			return "${" + Expression + "}";
+		}
 	}
 }
