@@ -523,12 +523,12 @@ namespace TeldaVan.Core.ContentModels
 
         public override void DeserializeFromXml(System.Xml.XmlElement xml)
         {
-            base.DeserializeFromXml(xml);
             string name = XmlTool.FindElement(xml, "PortableViewName").InnerText;
             // Project items are looked up by lower-cased name. The cast throws if the item is not
             // a SqlScriptProjectItem, and the indexer lookup can fail if the name is gone from the
-            // project.
+            // project. It is set before the base call, whose AfterDeserializeFromXml redisplays it.
             PortableView = new PortableViewAppObject((SqlScriptProjectItem)DatabaseProject.Instance.Items[name.ToLower()]);
+            base.DeserializeFromXml(xml);
         }
 
         public override void SerializeToXml(XmlElement xml)

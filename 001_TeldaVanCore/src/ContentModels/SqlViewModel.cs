@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
 using System.Windows.Media;
+using DbShell.Driver.Common.Utility;
 using TeldaVan.Core.Editors;
 using TeldaVan.Core.MainWindow;
 using TeldaVan.Core.Project;
@@ -56,6 +57,7 @@ namespace TeldaVan.Core.ContentModels
             set { _onlyCurrentPart = value; NotifyChanged("OnlyCurentPart"); ChangedCurrentPart(); }
         }
 
+        [XmlElem]
         public bool IsServerConnectionMode
         {
             get { return _isServerConnectionMode; }
@@ -262,6 +264,12 @@ namespace TeldaVan.Core.ContentModels
         protected override DateTime? ExecuteStarted => _executeStarted;
 
         protected override DateTime? ExecuteFinished => _executeFinished;
+
+        /// <summary>
+        /// Unsaved scripts are copied to the project's autosave folder, from which
+        /// DatabaseProject.ProcessRecovered restores them after a crash.
+        /// </summary>
+        public override bool AllowAutoSave => true;
 
         public override string Extension => "sql";
 

@@ -50,9 +50,40 @@ namespace TeldaVan.Core.LocalDb
 			RefreshStructureAsync();
 		}
 
+		/// <summary>
+		/// Used when the open documents are restored; FileName then opens the database.
+		/// </summary>
+		public LocalDbViewModel()
+			: this((SqliteLocalDatabase)null)
+		{
+		}
+
 		async void RefreshStructureAsync()
 		{
 			await RefreshStructure();
+		}
+
+		/// <summary>
+		/// The database file, kept with the open documents. A file that is gone (a temporary
+		/// database deleted on close) is not restored.
+		/// </summary>
+		[XmlElem]
+		public string FileName
+		{
+			get { return _locdb?.FileName; }
+			set
+			{
+				if (!File.Exists(value))
+					throw new FileNotFoundException("DBSH-00000 Local database not found", value);
+				_locdb = new SqliteLocalDatabase(value);
+				_projectItem = DatabaseProject.Instance.FindProjectItemByFile(value) as LocalDbProjectItem;
+			}
+		}
+
+		public override void AfterDeserializeFromXml()
+		{
+			base.AfterDeserializeFromXml();
+			RefreshStructureAsync();
 		}
 
 		public SqliteLocalDatabase LocalDb => _locdb;

@@ -26,8 +26,8 @@ namespace TeldaVan.MainWin
         }
 
         /// <summary>
-        /// The layout file when it exists, otherwise the predefined layout (an embedded resource
-        /// of this assembly). Tools that the layout does not name are hidden.
+        /// The layout file when it exists and reads, otherwise the predefined layout (an embedded
+        /// resource of this assembly). Tools that the layout does not name are hidden.
         /// </summary>
         private void HandleLoadLayout(LoadWorkspaceLayout msg)
         {
@@ -35,9 +35,18 @@ namespace TeldaVan.MainWin
             var xml = new XmlDocument();
             if (msg.LayoutFile != null && File.Exists(msg.LayoutFile))
             {
-                xml.Load(msg.LayoutFile);
+                // A malformed file (cut short by a crash while saving) is passed over, as
+                // LoadDocuments passes over a malformed documents file.
+                try
+                {
+                    xml.Load(msg.LayoutFile);
+                }
+                catch (XmlException)
+                {
+                    xml = new XmlDocument();
+                }
             }
-            else if (msg.PredefinedLayoutName != null)
+            if (xml.DocumentElement == null && msg.PredefinedLayoutName != null)
             {
                 using (var stream = typeof(DockPanelMainWin).Assembly.GetManifestResourceStream(msg.PredefinedLayoutName))
                 {
@@ -46,7 +55,7 @@ namespace TeldaVan.MainWin
                     xml.Load(stream);
                 }
             }
-            else
+            if (xml.DocumentElement == null)
             {
                 return;
             }
