@@ -57,8 +57,13 @@ namespace TeldaVan.Windows
                 Injecting.Dialog.Error(error);
         }
 
+        /// <summary>
+        /// OK is the default button, so Enter can close the window while the database box still
+        /// has the focus: its text is written before closing.
+        /// </summary>
         private void btnOk_Click(object sender, RoutedEventArgs e)
         {
+            cbxDatabase.GetBindingExpression(System.Windows.Controls.ComboBox.TextProperty).UpdateSource();
             DialogResult = true;
             Close();
         }

@@ -258,7 +258,7 @@ namespace DbShell.Driver.SqlServer
 						else if (Bool(r, 6)) current = new UniqueInfo(table);
 						else
 						{
-							Enum.TryParse((Str(r, 3) ?? "").Replace(' ', '_'), true, out DbIndexType type);
+							Enum.TryParse((Str(r, 3) ?? "").Replace("NONCLUSTERED HASH", "HASH").Replace(' ', '_'), true, out DbIndexType type);
 							current = new IndexInfo(table) { IsUnique = Bool(r, 4), IndexType = type };
 						}
 						current.ConstraintName = Str(r, 2);
