@@ -69,11 +69,6 @@ namespace TeldaVan.Core.Relations
 					return res;
 				}
 			}
-
-			public override string ToString()
-			{
-				return Text;
-			}
 		}
 
 		public List<TableDataItem> Items { get; private set; }

@@ -76,6 +76,8 @@ namespace TeldaVan.Windows
             }
             else
             {
+                // Written as typed, so an edit is kept when Enter closes the window.
+                binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
                 editor = new TextBox();
                 editor.SetBinding(TextBox.TextProperty, binding);
             }
