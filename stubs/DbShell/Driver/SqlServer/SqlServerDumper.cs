@@ -68,7 +68,8 @@ namespace DbShell.Driver.SqlServer
 
 		public override void AllowIdentityInsert(NameWithSchema table, bool allow)
 		{
-			PutCmd("^set ^identity_insert %f %k", table, allow ? "on" : "off");
+			// ended with its own ";" and newline, as scripts written without batch delimiters need
+			PutCmd("^set ^identity_insert %f %k;&n", table, allow ? "on" : "off");
 		}
 
 		public override void TruncateTable(NameWithSchema table)

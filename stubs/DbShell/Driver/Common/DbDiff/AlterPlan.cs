@@ -286,7 +286,8 @@ namespace DbShell.Driver.Common.DbDiff
 				}
 				if (op.Action == DbDiffActionType.Drop && op.OldObject is TableInfo dropped)
 				{
-					foreach (var fk in ReferencesTo(dropped).Where(fk => !Operations.Any(x => x.Action == DbDiffActionType.Drop && x.OldObject is TableInfo t && t.FullName == fk.OwnerTable.FullName)).ToList())
+					// a reference from a table dropped too is dropped first where the dialect can (the tables may be dropped in any order)
+					foreach (var fk in ReferencesTo(dropped).Where(fk => caps.DropConstraint || !Operations.Any(x => x.Action == DbDiffActionType.Drop && x.OldObject is TableInfo t && t.FullName == fk.OwnerTable.FullName)).ToList())
 					{
 						DropAndRecreate(fk, null);
 					}
