@@ -8,7 +8,6 @@ using TeldaVan.Core.Interfaces;
 using TeldaVan.Core.MainWindow;
 using TeldaVan.Core.Messages;
 using TeldaVan.Core.Project;
-using TeldaVan.Core.Settings;
 using TeldaVan.Core.Utility;
 using TeldaVan.MainWin;
 using TeldaVan.Windows;
@@ -80,8 +79,8 @@ namespace TeldaVan
         /// The form that MainWindowModel.OpenProjectInNewWindow and
         /// DatabaseProjectItem.OpenConnectionInNewWindow write: --project "file.dbm" --connection
         /// "server item" --database "db" --linkedServer "name"; an empty value means none. Without
-        /// --project the default project opens when the main window is to open at start; otherwise
-        /// the backstage lets the user choose.
+        /// --project the default project opens, so that the backstage (shown at start unless the
+        /// main window is to open) has a project behind it.
         /// </summary>
         private static void ReadCommandLine(string[] args, MainWindowModel model)
         {
@@ -111,7 +110,7 @@ namespace TeldaVan
                         break;
                 }
             }
-            if (model.OpenProjectOnStartup == null && GeneralSettings.Default.OpenMainWindowOnStartup)
+            if (model.OpenProjectOnStartup == null)
             {
                 model.OpenProjectOnStartup = ProjectManager.DefaultProject;
             }

@@ -1,7 +1,9 @@
 using System;
 using System.ComponentModel;
 using System.Windows;
+using GalaSoft.MvvmLight.Messaging;
 using TeldaVan.Core.MainWindow;
+using TeldaVan.Core.Messages;
 
 namespace TeldaVan.MainWin
 {
@@ -18,11 +20,21 @@ namespace TeldaVan.MainWin
             Instance = this;
             InitializeComponent();
             DataContext = MainWindowModel;
+            Messenger.Default.Register<SelectDatabaseTab>(this, HandleSelectDatabaseTab);
         }
 
         public MainWindowModel MainWindowModel
         {
             get { return MainWindowModel.Instance; }
+        }
+
+        /// <summary>
+        /// Once a project is created or opened, the backstage gives way to the ribbon's first tab.
+        /// </summary>
+        void HandleSelectDatabaseTab(SelectDatabaseTab msg)
+        {
+            MainWindowModel.BackstageVisible = false;
+            ribbonMenu.ribbon.SelectedTabIndex = 0;
         }
 
         private void Window_Activated(object sender, EventArgs e)

@@ -1,13 +1,16 @@
 // Stand-in for DbShell's ShellRunner: loads a script or a command and runs it in its context, synchronously or on a thread.
+// Its commands' output messages and the error that ends a run on a thread go to log4net too.
 using System;
 using System.Reflection;
 using System.Threading;
 using DbShell.Common;
+using log4net;
 
 namespace DbShell.Core.Runtime
 {
 	public class ShellRunner : IDisposable
 	{
+		static readonly ILog _log = LogManager.GetLogger(typeof(ShellRunner));
 		IRunnable _main;
 		volatile bool _canceled;
 
@@ -34,6 +37,7 @@ namespace DbShell.Core.Runtime
 
 		internal void RaiseOutputMessage(string message)
 		{
+			_log.Info(message);
 			OutputMessage?.Invoke(message);
 		}
 
@@ -70,6 +74,7 @@ namespace DbShell.Core.Runtime
 				catch (Exception ex)
 				{
 					Error = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
+					_log.Error("DBSH-00000 Error running script", Error);
 				}
 				FinishedAsync?.Invoke();
 			});
