@@ -137,13 +137,12 @@ namespace TeldaVan.Core.Editors
                 }
             }
             // An invalid pattern sets IsRegexError and falls back to a literal search. WholeWord
-            // applies only to this literal path, and the non-word characters around the text
-            // become part of the match.
+            // applies only to this literal path.
             if (regEx == null)
             {
                 string txt = Regex.Escape(TextToFind ?? "");
                 if (WholeWord)
-                    txt = @"\W" + txt + @"\W";
+                    txt = @"\b" + txt + @"\b";
                 regEx = new Regex(txt, op);
             }
             return regEx;

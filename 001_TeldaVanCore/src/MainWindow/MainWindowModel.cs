@@ -3088,7 +3088,7 @@ namespace TeldaVan.Core.MainWindow
                         OpenDocumentModel(fileData);
                         break;
                     case ".dawi":
-                        var udw = new UserWidgetDefinition();
+                        OpenContentFile<WidgetDesignerModel>(fileName);
                         break;
                     case ".query":
                         OpenContentFile<QueryDesignViewModel>(fileName);
@@ -3558,6 +3558,8 @@ namespace TeldaVan.Core.MainWindow
             ChangedTabVisibility();
             NotifyChanged("ActiveDocument");
             NotifyChanged("LastActiveDocument");
+            NotifyChanged("CurrentSqlView");
+            NotifyChanged("CurrentQueryDesignView");
             // The selection is cleared while ColumnLayouts is raised, then restored. This keeps
             // the bound combo box from overwriting it with a stale item.
             var layout = CurrentColumnLayout;

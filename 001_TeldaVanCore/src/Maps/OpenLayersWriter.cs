@@ -213,7 +213,7 @@ namespace TeldaVan.Core.Maps
             }
             // Placeholders are filled from the context functions, which use the first label of a
             // cluster so a clustered group shows one label.
-            _writer.Write("var textLabelStyleSource = {label: '${text}', fontColor: '${color}', fontSize: '$[size}', labelAlign: 'bl', fontWeight: 'bold' };\n");
+            _writer.Write("var textLabelStyleSource = {label: '${text}', fontColor: '${color}', fontSize: '${size}', labelAlign: 'bl', fontWeight: 'bold' };\n");
             _writer.Write("var textLabelsStyle = new OpenLayers.Style(textLabelStyleSource, { context: textLabelContext});\n");
             _writer.Write("var textLabelsLayer = new OpenLayers.Layer.Vector('Text labels', {strategies: textLabelsStrategies, styleMap: new OpenLayers.StyleMap(textLabelsStyle)} );\n");
             _writer.Write("map.addLayer(textLabelsLayer);\n");

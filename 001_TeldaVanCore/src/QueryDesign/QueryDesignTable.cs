@@ -134,8 +134,8 @@ namespace TeldaVan.Core.QueryDesign
             get
             {
                 // Example: with no alias and FullName dbo.Orders this yields the quoted schema and
-                // name joined by a dot.
-                return !String.IsNullOrEmpty(_tableAlias) ? QueryDesignViewModel.QuoteIdent(_tableAlias) : FullName == null ? QueryDesignViewModel.QuoteIdent(ItemName) : QueryDesignViewModel.QuoteIdent(FullName.Schema) + "." + QueryDesignViewModel.QuoteIdent(FullName.Name);
+                // name joined by a dot; a table with no schema (a local DB's) yields the name alone.
+                return !String.IsNullOrEmpty(_tableAlias) ? QueryDesignViewModel.QuoteIdent(_tableAlias) : FullName == null ? QueryDesignViewModel.QuoteIdent(ItemName) : (String.IsNullOrEmpty(FullName.Schema) ? "" : QueryDesignViewModel.QuoteIdent(FullName.Schema) + ".") + QueryDesignViewModel.QuoteIdent(FullName.Name);
             }
         }
 
