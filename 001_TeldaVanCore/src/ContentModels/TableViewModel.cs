@@ -145,6 +145,13 @@ namespace TeldaVan.Core.ContentModels
             }
         }
 
+        public override void AddedToDocuments()
+        {
+            base.AddedToDocuments();
+            IsPrimaryChangeSetClient = true;
+            ChangeSetClient = new ChangeSet.ChangeSetClientModel();
+        }
+
 
     }
 }
