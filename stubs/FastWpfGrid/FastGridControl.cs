@@ -1,4 +1,5 @@
-// Stand-in for FastWpfGrid's FastGridControl: a WPF control that draws the model's header and cells, scrolls, selects and sizes columns.
+// Stand-in for FastWpfGrid's FastGridControl: a WPF control that draws the model's header and cells, scrolls, selects, sizes columns,
+// edits cells in place and hands the Delete and Insert keys to the model.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -20,6 +21,16 @@ namespace FastWpfGrid
 		/// </summary>
 		public static readonly object AdjustColumnSizesCommand = new object();
 
+		/// <summary>
+		/// Handed to the model's HandleCommand by the Delete key, to delete the rows of the selected cells.
+		/// </summary>
+		public static readonly object DeleteRowsCommand = new object();
+
+		/// <summary>
+		/// Handed to the model's HandleCommand by the Insert key, to add a row.
+		/// </summary>
+		public static readonly object InsertRowCommand = new object();
+
 		public static readonly DependencyProperty ModelProperty = DependencyProperty.Register("Model", typeof(IFastGridModel), typeof(FastGridControl), new PropertyMetadata(null, OnModelChanged));
 
 		const double DefaultColumnWidth = 100;
@@ -33,6 +44,7 @@ namespace FastWpfGrid
 
 		readonly ScrollBar _vscroll = new ScrollBar { Orientation = Orientation.Vertical, Minimum = 0, SmallChange = 1 };
 		readonly ScrollBar _hscroll = new ScrollBar { Orientation = Orientation.Horizontal, Minimum = 0, SmallChange = 1 };
+		readonly TextBox _editor = new TextBox { Visibility = Visibility.Collapsed };
 		readonly Dictionary<int, double> _columnWidths = new Dictionary<int, double>();
 		HashSet<FastGridCellAddress> _selected = new HashSet<FastGridCellAddress>();
 		HashSet<FastGridCellAddress> _trimmed = new HashSet<FastGridCellAddress>();
@@ -47,6 +59,9 @@ namespace FastWpfGrid
 		int? _resizeColumn;
 		double _resizeStartX, _resizeStartWidth;
 		bool _selecting;
+		IFastGridEditableCell _editCell;
+		string _editText;
+		Rect _editorRect;
 
 		public FastGridControl()
 		{
@@ -56,6 +71,8 @@ namespace FastWpfGrid
 			Foreground = Brushes.Black;
 			AddVisualChild(_vscroll);
 			AddVisualChild(_hscroll);
+			AddVisualChild(_editor);
+			_editor.LostKeyboardFocus += (s, e) => CommitEdit();
 			_vscroll.ValueChanged += (s, e) => ScrollTo((int)Math.Round(_vscroll.Value), _firstColumn);
 			_hscroll.ValueChanged += (s, e) => ScrollTo(_firstRow, (int)Math.Round(_hscroll.Value));
 		}
@@ -279,6 +296,7 @@ namespace FastWpfGrid
 			bool rowChanged = row != _firstRow;
 			if (!rowChanged && column == _firstColumn)
 				return;
+			CommitEdit();
 			_firstRow = row;
 			_firstColumn = column;
 			_vscroll.Value = row;
@@ -352,12 +370,12 @@ namespace FastWpfGrid
 
 		protected override int VisualChildrenCount
 		{
-			get { return 2; }
+			get { return 3; }
 		}
 
 		protected override Visual GetVisualChild(int index)
 		{
-			return index == 0 ? (Visual)_vscroll : _hscroll;
+			return index == 0 ? (Visual)_vscroll : index == 1 ? (Visual)_hscroll : _editor;
 		}
 
 		protected override Size MeasureOverride(Size constraint)
@@ -366,6 +384,7 @@ namespace FastWpfGrid
 			_hscroll.Height = SystemParameters.HorizontalScrollBarHeight;
 			_vscroll.Measure(constraint);
 			_hscroll.Measure(constraint);
+			_editor.Measure(constraint);
 			return new Size(0, 0);
 		}
 
@@ -374,6 +393,8 @@ namespace FastWpfGrid
 			double vw = _vscroll.Width, hh = _hscroll.Height;
 			_vscroll.Arrange(new Rect(Math.Max(0, size.Width - vw), 0, vw, Math.Max(0, size.Height - hh)));
 			_hscroll.Arrange(new Rect(0, Math.Max(0, size.Height - hh), Math.Max(0, size.Width - vw), hh));
+			_editorRect = EditorRect();
+			_editor.Arrange(_editorRect);
 			return size;
 		}
 
@@ -445,6 +466,8 @@ namespace FastWpfGrid
 			_hscroll.Maximum = Math.Max(0, ColumnCount - 1);
 			_hscroll.ViewportSize = Math.Max(1, columnLayout.Count);
 			_hscroll.LargeChange = Math.Max(1, columnLayout.Count);
+			if (_editCell != null && EditorRect() != _editorRect)
+				InvalidateArrange();
 		}
 
 		/// <summary>
@@ -644,6 +667,11 @@ namespace FastWpfGrid
 			if (address.IsCell)
 			{
 				SetCurrent(address, Keyboard.Modifiers.HasFlag(ModifierKeys.Shift), Keyboard.Modifiers.HasFlag(ModifierKeys.Control));
+				if (e.ClickCount == 2)
+				{
+					BeginEdit(null);
+					return;
+				}
 				_selecting = true;
 				CaptureMouse();
 			}
@@ -722,6 +750,15 @@ namespace FastWpfGrid
 		protected override void OnKeyDown(KeyEventArgs e)
 		{
 			base.OnKeyDown(e);
+			if (_editCell != null)
+			{
+				if (e.Key == Key.Enter)
+					CommitEdit();
+				else if (e.Key == Key.Escape)
+					EndEdit();
+				e.Handled = e.Key == Key.Enter || e.Key == Key.Escape;
+				return;
+			}
 			if (Model == null || RowCount == 0 || ColumnCount == 0)
 				return;
 			int row = _current.Row ?? 0, column = _current.Column ?? 0, page = Math.Max(1, FullyVisibleRows() - 1);
@@ -736,6 +773,9 @@ namespace FastWpfGrid
 				case Key.PageDown: row += page; break;
 				case Key.Home: column = 0; if (ctrl) row = 0; break;
 				case Key.End: column = ColumnCount - 1; if (ctrl) row = RowCount - 1; break;
+				case Key.F2: BeginEdit(null); e.Handled = true; return;
+				case Key.Delete: HandleCommand(_current, DeleteRowsCommand); e.Handled = true; return;
+				case Key.Insert: HandleCommand(_current, InsertRowCommand); e.Handled = true; return;
 				default: return;
 			}
 			row = Math.Max(0, Math.Min(RowCount - 1, row));
@@ -743,6 +783,73 @@ namespace FastWpfGrid
 			SetCurrent(new FastGridCellAddress(row, column), Keyboard.Modifiers.HasFlag(ModifierKeys.Shift), false);
 			ScrollCurrentCellIntoView();
 			e.Handled = true;
+		}
+
+		protected override void OnTextInput(TextCompositionEventArgs e)
+		{
+			base.OnTextInput(e);
+			if (_editCell == null && !String.IsNullOrEmpty(e.Text) && !Char.IsControl(e.Text[0]))
+				e.Handled = BeginEdit(e.Text);
+		}
+
+		/// <summary>
+		/// Opens the text box over the current cell with the cell's edit text, or with the typed text that
+		/// replaces it; false when the cell can't be edited (GetEditText gives null).
+		/// </summary>
+		bool BeginEdit(string typed)
+		{
+			var cell = Model != null && _current.IsCell && _current.Row < RowCount && _current.Column < ColumnCount
+				? Model.GetCell(this, _current.Row.Value, _current.Column.Value) as IFastGridEditableCell : null;
+			var text = cell != null ? cell.GetEditText() : null;
+			if (text == null)
+				return false;
+			ScrollCurrentCellIntoView();
+			_editCell = cell;
+			_editText = text;
+			_editor.Text = typed ?? text;
+			_editor.Visibility = Visibility.Visible;
+			InvalidateArrange();
+			_editor.Focus();
+			if (typed != null)
+				_editor.SelectionStart = typed.Length;
+			else
+				_editor.SelectAll();
+			return true;
+		}
+
+		/// <summary>
+		/// Closes the text box and hands the text to the cell when it was changed.
+		/// </summary>
+		void CommitEdit()
+		{
+			var cell = _editCell;
+			if (cell == null)
+				return;
+			var text = _editor.Text;
+			EndEdit();
+			if (text != _editText)
+				cell.SetEditText(text);
+		}
+
+		void EndEdit()
+		{
+			if (_editCell == null)
+				return;
+			_editCell = null;
+			// Focus goes back to the grid only from the text box, not from where the user moved it.
+			if (_editor.IsKeyboardFocused)
+				Focus();
+			_editor.Visibility = Visibility.Collapsed;
+		}
+
+		/// <summary>
+		/// The current cell's place in the last drawing; empty when it is out of view.
+		/// </summary>
+		Rect EditorRect()
+		{
+			var row = _rowLayout.FirstOrDefault(r => r.Item1 == _current.Row);
+			var col = _columnLayout.FirstOrDefault(c => c.Item1 == _current.Column);
+			return row == null || col == null ? new Rect() : new Rect(col.Item2, row.Item2, col.Item3, row.Item3);
 		}
 
 		/// <summary>

@@ -1,4 +1,4 @@
-// Stand-in for FastWpfGrid's interfaces: the model a grid shows, the grid as the model sees it, and cells made of blocks.
+// Stand-in for FastWpfGrid's interfaces: the model a grid shows, the grid as the model sees it, and cells made of blocks, editable or not.
 using System.Collections.Generic;
 using System.Windows.Media;
 
@@ -78,6 +78,16 @@ namespace FastWpfGrid
 		string ToolTipText { get; }
 
 		TooltipVisibilityMode ToolTipVisibility { get; }
+	}
+
+	/// <summary>
+	/// A cell the grid can edit in place: GetEditText gives the text to edit, or null when the cell can't be edited.
+	/// </summary>
+	public interface IFastGridEditableCell
+	{
+		string GetEditText();
+
+		void SetEditText(string value);
 	}
 
 	public interface IFastGridCellBlock

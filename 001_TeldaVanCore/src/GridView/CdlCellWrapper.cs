@@ -18,7 +18,7 @@ namespace TeldaVan.Core.GridView
     /// has no backing field, so its value reads as null, it is never null or modified, and it
     /// cannot be written.
     /// </summary>
-    public class CdlCellWrapper: IFastGridCell
+    public class CdlCellWrapper: IFastGridCell, IFastGridEditableCell
     {
         int? _dataIndex;
         int? _hintIndex;

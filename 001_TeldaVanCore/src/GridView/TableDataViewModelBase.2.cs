@@ -1406,6 +1406,22 @@ namespace TeldaVan.Core.GridView
                 OpenLink(address.Row.Value, address.Column.Value);
                 handled = true;
             }
+            // Rows of the selected cells, from the last, so an added row's index stays valid
+            // until it is deleted; the change set is dispatched once at the end.
+            if (commandParameter == FastGridControl.DeleteRowsCommand && ChangeSetClient != null)
+            {
+                ChangeSetClient.BeginUpdate();
+                foreach (int row in view.GetSelectedModelCells().Where(x => x.Row < Count).Select(x => x.Row.Value).Distinct().OrderByDescending(x => x))
+                    GetRow(row).DeleteRow();
+                ChangeSetClient.EndUpdate();
+                handled = true;
+            }
+            if (commandParameter == FastGridControl.InsertRowCommand && CompiledChangeSet != null && BaseTableName != null)
+            {
+                CompiledChangeSet.AddRow(BaseTableName);
+                Messenger.Default.Send(new GoToRowMessage { Model = this, Row = Count - 1 });
+                handled = true;
+            }
         }
 
         #endregion
