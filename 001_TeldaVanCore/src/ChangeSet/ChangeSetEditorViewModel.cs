@@ -308,11 +308,15 @@ namespace TeldaVan.Core.ChangeSet
             return changeSet;
         }
 
-        private void ExecuteChangeSet()
+        private async void ExecuteChangeSet()
         {
             string sql = GenerateSql();
-
-            Dialog.ConfirmSql(sql, (_connection ?? DatabaseConnection.Current) as DatabaseConnection);
+            var conn = (_connection ?? DatabaseConnection.Current) as DatabaseConnection;
+            if (Dialog.ConfirmSql(sql, conn))
+            {
+                await conn.InvokeScript(sql);
+                await conn.RequestAnalysis(false);
+            }
         }
 
         private string GenerateSql()
