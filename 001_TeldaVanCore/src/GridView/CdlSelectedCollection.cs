@@ -80,15 +80,15 @@ namespace TeldaVan.Core.GridView
                     continue;
 
                 string columnName = null;
-                if (rowWrapper.Row.Structure != null)
+                if (model.Display != null)
                 {
-                    if (indexColumnMap[address.Column.Value] < rowWrapper.Row.Structure.ColumnCount)
+                    if (indexColumnMap[address.Column.Value] < model.Display.Columns.Count)
                     {
-                        columnName = rowWrapper.Row.Structure.Columns[indexColumnMap[address.Column.Value]].Name;
+                        columnName = model.Display.Columns[indexColumnMap[address.Column.Value]].HeaderText;
 
                     }
                 }
-                // This fallback is used when the row has no structure or the index is past its
+                // This fallback is used when the model has no display or the index is past its
                 // column count. For example, index 3 gives "Column 3".
                 if (columnName == null)
                 {

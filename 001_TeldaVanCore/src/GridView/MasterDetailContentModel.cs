@@ -117,9 +117,9 @@ namespace TeldaVan.Core.GridView
 
         private void ReloadSpatialData()
         {
-            // FindIndex returns -1 when no displayed column matches SpatialName. The indexer below
-            // then receives -1.
-            int colIndex = TableDataModel.Display.Columns.FindIndex(_ => _.ResultName == _projectItem.SpatialName);
+            // The row is read by the column's result index; -1 when no displayed column matches
+            // SpatialName or it has no result index. The indexer below then receives -1.
+            int colIndex = TableDataModel.Display.Columns.Find(_ => _.ResultName == _projectItem.SpatialName)?.ResultIndex ?? -1;
             List<GeoObject> objs = new List<GeoObject>();
             foreach (var row in TableDataModel.SelectedRows)
             {
@@ -150,8 +150,8 @@ namespace TeldaVan.Core.GridView
 
         private void ReloadLatLngData()
         {
-            int latIndex = TableDataModel.Display.Columns.FindIndex(_ => _.ResultName == _projectItem.LatitudeName);
-            int lngIndex = TableDataModel.Display.Columns.FindIndex(_ => _.ResultName == _projectItem.LongitudeName);
+            int latIndex = TableDataModel.Display.Columns.Find(_ => _.ResultName == _projectItem.LatitudeName)?.ResultIndex ?? -1;
+            int lngIndex = TableDataModel.Display.Columns.Find(_ => _.ResultName == _projectItem.LongitudeName)?.ResultIndex ?? -1;
             // All selected rows go into a single Points object. An empty selection still produces
             // one object with no points.
             GeoObject geoObj = new GeoObject { GeoType = GeoObjectType.Points };
