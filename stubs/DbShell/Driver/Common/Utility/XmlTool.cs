@@ -273,7 +273,7 @@ namespace DbShell.Driver.Common.Utility
 
 		static void LoadMember(object obj, Member m, XmlElement el)
 		{
-			var old = m.Get(obj);
+			var old = IsSimple(m.Type) ? null : m.Get(obj);
 			var value = LoadValue(el, m.Type, old, obj);
 			if (m.Set != null && !ReferenceEquals(value, old))
 				m.Set(obj, value);
