@@ -1,6 +1,11 @@
 using System;
 using System.IO;
 using System.Data.SQLite;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml;
 using DbShell.Core;
 using DbShell.Core.Runtime;
 using TeldaVan.Core;
@@ -63,6 +68,40 @@ namespace TeldaVan.Tests
                 SQLiteConnection.ClearAllPools();
                 Directory.Delete(dir, true);
             }
+        }
+
+        [Fact]
+        public async Task DataDuplicatorStepOpensAgainAndKeepsItsLookupColumnOnReload()
+        {
+            // J22: a data duplicator step saves and opens again; choosing its file again keeps a table's lookup column.
+            // The step's constructor builds its database chooser, which needs WPF here, so steps are made without it.
+            var db = Path.Combine(Path.GetTempPath(), "tv_tests1_" + Guid.NewGuid().ToString("N") + ".locdb");
+            using (var conn = new SQLiteConnection("Data Source=" + db))
+            {
+                conn.Open();
+                new SQLiteCommand("create table city (id int, code text)", conn).ExecuteNonQuery();
+            }
+            var step = (DataDuplicatorStep)RuntimeHelpers.GetUninitializedObject(typeof(DataDuplicatorStep));
+            step.IsProjectLocalDb = false;
+            await Reload(step, 1, () => step.SelectedSqliteFile = db);
+            step.Tables.Single().Mode = EntityImportMode.Lookup;
+            step.Tables.Single().LookupColumn = "code";
+            var xml = new XmlDocument().CreateElement("Step");
+            step.SaveToXml(xml);
+
+            var loaded = (DataDuplicatorStep)RuntimeHelpers.GetUninitializedObject(typeof(DataDuplicatorStep));
+            await Reload(loaded, 3, () => loaded.LoadFromXml(xml)); // a new list, the clear, the file's tables
+            Assert.Equal(new[] { "id", "code" }, loaded.Tables.Single().Columns);
+            await Reload(step, 1, () => step.SelectedSqliteFile = db);
+            Assert.Equal("code", step.Tables.Single().LookupColumn);
+        }
+
+        static Task Reload(DataDuplicatorStep step, int count, Action action)
+        {
+            var done = new TaskCompletionSource();
+            step.PropertyChanged += (s, e) => { if (e.PropertyName == "Tables" && Interlocked.Decrement(ref count) == 0) done.SetResult(); };
+            action();
+            return done.Task.WaitAsync(TimeSpan.FromSeconds(30));
         }
     }
 }

@@ -190,8 +190,8 @@ namespace TeldaVan.Core.Jobs
             var tables = new List<DataDuplicatorStepTable>();
             foreach (var table in locdb.Structure.Tables)
             {
-                // Tables are matched by name so the check state and mode survive a reload; the
-                // lookup column is not carried over and resets to the first column.
+                // Tables are matched by name so the check state, mode and lookup column survive a
+                // reload; a lookup column the table no longer has resets to the first column.
                 var oldtable = Tables.FirstOrDefault(x => x.Name == table.Name);
 
 
@@ -201,6 +201,8 @@ namespace TeldaVan.Core.Jobs
                 {
                     t.IsChecked = oldtable.IsChecked;
                     t.Mode = oldtable.Mode;
+                    if (t.Columns.Contains(oldtable.LookupColumn))
+                        t.LookupColumn = oldtable.LookupColumn;
                 }
             }
             Tables = tables;
