@@ -73,7 +73,7 @@ namespace TeldaVan.Tests
         [Fact]
         public async Task DataDuplicatorStepOpensAgainAndKeepsItsLookupColumnOnReload()
         {
-            // J22: a data duplicator step saves and opens again; choosing its file again keeps a table's lookup column.
+            // J22: a data duplicator step on a chosen file saves and opens again with its tables' settings; choosing its file again keeps them.
             // The step's constructor builds its database chooser, which needs WPF here, so steps are made without it.
             var db = Path.Combine(Path.GetTempPath(), "tv_tests1_" + Guid.NewGuid().ToString("N") + ".locdb");
             using (var conn = new SQLiteConnection("Data Source=" + db))
@@ -90,8 +90,10 @@ namespace TeldaVan.Tests
             step.SaveToXml(xml);
 
             var loaded = (DataDuplicatorStep)RuntimeHelpers.GetUninitializedObject(typeof(DataDuplicatorStep));
-            await Reload(loaded, 3, () => loaded.LoadFromXml(xml)); // a new list, the clear, the file's tables
+            await Reload(loaded, 2, () => loaded.LoadFromXml(xml)); // the clear, the file's tables
             Assert.Equal(new[] { "id", "code" }, loaded.Tables.Single().Columns);
+            Assert.Equal(EntityImportMode.Lookup, loaded.Tables.Single().Mode);
+            Assert.Equal("code", loaded.Tables.Single().LookupColumn);
             await Reload(step, 1, () => step.SelectedSqliteFile = db);
             Assert.Equal("code", step.Tables.Single().LookupColumn);
         }

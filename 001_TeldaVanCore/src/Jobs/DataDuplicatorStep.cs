@@ -53,21 +53,6 @@ namespace TeldaVan.Core.Jobs
         [XmlSubElem("Database")]
         public DatabaseChooserModel DatabaseModel { get; private set; }
 
-        List<DataDuplicatorStepTable> _tables;
-        [XmlCollection(typeof(DataDuplicatorStepTable))]
-        public List<DataDuplicatorStepTable> Tables
-        {
-            get
-            {
-                return _tables;
-            }
-            set
-            {
-                _tables = value;
-                NotifyChanged("Tables");
-            }
-        }
-
         string _dbPath;
 
         /// <summary>
@@ -161,6 +146,23 @@ namespace TeldaVan.Core.Jobs
                 _selectedSqliteFile = value;
                 NotifyChanged("SelectedSqliteFile");
                 ChangedDbPath();
+            }
+        }
+
+        // Declared after the database choice so that it loads after it: the reload that the choice
+        // starts then finds the saved list and keeps each table's settings.
+        List<DataDuplicatorStepTable> _tables;
+        [XmlCollection(typeof(DataDuplicatorStepTable))]
+        public List<DataDuplicatorStepTable> Tables
+        {
+            get
+            {
+                return _tables;
+            }
+            set
+            {
+                _tables = value;
+                NotifyChanged("Tables");
             }
         }
 
