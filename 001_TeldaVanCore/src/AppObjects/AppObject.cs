@@ -603,9 +603,9 @@ namespace TeldaVan.Core.AppObjects
                     }
                 case "portableViewColumn":
                     {
-                        string pvw = props["portableViewName"];
-                        // Unlike the other project item cases, this lookup uses the name as
-                        // stored, without lower-casing it.
+                        string pvw = props["portableViewName"].ToLowerInvariant();
+                        // Like the other project item cases, this lookup uses the lower-cased
+                        // name.
                         if (!DatabaseProject.Instance.Items.ContainsKey(pvw))
                             return null;
                         // Int32.Parse throws when columnIndex is not a number.
