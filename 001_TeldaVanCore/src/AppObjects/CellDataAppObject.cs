@@ -211,7 +211,7 @@ namespace TeldaVan.Core.AppObjects
                     return null;
                 }
                 else
-                    return _row.Model.Display.Columns[_resultIndex].ResultName;
+                    return _row.Model.Display.Columns[_displayIndex].ResultName;
             }
         }
 
@@ -250,7 +250,7 @@ namespace TeldaVan.Core.AppObjects
                             // value is the single key value.
                             if (t == c.TableDataAppObject)
                             {
-                                var ir = _row.Model.Display.Columns[_resultIndex].ResultIndex;
+                                var ir = c0.ResultIndex;
                                 if (ir == null)
                                     return;
                                 _userWidgetTable = t.FullName;
@@ -356,9 +356,9 @@ namespace TeldaVan.Core.AppObjects
         public bool HasAsyncData => !_asyncLoaded && ColumnIsAsync;
 
         /// <summary>
-        /// Asks the row whether the value at _resultIndex has to be fetched separately.
+        /// Asks the row whether the value of the display column at _displayIndex has to be fetched separately.
         /// </summary>
-        private bool ColumnIsAsync => _row.HasAsyncData(_resultIndex);
+        private bool ColumnIsAsync => _row != null && _row.HasAsyncData(_displayIndex);
 
         /// <summary>
         /// Load and save with cell <see cref="HasAsyncData"/> data
@@ -377,7 +377,7 @@ namespace TeldaVan.Core.AppObjects
             // with a null value.
             if (_row.Model != null && _row.Model.Display != null)
             {
-                var dcol = _row.Model.Display.Columns[_resultIndex];
+                var dcol = _row.Model.Display.Columns[_displayIndex];
 
                 var myTable = dcol.TableColumn.OwnerTable;
                 var source = new DmlfSource()
@@ -422,7 +422,9 @@ namespace TeldaVan.Core.AppObjects
                     }
 
                     // The query is built as SELECT <column> FROM <table> WHERE key1 = v1 AND ...;
-                    // with no matched key column the condition list is empty.
+                    // with no matched key column nothing is queried and the cell stays unloaded.
+                    if (cond.Conditions.Count == 0)
+                        return;
                     sel.Where = new DmlfWhere()
                     {
                         Condition = cond
@@ -482,9 +484,9 @@ namespace TeldaVan.Core.AppObjects
         {
             if (IsReadOnly)
                 return;
-            // Value is written into the row's cell at the result index, boxed from the reader's
+            // Value is written into the row's cell at the display index, boxed from the reader's
             // typed value.
-            _row.Cells[_resultIndex].Value = reader.BoxTypedValue();
+            _row.Cells[_displayIndex].Value = reader.BoxTypedValue();
         }
 
         /// <summary>
