@@ -318,7 +318,7 @@ namespace TeldaVan.Core.ChangeSet
 
         /// <summary>
         /// pk and values are parallel arrays of equal length. A null value becomes the expression
-        /// "NULL". Any other value is quoted from its string form, so the key 5 gives = "5".
+        /// "NULL". Any other value becomes the value test expression built by FilterParserTool.
         /// </summary>
         private void FillConditions(List<ChangeSetCondition> conditions, ChangeSetClientModel.KeyItem[] pk,
             object[] values)
@@ -328,7 +328,7 @@ namespace TeldaVan.Core.ChangeSet
                 conditions.Add(new ChangeSetCondition
                 {
                     Column = pk[i].Name,
-                    Expression = values[i] == null ? "NULL" : $"= \"{values[i]}\""
+                    Expression = values[i] == null ? "NULL" : FilterParserTool.GetValueTestExpression(values[i], null)
                 });
             }
         }
