@@ -351,8 +351,8 @@ namespace TeldaVan.Core.ChangeSet
             var docs = dbobj.GenerateCascadeUpdates(this._changeset.DatabaseStructure);
 
             var curin = this._changeset.Items.IndexOf(this);
-            // The generated key updates go in before this item, at its current position.
-            this._changeset.Items.InsertRange(curin, docs.Select(x => ChangeSetEditorItemModel.LoadItem(this._changeset, x)));
+            // The generated key updates go in right after this item, once the new key exists.
+            this._changeset.Items.InsertRange(curin + 1, docs.Select(x => ChangeSetEditorItemModel.LoadItem(this._changeset, x)));
 
             this._changeset.NotifyChangedItems();
             _changeset.Modify();
