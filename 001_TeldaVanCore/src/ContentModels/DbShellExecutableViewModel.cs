@@ -65,8 +65,12 @@ namespace TeldaVan.Core.ContentModels
 
         private void StopJob()
         {
-            // Guarded by StopJobEnabled, so _runner is non-null when the command fires.
-            _runner.Abort();
+            // The finish handler may clear _runner at any time, so a local copy is used.
+            var runner = _runner;
+            if (runner != null)
+            {
+                runner.Abort();
+            }
         }
 
         private bool StopJobEnabled()
@@ -180,10 +184,15 @@ namespace TeldaVan.Core.ContentModels
                     }
                     else
                     {
-                        // A false result returns with _isExecuting still true and no runner
+                        // A false result resets the execution state and returns with no runner
                         // started.
                         if(!LoadRunner(_runner))
                         {
+                            StopTimer();
+                            _runner = null;
+                            _isExecuting = false;
+                            _executeFinished = DateTime.Now;
+                            InvokeChangedStatus();
                             return;
                         }
                     }
@@ -207,6 +216,11 @@ namespace TeldaVan.Core.ContentModels
             {
                 DispatchLogError(ex.Message);
                 _log.Error("DBSH-00104 error running query", ex);
+                StopTimer();
+                _runner = null;
+                _isError = true;
+                _isExecuting = false;
+                _executeFinished = DateTime.Now;
                 InvokeChangedStatus();
             }
             CommandManager.InvalidateRequerySuggested();
