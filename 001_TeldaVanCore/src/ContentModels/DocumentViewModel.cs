@@ -634,6 +634,7 @@ namespace TeldaVan.Core.ContentModels
                 else
                 {
                     // Choosing a server selects its first database.
+                    _relatedServerWithNoDatabase = null;
                     RelatedConnection = databases[0];
                 }
 
