@@ -237,9 +237,11 @@ namespace TeldaVan.Core.ContentModels
                     ProjectItem = item;
                     NotifyChanged("HeaderText");
                     ReloadProjectItemsViewModel();
-                    // In this branch FileName is set but DoSaveFile is not called and
-                    // _lastFileWrite is not updated. AfterSave still clears the modified state.
+                    // In this branch FileName is set but DoSaveFile is not called; the item has
+                    // written the file, so its write time is recorded. AfterSave still clears the
+                    // modified state.
                     FileName = dialog.FileName;
+                    _lastFileWrite = File.GetLastWriteTime(FileName);
                     AfterSave();
                 }
                 else
@@ -328,7 +330,7 @@ namespace TeldaVan.Core.ContentModels
             {
                 // Compares write times for inequality, not ordering, so any different timestamp
                 // counts as a change. A file restored with an older time also counts.
-                if (_lastFileWrite != null && FileName != null && _lastFileWrite.Value != File.GetLastWriteTime(FileName))
+                if (_lastFileWrite != null && FileName != null && File.Exists(FileName) && _lastFileWrite.Value != File.GetLastWriteTime(FileName))
                 {
                     if (Dialog.Confirm(string.Format("File {0} has changed outside SQL Database Studio, reload?", FileName)))
                     {
