@@ -24,9 +24,16 @@ namespace TeldaVan.Core.ContentModels
         {
             _source = source;
             _title = title;
-            // Loading starts in the constructor and is not awaited; exceptions from LoadData stay
-            // on the task.
-            Task.Run(new Action(LoadData));
+            // Loading starts in the constructor and is not awaited; exceptions from LoadData are
+            // shown to the user on the UI thread.
+            Task.Run(new Action(LoadData)).ContinueWith(t =>
+            {
+                string message = t.Exception.GetBaseException().Message;
+                Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    MessageBox.Show(message, _title, MessageBoxButton.OK, MessageBoxImage.Error);
+                }));
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private void LoadData()
