@@ -110,12 +110,12 @@ namespace TeldaVan.Core.ContentModels
 
             _isExecuting = true;
             StartTimer();
+            DateTime started = DateTime.Now;
 
             try
             {
                 // The start time also serves as the identity of this run. Any code holding an
                 // older value sees _executeStarted differ and quits without touching shared state.
-                DateTime started = DateTime.Now;
                 _executeStarted = started;
                 _executeFinished = null;
 
@@ -128,10 +128,14 @@ namespace TeldaVan.Core.ContentModels
             }
             catch (SqlException e)
             {
+                if (_executeStarted == started)
+                    StopTimer();
                 DispatchSqlException(e);
             }
             catch (Exception e)
             {
+                if (_executeStarted == started)
+                    StopTimer();
                 GoToMessagesTab();
                 DispatchLogError(e.Message);
                 InvokeChangedStatus();
