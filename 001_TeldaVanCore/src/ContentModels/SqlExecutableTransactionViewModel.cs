@@ -244,7 +244,7 @@ namespace TeldaVan.Core.ContentModels
             _executeStarted = null;
             _executeFinished = null;
 
-            var oldConnections = Connections.Values.Select(x => x.Connection).ToList();
+            var oldConnections = Connections.Values.Select(x => x.Connection).Where(x => x != null).ToList();
             Connections.Clear();
             _isStopping = false;
             _isExecuting = false;
