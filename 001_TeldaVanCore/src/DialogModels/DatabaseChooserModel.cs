@@ -197,7 +197,7 @@ namespace TeldaVan.Core.DialogModels
             return new DbShell.Driver.Common.Structure.NormalizedDatabaseConnectionInfo(new DbShell.Driver.Common.Structure.DatabaseConnectionInfoHolder()
             {
                  ConnectionString=GetProviderConnectionString(),
-                 LinkedInfo = Connection.LinkedInfo
+                 LinkedInfo = Connection != null ? Connection.LinkedInfo : null
             });
         }
     }

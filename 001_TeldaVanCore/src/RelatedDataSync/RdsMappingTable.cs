@@ -277,7 +277,7 @@ namespace TeldaVan.Core.RelatedDataSync
             if (DataSync.TargetDatabaseModel.IsChooseDatabase)
             {
                 target.Connection = this.DataSync.TargetDatabaseModel.GetDbShellConnection();
-                target.LinkedInfo = this.DataSync.TargetDatabaseModel.Connection.LinkedInfo;
+                target.LinkedInfo = this.DataSync.TargetDatabaseModel.Connection != null ? this.DataSync.TargetDatabaseModel.Connection.LinkedInfo : null;
             }
             foreach (var additionalFilter in PersistedAdditionalFilters)
             {
