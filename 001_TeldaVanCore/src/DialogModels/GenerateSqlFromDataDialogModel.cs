@@ -357,8 +357,8 @@ namespace TeldaVan.Core.DialogModels
         private IEnumerable<ICdlRecord> GetRows(ITabularDataSource source)
         {
             using (var ctx = TeldaVanScripting.CreateShellContext())
+            using (var reader = source.CreateReader(ctx))
             {
-                var reader = source.CreateReader(ctx);
                 while (reader.Read())
                 {
                     // The record is consumed inside WriteRecord before the loop moves on, so
