@@ -30,6 +30,7 @@ namespace TeldaVan.Core.DialogModels
     public class ProcessViewModel : ViewModelBase
     {
         private ShellRunner _runner;
+        private readonly object _runnerLock = new object();
         public ObservableCollection<ExecutableMessageItemModel> Messages { get; private set; }
 
         private DateTime? _executeStarted = null;
@@ -97,7 +98,12 @@ namespace TeldaVan.Core.DialogModels
         {
             // Only requests the stop: _isExecuting stays true until the finished callback runs, so
             // the status reads Canceling in the meantime.
-            _runner.Abort();
+            lock (_runnerLock)
+            {
+                if (_runner == null)
+                    return;
+                _runner.Abort();
+            }
             _wasCanceled = true;
             DispatchLogMessage("Process canceled", ExecutableMessageType.Error);
             DoNotifyChangedStatus();
@@ -182,8 +188,11 @@ namespace TeldaVan.Core.DialogModels
             }
             // Disposed and set to null, so StopExecutionEnabled turns false and Abort cannot be
             // called on a finished runner.
-            _runner.Dispose();
-            _runner = null;
+            lock (_runnerLock)
+            {
+                _runner.Dispose();
+                _runner = null;
+            }
             _wasCanceled = false;
 
             InvokeChangedStatus();
