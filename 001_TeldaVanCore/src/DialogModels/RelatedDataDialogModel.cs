@@ -106,11 +106,20 @@ namespace TeldaVan.Core.DialogModels
         /// </summary>
         async void InitializeLocalDb()
         {
-            _tmpFile = Path.GetTempFileName();
-            _locdb = new SqliteLocalDatabase(_tmpFile);
-            LocalDb = new LocalDbViewModel(_locdb);
-            await LocalDb.AddDataFromDataSet(_dataSet);
-            DuplicatorModel.LoadFromLocalFixedDatabase(_tmpFile);
+            string tmpFile = Path.GetTempFileName();
+            var locdb = new SqliteLocalDatabase(tmpFile);
+            var localDb = new LocalDbViewModel(locdb);
+            LocalDb = localDb;
+            await localDb.AddDataFromDataSet(_dataSet);
+            if (_localDb != localDb)
+            {
+                locdb.Dispose();
+                File.Delete(tmpFile);
+                return;
+            }
+            _tmpFile = tmpFile;
+            _locdb = locdb;
+            DuplicatorModel.LoadFromLocalFixedDatabase(tmpFile);
         }
 
         bool _missingExpanded = true;
@@ -206,9 +215,9 @@ namespace TeldaVan.Core.DialogModels
             // showing rows that the load is about to change.
             CurrentTabIndex = 0;
             CloseDatabase();
+            DataSetModel newDs = _dataSet.CloneData();
             try
             {
-                DataSetModel newDs = _dataSet.CloneData();
                 _loadingDs = newDs;
                 if (markFunc != null)
                     markFunc(newDs);
@@ -228,8 +237,11 @@ namespace TeldaVan.Core.DialogModels
             finally
             {
                 // Runs even when loading throws, so the commands are re-enabled after a failure.
-                _loadingDs = null;
-                NotifyChanged("IsLoading");
+                if (_loadingDs == newDs)
+                {
+                    _loadingDs = null;
+                    NotifyChanged("IsLoading");
+                }
             }
             // The commands' CanExecute depends on IsLoading, so WPF is told to query them again.
             CommandManager.InvalidateRequerySuggested();
@@ -256,8 +268,8 @@ namespace TeldaVan.Core.DialogModels
             {
                 _locdb.Dispose();
                 _locdb = null;
-                _localDb = null;
             }
+            _localDb = null;
             if (_tmpFile != null)
             {
                 File.Delete(_tmpFile);
