@@ -554,6 +554,7 @@ namespace TeldaVan.Core.Editors
         public bool IsInString()
         {
             var parser = GetReverseParser();
+            parser.ConsumeChar();
             int quotesOdd = 0;
             while (parser.AreData)
             {
