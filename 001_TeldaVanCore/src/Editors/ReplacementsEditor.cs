@@ -80,7 +80,7 @@ namespace TeldaVan.Core.Editors
             if (!_created) {
                 return;
             }
-            if (e.Action == NotifyCollectionChangedAction.Add)
+            if (e.Action == NotifyCollectionChangedAction.Add || e.Action == NotifyCollectionChangedAction.Replace)
             {
                 // Items added from outside, for example by a grid's new-row, get their owner set
                 // here so their later setters can save.
