@@ -272,13 +272,13 @@ namespace TeldaVan.Core.Editors
                 var attrvalue = "";
                 pos.MoveRight(null, "=");
                 var _pos1 = pos;
-                _pos1.MoveLeft();
+                _pos1.MoveLeft(null, null, null, null, null, 1);
                 // Goes back from '=' over spaces, then over the name's letters and digits, to find
                 // where the name starts.
                 _pos1.MoveLeft(null, null, char.IsWhiteSpace);
                 _pos1.MoveLeft(null, null, char.IsLetterOrDigit);
                 string attrname = _pos1.Substring(pos).Trim();
-                pos.MoveRight();
+                pos.MoveRight(null, null, null, null, null, 1);
                 var _pos2 = pos;
                 // Looks for a quote before the next '='; reaching '=' first means this attribute
                 // has no quoted value, and scanning restarts just after the '=' already found.
@@ -287,7 +287,7 @@ namespace TeldaVan.Core.Editors
                 if (pos.Current=='=')
                 {
                     pos = _pos2;
-                    pos.MoveRight();
+                    pos.MoveRight(null, null, null, null, null, 1);
                 }
                 else
                 {
