@@ -95,15 +95,18 @@ namespace TeldaVan.Core.GridView
                     columnName = "Column " + indexColumnMap[address.Column.Value];
                 }
                 // Cells from different rows with the same name share one column slot.
-                if (!Columns.Contains(columnName))
-                    Columns.Add(columnName);
-                int columnIndex = Columns.IndexOf(columnName);
                 if (!rowsDict.ContainsKey(rowWrapper))
                 {
                     rowsDict[rowWrapper] = new RowItem() { Row = rowWrapper };
                 }
-                CdlCellWrapper cellWrapper = rowWrapper.Cells[indexColumnMap[address.Column.Value]];
                 RowItem rowItem = rowsDict[rowWrapper];
+                int columnIndex = Columns.FindIndex(rowItem.CellsAligned.Count, c => c == columnName);
+                if (columnIndex < 0)
+                {
+                    Columns.Add(columnName);
+                    columnIndex = Columns.Count - 1;
+                }
+                CdlCellWrapper cellWrapper = rowWrapper.Cells[indexColumnMap[address.Column.Value]];
                 rowItem.Cells.Add(cellWrapper);
                 Cells.Add(cellWrapper);
                 // Pad with nulls up to this column's slot. For example, if Columns has 3 names and
