@@ -502,6 +502,8 @@ namespace TeldaVan.Core.GridView
             var checkedKeys = new HashSet<string>(keys);
             foreach (var row in _rowWrappers.Values)
             {
+                if (row.Row == null)
+                    continue;
                 var key = GetCheckedKeyValue(row.Row);
                 var shouldBeChecked = checkedKeys.Contains(key);
                 if (shouldBeChecked != row.IsChecked)
