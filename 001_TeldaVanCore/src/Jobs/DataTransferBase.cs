@@ -323,19 +323,20 @@ namespace TeldaVan.Core.Jobs
 
         /// <summary>
         /// Builds the runtime column map. For fixed targets, skipped columns are left out, and the
-        /// order follows the target structure, not Columns. IsDetail must be true here, because
-        /// FixedColumns is empty otherwise.
+        /// order follows the target structure, not Columns. This works whether or not the details
+        /// are open.
         /// </summary>
         public List<IColumnMapping> CreateColummnMap()
         {
             List<IColumnMapping> ret = new List<IColumnMapping>();
             if (Target.IsFixedTarget)
             {
-                foreach (var col in FixedColumns)
+                foreach (var column in Target.TableStructure.Columns)
                 {
-                    if (!col.Skip)
+                    var existing = Columns.FirstOrDefault(x => x.TargetName == column.Name);
+                    if (existing != null)
                     {
-                        ret.Add(col.Column.CreateMap());
+                        ret.Add(existing.CreateMap());
                     }
                 }
             }
