@@ -171,9 +171,11 @@ namespace TeldaVan.Core.Jobs
         {
             List<TablespaceItem> res = new List<TablespaceItem>();
 
-            // With "all tables" every listed table is exported. Otherwise only the checked ones
+            // With "all tables" every table is exported, whatever the search shows. Otherwise only the checked ones
             // are. Views follow the same rule through _selectViews.
-            var tbls = Tables;
+            var struc = Structure;
+            if (struc == null) return res;
+            var tbls = struc.Tables.Select(x => new DatabaseChooserItem(this, x.FullName)).ToList();
             if (_selectTables)
             {
                 tbls = tbls.Where(x => x.IsCheckedTable).ToList();
@@ -181,7 +183,7 @@ namespace TeldaVan.Core.Jobs
 
             res.AddRange(tbls.Select(x => new TablespaceItem(DataTransfer) { Name = x.Name, Image = "/Images/tablesmall.png", SimpleName = x.SimpleName }));
 
-            var vws = Views;
+            var vws = struc.Views.Where(x => x.QueryInfo != null).Select(x => new DatabaseChooserItem(this, x.FullName)).ToList();
             if (_selectViews)
             {
                 vws = vws.Where(x => x.IsCheckedView).ToList();
@@ -290,8 +292,8 @@ namespace TeldaVan.Core.Jobs
             {
                 var struc = Structure;
                 if (struc == null) return new List<DatabaseChooserItem>();
-                // Tables follow the current search text, so the choosable list and the exported
-                // items both shrink while a search is active.
+                // Tables follow the current search text, so the choosable list shrinks while a
+                // search is active.
                 return struc.Tables.Where(x => AppObject.QuickSearchTest(SearchTablesText, x.ToString())).Select(x => new DatabaseChooserItem(this, x.FullName)).ToList();
             }
         }
@@ -484,7 +486,7 @@ namespace TeldaVan.Core.Jobs
         }
 
         public LinkedDatabaseInfo LinkedInfo { get {
-            return DatabaseModel.Connection.LinkedInfo;
+            return DatabaseModel.Connection != null ? DatabaseModel.Connection.LinkedInfo : null;
         } 
         }
 
@@ -527,7 +529,7 @@ namespace TeldaVan.Core.Jobs
                 // the table exists.
                 case DatabaseTablespaceTargetMode.FillTable:
                     copy.CleanTarget = DataTransfer.IsDetailedMapping ? target.ClearBeforeImport : BatchSettings.ClearBeforeImport;
-                    return new Table() { Schema = tableprop.Schema, Name = tableprop.Name, Connection = GetDbShellConnection(),LinkedInfo=DatabaseModel.Connection.LinkedInfo};
+                    return new Table() { Schema = tableprop.Schema, Name = tableprop.Name, Connection = GetDbShellConnection(),LinkedInfo=LinkedInfo};
 	        }
             return null;
         }
