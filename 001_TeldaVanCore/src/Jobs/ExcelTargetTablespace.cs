@@ -61,7 +61,7 @@ namespace TeldaVan.Core.Jobs
             return new Batch()
             {
                 Commands = {
-                    new DbShell.Excel.Create {File = GetOutputFileName(map.OutputName)},
+                    new DbShell.Excel.Create {File = GetOutputFileName(map.OutputName), DataFormat = DataFormat},
                     cp,
                     new DbShell.Excel.Close() } };
         }
