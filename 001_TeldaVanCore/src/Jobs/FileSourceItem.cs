@@ -77,6 +77,7 @@ namespace TeldaVan.Core.Jobs
 
         List<TablespaceItem> _exportedItems;
         bool _loadingExportedItems = false;
+        int _loadVersion = 0;
         public List<TablespaceItem> ExportedItems
         {
             get
@@ -112,20 +113,27 @@ namespace TeldaVan.Core.Jobs
             if (_loadingExportedItems)
                 return;
             _loadingExportedItems = true;
+            int version = _loadVersion;
             try
             {
                 SetWaitMessage("Analysing input file");
+                List<TablespaceItem> items = null;
                 await Task.Run(() =>
                     {
                         // Runs off the UI thread, so AnalyseInputFile must not touch UI-bound
                         // state.
-                        _exportedItems = _parent.AnalyseInputFile(this);
+                        items = _parent.AnalyseInputFile(this);
                     });
-                ErrorMessage = null;
+                if (version == _loadVersion)
+                {
+                    _exportedItems = items;
+                    ErrorMessage = null;
+                }
             }
             catch (Exception ex)
             {
-                ErrorMessage = ex.Message;
+                if (version == _loadVersion)
+                    ErrorMessage = ex.Message;
             }
             finally
             {
@@ -136,7 +144,8 @@ namespace TeldaVan.Core.Jobs
             // Cleared only after notifications, so a getter re-entered by those notifications does
             // not start a second load.
             _loadingExportedItems = false;
-            
+            if (version != _loadVersion)
+                LoadExportedItems();
 
         }
 
@@ -170,6 +179,7 @@ namespace TeldaVan.Core.Jobs
         /// </summary>
         public void Reset()
         {
+            _loadVersion++;
             _exportedItems = null;
             ErrorMessage = null;
             NotifyChanged("ExportedItems");
