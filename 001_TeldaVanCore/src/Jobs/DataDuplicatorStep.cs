@@ -288,12 +288,17 @@ namespace TeldaVan.Core.Jobs
                 var batch = CreateBatch(new WriteSql() { File=tmpfile});
                 
                 var context = TeldaVanScripting.CreateShellContext();
-                await Task.Run(() => batch.Run(context));
                 string res;
-                // If the batch throws, the temp file is not deleted, though the flag is still
-                // reset.
-                res = File.ReadAllText(tmpfile);
-                File.Delete(tmpfile);
+                // The temp file is deleted also when the batch throws, and the flag is reset.
+                try
+                {
+                    await Task.Run(() => batch.Run(context));
+                    res = File.ReadAllText(tmpfile);
+                }
+                finally
+                {
+                    File.Delete(tmpfile);
+                }
 
                 var wnd = MainWindow.MainWindowModel.Instance.NewSqlWindow(res, null, false, null);
                 wnd.OnlyCurentPart = false;

@@ -175,8 +175,7 @@ namespace TeldaVan.Core.Jobs
 			foreach (TableInfo table in locdb.Structure.Tables)
 			{
 				// Carries over the checked state and mode of a table with the same name, so
-				// reloading keeps the user's choices; the lookup column is reset to the first
-				// column.
+				// reloading keeps the user's choices, including the chosen lookup column.
 				ImportRelatedDataStepTable prev = Tables.FirstOrDefault(x => x.Name == table.Name);
 				ImportRelatedDataStepTable tabmodel = new ImportRelatedDataStepTable(table);
 				newTables.Add(tabmodel);                
@@ -185,6 +184,8 @@ namespace TeldaVan.Core.Jobs
 				{
 					tabmodel.IsChecked = prev.IsChecked;
 					tabmodel.Mode = prev.Mode;
+					if (tabmodel.Columns.Contains(prev.LookupColumn))
+						tabmodel.LookupColumn = prev.LookupColumn;
 				}
 			}
 			Tables = newTables;
@@ -246,7 +247,7 @@ namespace TeldaVan.Core.Jobs
 			try
 			{
 				// The script is written to a temporary file, read back into a new SQL window, and
-				// the file is then deleted. If Run throws, the file is not deleted.
+				// the file is then deleted, also when Run throws.
 				string tmpfile = Path.GetTempFileName();
 				Batch batch = CreateBatch(new WriteSql()
 				{
@@ -255,10 +256,16 @@ namespace TeldaVan.Core.Jobs
 
 				IShellContext context = TeldaVanScripting.CreateShellContext();
 
-				await Task.Run(() => ((IRunnable)batch).Run(context));
-
-				string text = File.ReadAllText(tmpfile);
-				File.Delete(tmpfile);
+				string text;
+				try
+				{
+					await Task.Run(() => ((IRunnable)batch).Run(context));
+					text = File.ReadAllText(tmpfile);
+				}
+				finally
+				{
+					File.Delete(tmpfile);
+				}
 
 				SqlViewModel vm = MainWindowModel.Instance.NewSqlWindow(text);
 				vm.OnlyCurentPart = false;
