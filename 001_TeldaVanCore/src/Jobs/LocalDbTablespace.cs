@@ -35,6 +35,7 @@ namespace TeldaVan.Core.Jobs
         /// name can be used directly as the key.
         /// </summary>
         Dictionary<string, TableInfo> _loadedStructures = new Dictionary<string, TableInfo>();
+        Dictionary<string, Task<List<TableInfo>>> _loadingTables = new Dictionary<string, Task<List<TableInfo>>>();
 
         public LocalDbTablespace(DataTransferStep dataTransfer, bool isTarget)
             : base(dataTransfer)
@@ -148,7 +149,8 @@ namespace TeldaVan.Core.Jobs
 
             // The list is rebuilt from scratch on every call, so whatever was returned earlier
             // stays unchanged.
-            _tables = new List<LocalDbTableChooserItem>();
+            var result = new List<LocalDbTableChooserItem>();
+            _tables = result;
             foreach(string db in _selectedDatabases)
             {
                 List<string> tables;
@@ -158,7 +160,15 @@ namespace TeldaVan.Core.Jobs
                 }
                 else
                 {
-                    var loadedtables = await LoadDatabaseTables(db);
+                    Task<List<TableInfo>> load;
+                    if (!_loadingTables.TryGetValue(db, out load))
+                    {
+                        load = LoadDatabaseTables(db);
+                        _loadingTables[db] = load;
+                    }
+                    List<TableInfo> loadedtables;
+                    try { loadedtables = await load; }
+                    finally { _loadingTables.Remove(db); }
                     tables = loadedtables.Select(x => x.Name).ToList();
                     _tablesByDatabase[db] = tables;
                     changed = true;
@@ -167,7 +177,7 @@ namespace TeldaVan.Core.Jobs
                 }
                 foreach (string t in tables)
                 {
-                    _tables.Add(new LocalDbTableChooserItem(this, db, t));
+                    result.Add(new LocalDbTableChooserItem(this, db, t));
                 }
             }
 
