@@ -25,8 +25,8 @@ namespace TeldaVan.Core.Jobs
 
         public override string ShortSummary
         {
-            // Throws when no format is selected, since there is no null check here.
-            get { return _settings.SelectedFormat.DisplayName; }
+            // Empty when no format is selected.
+            get { return _settings.SelectedFormat != null ? _settings.SelectedFormat.DisplayName : ""; }
         }
 
         public override string TypeName
@@ -40,7 +40,7 @@ namespace TeldaVan.Core.Jobs
         }
 
         /// <summary>
-        /// Null when no template is selected; DialogFilter then throws on ToUpper.
+        /// Null when no template is selected; DialogFilter is then null too.
         /// </summary>
         public override string Extension
         {
@@ -56,6 +56,7 @@ namespace TeldaVan.Core.Jobs
             get
             {
                 // For example, extension "csv" gives "CSV files (*.csv)|*.csv".
+                if (Extension == null) return null;
                 return string.Format("{0} files (*.{1})|*.{1}", Extension.ToUpper(), Extension);
             }
         }
