@@ -933,7 +933,7 @@ namespace TeldaVan.Core.MainWindow
                 {
                     // The candidate is still listed when the current connection has no factor
                     // class set yet.
-                    if (DatabaseConnection.Current.ColumnFactorClassSet != null)
+                    if (DatabaseConnection.Current != null && DatabaseConnection.Current.ColumnFactorClassSet != null)
                         DatabaseConnection.Current.ColumnFactorClassSet.AddPortableView(DatabaseConnection.CurrentStructure, item);
                     _portableViews.Add(item);
                 }
@@ -951,8 +951,11 @@ namespace TeldaVan.Core.MainWindow
                 PushWaitMessage("Refreshing view structure");
                 await Task.Run(() =>
                 {
-                    DatabaseConnection.Current.DoAnalysePortableViewsStructure();
-                    DatabaseConnection.Current.Item.SaveStructure();
+                    var connection = DatabaseConnection.Current;
+                    if (connection == null)
+                        return;
+                    connection.DoAnalysePortableViewsStructure();
+                    connection.Item.SaveStructure();
                 });
                 ReloadProjectItemLists<SqlScriptProjectItem>();
                 ReloadPortableViews();
@@ -2227,7 +2230,7 @@ namespace TeldaVan.Core.MainWindow
             {
                 ReloadPortableViews();
             }
-            Documents.Remove(CurrentTextView);
+            ClosedDocument(CurrentTextView);
         }
 
         /// <summary>
@@ -2966,8 +2969,8 @@ namespace TeldaVan.Core.MainWindow
                             return;
                         }
                         Messenger.Default.Send(new SelectDatabaseTab());
-                        OpenProject(fileName);
                         IsLoadingProject = true;
+                        OpenProject(fileName);
                     });
                 }
                 return _openHistoryCommand;
@@ -3663,9 +3666,15 @@ namespace TeldaVan.Core.MainWindow
             // therefore persisted even when the user then cancels the open.
             SaveGlobalWorkspace();
             if (AllowCloseDocuments() == false)
+            {
+                IsLoadingProject = false;
                 return;
+            }
             if (AllowCloseConnection() == false)
+            {
+                IsLoadingProject = false;
                 return;
+            }
             CloseAllWindows();
             PushWaitMessage("Opening project...");
             // Opening is posted at idle priority, and DoOpenProject posts again. This two-step
@@ -3766,14 +3775,13 @@ namespace TeldaVan.Core.MainWindow
         }
 
         /// <summary>
-        /// Reuse activates the new model object. When reuse is refused, the model opens as a new
-        /// document.
+        /// ReuseContent activates the reused document itself. When reuse is refused, the model
+        /// opens as a new document.
         /// </summary>
         public void OpenOrReuseDocument(DocumentViewModel model)
         {
             if (ReuseContent(model) != null)
             {
-                ActiveDocument = model;
                 return;
             }
             OpenDocumentModel(model);
