@@ -81,7 +81,7 @@ namespace TeldaVan.Core.Maps
             {
                 // ConvertFromString accepts named colours and "#RRGGBB". The typed fallback
                 // brushes apply only if the conversion does not yield a Color.
-                var color = ColorConverter.ConvertFromString(RealBackground) as Color?;
+                var color = ParseColor(RealBackground);
                 if (color != null)
                     return new SolidColorBrush(color.Value);
                 switch (GeoType)
@@ -102,7 +102,7 @@ namespace TeldaVan.Core.Maps
         {
             get
             {
-                var color = ColorConverter.ConvertFromString(RealForeground) as Color?;
+                var color = ParseColor(RealForeground);
                 if (color != null)
                     return new SolidColorBrush(color.Value);
                 switch (GeoType)
@@ -124,8 +124,20 @@ namespace TeldaVan.Core.Maps
         /// </summary>
         public static string GetRgbColor(string colorName)
         {
-            var color = ColorConverter.ConvertFromString(colorName) as Color?;
+            var color = ParseColor(colorName);
             return color == null ? "#000000" : "#" + color.Value.R.ToString("X2") + color.Value.G.ToString("X2") + color.Value.B.ToString("X2");
+        }
+
+        private static Color? ParseColor(string colorName)
+        {
+            try
+            {
+                return ColorConverter.ConvertFromString(colorName) as Color?;
+            }
+            catch (FormatException)
+            {
+                return null;
+            }
         }
 
         public string RealForegroundRgb

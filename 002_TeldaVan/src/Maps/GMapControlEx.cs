@@ -127,9 +127,17 @@ namespace TeldaVan.Maps
                 return Brushes.Transparent;
             }
 
-            // ConvertFromString throws on text it cannot parse, so a malformed color string raises
-            // rather than reaching the fallback.
-            var hex = System.Windows.Media.ColorConverter.ConvertFromString(color) as Color?;
+            // ConvertFromString throws on text it cannot parse, so a malformed color string reaches
+            // the fallback through the catch.
+            Color? hex;
+            try
+            {
+                hex = System.Windows.Media.ColorConverter.ConvertFromString(color) as Color?;
+            }
+            catch (FormatException)
+            {
+                hex = null;
+            }
             if (hex != null)
             {
                 return GetSolidBrush((Color)hex);
