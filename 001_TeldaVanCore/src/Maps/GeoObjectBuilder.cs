@@ -242,18 +242,19 @@ namespace TeldaVan.Core.Maps
         /// </summary>
         public void AddFromGeoSqlReader(ICdlReader reader, Action<string> log = null)
         {
+            string setObject = null;
             do
             {
                 // Each result set gets its own default object id unless SetObject gives one. So
                 // rows without an Object column do not join shapes from earlier result sets.
-                string defObject = Guid.NewGuid().ToString();
+                string defObject = setObject ?? Guid.NewGuid().ToString();
 
                 var ts = reader.Structure;
 
                 if (!Widgets.WidgetMiners.UserWidgetMiner.TestSetDefault(reader, "SetType", x => _defType = (GeoObjectType)Enum.Parse(typeof(GeoObjectType), x, true), log))
                     if (!Widgets.WidgetMiners.UserWidgetMiner.TestSetDefault(reader, "SetMarker", x => _defMarker = (MarkerType)Enum.Parse(typeof(MarkerType), x, true), log))
                         if (!Widgets.WidgetMiners.UserWidgetMiner.TestSetDefault(reader, "SetLineStyle", x => _defLineStyle = x, log))
-                            if (!Widgets.WidgetMiners.UserWidgetMiner.TestSetDefault(reader, "SetObject", x => defObject = x, log))
+                            if (!Widgets.WidgetMiners.UserWidgetMiner.TestSetDefault(reader, "SetObject", x => setObject = x, log))
                                 if (!Widgets.WidgetMiners.UserWidgetMiner.TestSetDefault(reader, "SetForeground", x => _defForeground = x, log))
                                     if (!Widgets.WidgetMiners.UserWidgetMiner.TestSetDefault(reader, "SetBackground", x => _defBackground = x, log))
                                         if (!Widgets.WidgetMiners.UserWidgetMiner.TestSetDefault(reader, "SetForegrounds", x => SetColorList(_fgManager, x), log))
@@ -336,7 +337,7 @@ namespace TeldaVan.Core.Maps
                                                             if (lonDataIndex >= 0)
                                                                 lon = reader.SafeDouble(lonDataIndex);
 
-                                                            if (objTypeIndex >= 0)
+                                                            if (objTypeIndex >= 0 && reader.SafeString(objTypeIndex) != null)
                                                                 type = (GeoObjectType)Enum.Parse(typeof(GeoObjectType), reader.SafeString(objTypeIndex), true);
 
                                                             if (allObjNameIndex.Any())
@@ -357,7 +358,7 @@ namespace TeldaVan.Core.Maps
                                                             if (bgkeyIndex >= 0)
                                                                 bgkey = reader.SafeString(bgkeyIndex);
 
-                                                            if (markerIndex >= 0)
+                                                            if (markerIndex >= 0 && reader.SafeString(markerIndex) != null)
                                                                 marker = (MarkerType)Enum.Parse(typeof(MarkerType), reader.SafeString(markerIndex), true);
 
                                                             if (lineStyleIndex >= 0)
