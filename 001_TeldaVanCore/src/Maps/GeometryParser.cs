@@ -199,7 +199,7 @@ namespace TeldaVan.Core.Maps
             {
                 SkipChar('(');
                 // Child geometries are separated by commas. The loop stops at ')' without
-                // consuming it, so the closing bracket of the collection stays in the input.
+                // consuming it, and the closing bracket of the collection is skipped after it.
                 while (true)
                 {
                     if (IsError)
@@ -210,6 +210,7 @@ namespace TeldaVan.Core.Maps
                         break;
                     SkipChar(',');
                 }
+                SkipChar(')');
                 return geom;
             }
             JumpWhite();
