@@ -63,7 +63,7 @@ namespace TeldaVan.Core.Maps
         public string SourceColumn
         {
             get { return _sourceColumn; }
-            set { _sourceColumn = value; NotifyChanged("SourceColumn"); Layer.ChangedThis(); }
+            set { _sourceColumn = value; _sourceColumnIndex = null; NotifyChanged("SourceColumn"); Layer.ChangedThis(); }
         }
 
 		#region I/O
@@ -82,7 +82,7 @@ namespace TeldaVan.Core.Maps
         #region Color generation
 
 		/// <summary>
-		/// The column ordinal is cached after the first row and reset only by ChangedDb, so all
+		/// The column ordinal is cached after the first row and reset by ChangedDb or a new SourceColumn, so all
 		/// rows must share one column layout.
 		/// </summary>
 		int? _sourceColumnIndex;
