@@ -170,7 +170,7 @@ namespace TeldaVan.Core.Maps
             }
         }
 
-        private string _dateFormat = "yyyy-MM-dd hh:mm:ss";
+        private string _dateFormat = "yyyy-MM-dd HH:mm:ss";
         [XmlElem]
         public string DateFormat
         {
