@@ -262,6 +262,8 @@ namespace TeldaVan.Core.Maps
             layer.Name = "Layer " + (Layers.Count + 1);
             Layers.Add(layer);
             CurrentLayer = layer;
+            Modify();
+            ChangedMap();
         }
 
         /// <summary>
