@@ -198,8 +198,8 @@ namespace TeldaVan.Core.Maps
         public override void Close()
         {
             base.Close();
-            _dataModel.Close();
-            _shapeFileModel.Close();
+            _dataModel?.Close();
+            _shapeFileModel?.Close();
         }
 
         public override DocumentConnectionMode ConnectionMode
