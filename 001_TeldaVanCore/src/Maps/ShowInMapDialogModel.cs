@@ -56,12 +56,13 @@ namespace TeldaVan.Core.Maps
                 {
                     if (LayerType == layer.LayerType)
                     {
-                        ExistingLayers.Add(new ShowInMapTargetLayerItem { Document = doc, Layer = layer });
+                        var layerItem = new ShowInMapTargetLayerItem { Document = doc, Layer = layer };
+                        ExistingLayers.Add(layerItem);
                         // Matching the preselected layer switches the default mode from NewMap to
                         // replacing that layer.
                         if (preselectedLayer == layer)
                         {
-                            SelectedLayer = new ShowInMapTargetLayerItem { Document = doc, Layer = layer };
+                            SelectedLayer = layerItem;
                             Mode = ShowInMapMode.ReplaceLayer;
                         }
                     }
