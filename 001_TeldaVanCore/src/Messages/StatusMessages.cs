@@ -5,7 +5,7 @@ namespace TeldaVan.Core.Messages
     /// </summary>
     public class UnpackServerConnection
     {
-        ProjectItems.ServerProjectItem Item;
+        public ProjectItems.ServerProjectItem Item;
         public UnpackServerConnection(ProjectItems.ServerProjectItem item)
         {
             Item = item;

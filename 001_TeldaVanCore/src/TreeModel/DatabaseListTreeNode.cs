@@ -57,6 +57,7 @@ namespace TeldaVan.Core.TreeModel
 
 		async void HandleUnpackServerConnection(UnpackServerConnection obj)
 		{
+			if (obj.Item != Server.Connection) return;
 			await RefreshDatabases();
 			IsExpanded = true;
 		}
