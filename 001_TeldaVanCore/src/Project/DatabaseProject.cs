@@ -799,15 +799,15 @@ namespace TeldaVan.Core.Project
 
         /// <summary>
         /// FileName is set first so that ProjectFolder and the mutex refer to the new location. Any
-        /// existing folder at that target is deleted with all its contents before the items are
-        /// written there again.
+        /// existing folder at that target, other than the project's current folder, is deleted with
+        /// all its contents before the items are written there again.
         /// </summary>
         public void SaveAs(string fileName)
         {
-            
+            string oldFolder = FileName != null ? ProjectFolder : null;
             FileName = fileName;
 
-            if (Directory.Exists(ProjectFolder))
+            if (Directory.Exists(ProjectFolder) && (oldFolder == null || !string.Equals(Path.GetFullPath(oldFolder), Path.GetFullPath(ProjectFolder), StringComparison.OrdinalIgnoreCase)))
                 Directory.Delete(ProjectFolder, true);
 
 
@@ -821,6 +821,7 @@ namespace TeldaVan.Core.Project
                 item.Save();
             }
 
+            SaveRecentDatabaseList();
             KeyValueCache.SaveFile();
         }
 
