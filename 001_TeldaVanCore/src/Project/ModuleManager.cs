@@ -62,7 +62,8 @@ namespace TeldaVan.Core.Project
 
 		public async void RegisterModulesAsync()
 		{
-			await Task.Run(() => DoRegisterModules());
+			await Task.Yield();
+			DoRegisterModules();
 			AfterRegisterModules();
 		}
 
