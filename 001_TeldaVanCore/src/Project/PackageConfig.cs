@@ -71,15 +71,26 @@ namespace TeldaVan.Core.Project
         {
             get
             {
-                return Path.Combine(Directories.PackagesDirectory, UniqueName);
+                return PackagePath(UniqueName);
             }
+        }
+
+        private string PackagePath(string name)
+        {
+            var baseDir = Path.GetFullPath(Directories.PackagesDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var path = Path.GetFullPath(Path.Combine(baseDir, name));
+            if (path.Length <= baseDir.Length || !path.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new InvalidOperationException("Invalid package name: " + name);
+            }
+            return path;
         }
 
         public string ZipDataFile
         {
             get
             {
-                return Path.Combine(Directories.PackagesDirectory, UniqueName+".zip");
+                return PackagePath(UniqueName + ".zip");
             }
         }
 
@@ -87,7 +98,7 @@ namespace TeldaVan.Core.Project
         {
             get
             {
-                return Path.Combine(Directories.PackagesDirectory, UniqueName + ".xml");
+                return PackagePath(UniqueName + ".xml");
             }
         }
 
@@ -126,6 +137,12 @@ namespace TeldaVan.Core.Project
                     {
                         continue;
                     }
+                    if (e.IsDirectory)
+                    {
+                        Directory.CreateDirectory(path);
+                        continue;
+                    }
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
                     using (var stream = e.OpenReader())
                     {
                         using (var fsout = File.OpenWrite(path))
