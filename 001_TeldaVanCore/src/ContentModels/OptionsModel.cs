@@ -31,9 +31,12 @@ namespace TeldaVan.Core.ContentModels
         public OptionsModel()
         {
             Packages = new ObservableCollection<PackageConfigModel>();
-            foreach(var package in PackageManager.Instance.Packages)
+            lock (PackageManager.Instance.Packages)
             {
-                Packages.Add(new PackageConfigModel(package, this));
+                foreach(var package in PackageManager.Instance.Packages)
+                {
+                    Packages.Add(new PackageConfigModel(package, this));
+                }
             }
             AddPackageCommand = new RelayCommand(p => AddPackage());
 

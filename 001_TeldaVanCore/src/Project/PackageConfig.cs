@@ -193,7 +193,10 @@ namespace TeldaVan.Core.Project
             {
                 File.Delete(XmlConfigFile);
             }
-            PackageManager.Instance.Packages.Remove(this);
+            lock (PackageManager.Instance.Packages)
+            {
+                PackageManager.Instance.Packages.Remove(this);
+            }
         }
 
         public void UpgradeIfNeeded()

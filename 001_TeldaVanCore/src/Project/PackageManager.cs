@@ -62,7 +62,12 @@ namespace TeldaVan.Core.Project
                 }
             }
             
-            foreach (PackageConfig pkg in Packages)
+            List<PackageConfig> packages;
+            lock (Packages)
+            {
+                packages = Packages.ToList();
+            }
+            foreach (PackageConfig pkg in packages)
             {
                 pkg.UpgradeIfNeeded();
             }
@@ -70,7 +75,10 @@ namespace TeldaVan.Core.Project
 
         public bool IsPackage(string url)
         {
-            return Packages.Any(x => x.PackageUrl == url);
+            lock (Packages)
+            {
+                return Packages.Any(x => x.PackageUrl == url);
+            }
         }
 
         public void Load()
@@ -100,7 +108,10 @@ namespace TeldaVan.Core.Project
 
             PackageConfig pkg = new PackageConfig();
             pkg.Download(url);
-            Packages.Add(pkg);
+            lock (Packages)
+            {
+                Packages.Add(pkg);
+            }
             return pkg;
         }
 
@@ -115,11 +126,14 @@ namespace TeldaVan.Core.Project
 
         public void GetItems<T>(Dictionary<string, T> dct) where T : ProjectItemBase
         {
-            foreach (PackageConfig pkg in Packages)
+            lock (Packages)
             {
-                if (pkg.IsEnabled)
+                foreach (PackageConfig pkg in Packages)
                 {
-                    pkg.Project.GetOwnItems<T>(dct);
+                    if (pkg.IsEnabled)
+                    {
+                        pkg.Project.GetOwnItems<T>(dct);
+                    }
                 }
             }
         }
