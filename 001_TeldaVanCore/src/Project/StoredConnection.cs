@@ -113,9 +113,9 @@ namespace TeldaVan.Core.Project
 
         public static bool IsIntegratedSecurity(string connectionString)
         {
-            // Only the exact value SSPI, ignoring case, counts as integrated security. "True" or
-            // "yes" in a typed string are read as SQL login.
-            return (ExtractConnectionStringValue(connectionString, "Integrated Security") ?? "").ToUpper() == "SSPI";
+            // The values SSPI, true and yes, ignoring case, count as integrated security.
+            var value = (ExtractConnectionStringValue(connectionString, "Integrated Security") ?? "").Trim().ToUpper();
+            return value == "SSPI" || value == "TRUE" || value == "YES";
         }
 
         [XmlElem]
@@ -322,9 +322,11 @@ namespace TeldaVan.Core.Project
                         _database = Database;
                         _server = Server;
                         _login = Login;
-                        // In typed mode Password comes straight from the string, so a masked
-                        // "******" from an earlier switch is copied back as the password text.
-                        _password = Password;
+                        // In typed mode Password comes straight from the string; a masked
+                        // "******" from an earlier switch keeps the stored password.
+                        var typedPassword = Password;
+                        if (typedPassword != "******")
+                            _password = typedPassword;
                         _integratedSecurity = IntegratedSecurity;
                     }
                 }
