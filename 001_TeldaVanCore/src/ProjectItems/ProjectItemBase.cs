@@ -77,13 +77,13 @@ namespace TeldaVan.Core.ProjectItems
             var oldFile = FullPath;
             // The old key must be removed before the rename because the key derives from Name;
             // reversing this order leaves a stale entry.
-            Project.Items.Remove(NameLower);
+            if (NameLower != null)
+                Project.Items.Remove(NameLower);
             this.Name = name;
             Project.Items[NameLower] = this;
 
-            // The old and new paths must both be non-null here; renaming an unnamed item to a real
-            // name passes a null old path.
-            if (FullPath != null)
+            // An unnamed item has no old path, so there is no file to move.
+            if (oldFile != null && FullPath != null)
             {
                 RenameProjectItemFile(oldFile, FullPath);
             }
