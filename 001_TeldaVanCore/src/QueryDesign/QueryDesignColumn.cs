@@ -472,7 +472,7 @@ namespace TeldaVan.Core.QueryDesign
         #region Name getters
 
 
-        public string FullDesignerName => Table.NameOrAlias + "." + ColumnName;
+        public string FullDesignerName => Table == null ? (ColumnNameOrExpression ?? "") : Table.NameOrAlias + "." + ColumnName;
         public string FullSqlName => Table.FullSqlName + "." + QueryDesignViewModel.QuoteIdent(ColumnName);
 
         public override string ToString()
