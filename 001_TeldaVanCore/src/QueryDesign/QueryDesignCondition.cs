@@ -178,7 +178,21 @@ namespace TeldaVan.Core.QueryDesign
         {
             // Only the operator and the three expressions are copied. MultiMode and IsEnabled of
             // this node are kept, and any MultiMode or IsEnabled of the child being packed is
-            // lost.
+            // lost. A child that is itself a group hands its children and MultiMode up instead.
+            var packed = Conditions[0];
+            if (packed.IsCompoud)
+            {
+                var moved = packed.Conditions.ToList();
+                Conditions.Clear();
+                MultiMode = packed.MultiMode;
+                foreach (var m in moved)
+                {
+                    m.Parent = this;
+                    Conditions.Add(m);
+                }
+                Model.ChangedSql();
+                return;
+            }
             AssignFrom(Conditions[0]);
             // The child is read before Clear; reversing these steps would make Conditions[0]
             // throw.
