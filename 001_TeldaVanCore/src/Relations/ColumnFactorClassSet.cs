@@ -119,6 +119,8 @@ namespace TeldaVan.Core.Relations
 				if (ColumnToClass.ContainsKey(fkcolObj))
 				{
 					var fkeyCls = ColumnToClass[fkcolObj];
+					if (fkeyCls == pkeyCls)
+						return;
 
 					Classes.Remove(fkeyCls);
 					foreach (var c in fkeyCls.Columns)
