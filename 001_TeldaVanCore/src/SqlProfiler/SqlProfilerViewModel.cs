@@ -185,11 +185,16 @@ namespace TeldaVan.Core.SqlProfiler
 			// The CanExecute guard makes this a no-op when nothing runs, so Close can call it
 			// unconditionally.
 			if (!StopCommand.CanExecute(null)) return;
+			var previousStatus = _status;
 			_status = ProfilerStatus.ChangingStatus;
 			NotifyChangedStatus();
 			PushWaitMessage("Stopping profiler");
 			try {
 				await Task.Run(() => DoStop());
+			} catch (Exception ex) {
+				_log.Error("Error stopping profiler", ex);
+				Dialog.Error($"Error stopping profiler: {ex.Message}");
+				_status = previousStatus;
 			} finally {
 				ClearWaitMessage();
 			}
@@ -221,12 +226,17 @@ namespace TeldaVan.Core.SqlProfiler
 		private async void Pause()
 		{
 			if (!PauseCommand.CanExecute(null)) return;
+			var previousStatus = _status;
 			_status = ProfilerStatus.ChangingStatus;
 			OnlineTraceModel.Clear();
 			PushWaitMessage("Pausing profiler");
 			NotifyChangedStatus();
 			try {
 				await Task.Run(() => DoPause());
+			} catch (Exception ex) {
+				_log.Error("Error pausing profiler", ex);
+				Dialog.Error($"Error pausing profiler: {ex.Message}");
+				_status = previousStatus;
 			} finally {
 				ClearWaitMessage();
 			}
