@@ -214,10 +214,10 @@ namespace TeldaVan.Core.TableEditor
 				var colInfo = TableEditor.Columns.FirstOrDefault(x => String.Compare(x.Name, col.Column, StringComparison.OrdinalIgnoreCase) == 0);
 				if (colInfo != null)
 				{
-					// This needs RefTableInfo, so a row with a matching local column throws when
-					// the referenced table cannot be found.
-					var refInfo = RefTableInfo.Columns.FirstOrDefault(x => String.Compare(x.Name, col.RefColumn, StringComparison.OrdinalIgnoreCase) == 0);
-					var refCol = ret.RefTable.FindOrCreateColumn(refInfo);
+					// The referenced column is looked up in RefTableInfo; when it is not found there (e.g. a
+					// new table), a column of that name is made in the referenced table.
+					var refInfo = RefTableInfo?.Columns.FirstOrDefault(x => String.Compare(x.Name, col.RefColumn, StringComparison.OrdinalIgnoreCase) == 0);
+					var refCol = ret.RefTable.FindOrCreateColumn(refInfo ?? new ColumnInfo(ret.RefTable) { Name = col.RefColumn });
 					ret.Columns.Add(new ColumnReference()
 					{
 						RefColumn = colInfo._lastGeneratedColumn,
