@@ -125,7 +125,8 @@ namespace TeldaVan.Core.TableEditor
             base.AfterDeserializeFromXml();
             // Restored documents keep only the table name; the structure is looked up again from
             // the current database model and cloned, as in the constructor.
-            _table = RelatedStructure.FindTable(_loadedTableName).CloneTable(null);
+            var table = RelatedStructure.FindTable(_loadedTableName);
+            _table = table != null ? table.CloneTable(null) : null;
             FillFromTable();
         }
 
