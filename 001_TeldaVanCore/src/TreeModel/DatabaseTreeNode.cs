@@ -243,10 +243,10 @@ namespace TeldaVan.Core.TreeModel
 		{
 			if (Dialog.Confirm(string.Format("Really DELETE database {0} with all containing data?", Database)))
 			{
-				// Removes the database from the project before dropping it, so the project does
-				// not keep a database that no longer exists.
-				if (RemoveFromProjectEnabled()) DoRemoveFromProject();
+				// Removes the database from the project after dropping it, so a failed drop
+				// leaves it in the project.
 				await Task.Run(() => DoDropDatabase());
+				if (RemoveFromProjectEnabled()) DoRemoveFromProject();
 			}
 		}
 
@@ -286,12 +286,12 @@ namespace TeldaVan.Core.TreeModel
 
 		static void DoRecreateDatabase(object[] objs)
 		{
-			// Uses the first node's server connection for all databases, so every selected node is
-			// assumed to be on that server.
-			using (var sqlConnection = new SqlConnection(((DatabaseTreeNode)objs[0]).Server.ServerAppObject.ConnectionString))
+			// Groups the selected nodes by server and uses each server's own connection.
+			foreach (var group in objs.Cast<DatabaseTreeNode>().GroupBy(n => n.Server))
+			using (var sqlConnection = new SqlConnection(group.Key.ServerAppObject.ConnectionString))
 			{
 				sqlConnection.Open();
-				foreach (DatabaseTreeNode node in objs)
+				foreach (DatabaseTreeNode node in group)
 				{
 					using (var sqlCommand = sqlConnection.CreateCommand())
 					{
