@@ -114,6 +114,7 @@ namespace TeldaVan.Core.Widgets.UserWidgets
 			set
 			{
 				Widget.WidgetType = value;
+				Modify();
 				NotifyChanged("WidgetType");
 				// Changing the type refreshes the preview at once.
 				RefreshPreview();
