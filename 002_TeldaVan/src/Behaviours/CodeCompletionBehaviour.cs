@@ -90,8 +90,9 @@ namespace TeldaVan.Behaviours
 
         async void InvalidateCompletion()
         {
-            // Skips a new analysis while one is flagged as running; the flag is cleared in the
-            // finally block, so an exception in the analysis cannot leave completion stuck.
+            // Skips a new analysis while one is flagged as running; the running one analyses again
+            // when the text changed meanwhile. The flag is cleared in the finally block, so an
+            // exception in the analysis cannot leave completion stuck.
             if (_analysing)
                 return;
 
@@ -102,10 +103,15 @@ namespace TeldaVan.Behaviours
 
             try
             {
+                _analysing = true;
                 // Captures the text on the UI thread, because the document must not be read from
                 // the worker thread that AnalyseLastText runs on.
-                _lastText = _editor.Document.Text;
-                await Task.Run(() => AnalyseLastText());
+                do
+                {
+                    _lastText = _editor.Document.Text;
+                    await Task.Run(() => AnalyseLastText());
+                }
+                while (_lastText != _editor.Document.Text);
             }
             finally
             {
