@@ -25,23 +25,60 @@ namespace TeldaVan.Behaviours
         }
 
         /// <summary>
-        /// Handlers are added on every call and never removed, so setting the text again subscribes
-        /// again; it must only be applied to a ComboBox or the cast throws.
+        /// Handlers are attached once per ComboBox and the text observer is released while it is
+        /// unloaded; it must only be applied to a ComboBox or the cast throws.
         /// </summary>
         public static void SetWatermarkText(DependencyObject obj, string value)
         {
             var combo = (ComboBox)obj;
-            combo.SelectionChanged += (sender, _) => RefreshWatermarkText((ComboBox)sender);
-            combo.IsKeyboardFocusWithinChanged += (sender, _) => RefreshWatermarkText((ComboBox)sender);
+            combo.SelectionChanged -= ComboSelectionChanged;
+            combo.SelectionChanged += ComboSelectionChanged;
+            combo.IsKeyboardFocusWithinChanged -= ComboFocusChanged;
+            combo.IsKeyboardFocusWithinChanged += ComboFocusChanged;
+            combo.Loaded -= ComboLoaded;
+            combo.Loaded += ComboLoaded;
+            combo.Unloaded -= ComboUnloaded;
+            combo.Unloaded += ComboUnloaded;
             // ComboBox raises no event for Text changes, so the property descriptor is used to
             // observe them.
             DependencyPropertyDescriptor dpd = DependencyPropertyDescriptor.FromProperty(ComboBox.TextProperty, typeof(ComboBox));
             if (dpd != null)
             {
+                dpd.RemoveValueChanged(combo, ComboTextChanged);
                 dpd.AddValueChanged(combo, ComboTextChanged);
             }
             obj.SetValue(WatermarkTextProperty, value);
             RefreshWatermarkText(combo);
+        }
+
+        static void ComboSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            RefreshWatermarkText((ComboBox)sender);
+        }
+
+        static void ComboFocusChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            RefreshWatermarkText((ComboBox)sender);
+        }
+
+        static void ComboLoaded(object sender, RoutedEventArgs e)
+        {
+            DependencyPropertyDescriptor dpd = DependencyPropertyDescriptor.FromProperty(ComboBox.TextProperty, typeof(ComboBox));
+            if (dpd != null)
+            {
+                dpd.RemoveValueChanged(sender, ComboTextChanged);
+                dpd.AddValueChanged(sender, ComboTextChanged);
+            }
+            RefreshWatermarkText((ComboBox)sender);
+        }
+
+        static void ComboUnloaded(object sender, RoutedEventArgs e)
+        {
+            DependencyPropertyDescriptor dpd = DependencyPropertyDescriptor.FromProperty(ComboBox.TextProperty, typeof(ComboBox));
+            if (dpd != null)
+            {
+                dpd.RemoveValueChanged(sender, ComboTextChanged);
+            }
         }
 
         static void ComboTextChanged(object sender, EventArgs e)
