@@ -181,7 +181,7 @@ namespace TeldaVan.Behaviours
                     var path = new Binding
                     {
                         Source = ci.Item,
-                        Path = new PropertyPath(string.Format("Cells[{0}].{1}", ci.Column.DisplayIndex, binding.Path.Path))
+                        Path = new PropertyPath(string.Format("Cells[{0}].{1}", dataGridControl.Columns.IndexOf(ci.Column), binding.Path.Path))
                     };
 
                     iterCells[ci.Column.DisplayIndex - minCi] = EvalBinding(path).SafeToString();
