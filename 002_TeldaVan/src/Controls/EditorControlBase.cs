@@ -42,7 +42,7 @@ namespace TeldaVan.Controls
 
 		/// <summary>
 		/// Finds the 1-based first and last lines the selection covers. The last line is dropped
-		/// when the selection ends at or past its text end, or after only whitespace on it.
+		/// when the selection ends past its text end, or after only whitespace on it.
 		/// Example: a selection from line 2 column 0 to line 4 column 0 gives lines 2..3. The
 		/// result always has at least the start line.
 		/// </summary>
@@ -56,7 +56,7 @@ namespace TeldaVan.Controls
 			var str = Editor.Document.GetText(lastLine);
 			var pos = endOffset - lastLine.Offset;
 			if (
-				pos >= str.Length ||
+				pos > str.Length ||
 				string.IsNullOrWhiteSpace(str.Substring(0, pos))
 			)
 				endLine--;
