@@ -86,6 +86,7 @@ namespace TeldaVan.Controls
                 TextBox tbx = (sender as ComboBox).GetVisualChild<TextBox>();
                 tbx.Text = _pressText;
                 tbx.SelectionStart = _pressText.Length;
+                _pressText = null;
             }
         }
 
@@ -101,11 +102,12 @@ namespace TeldaVan.Controls
         /// </summary>
         private void grid_textInput(object sender, TextCompositionEventArgs e)
         {
-            if (gridColumns.CurrentColumn == colDataType ||
-                gridColumns.CurrentColumn == colLength)
+            if ((gridColumns.CurrentColumn == colDataType ||
+                gridColumns.CurrentColumn == colLength) && e.OriginalSource is DataGridCell)
             {
                 _pressText = e.Text;
-                gridColumns.BeginEdit();
+                if (!gridColumns.BeginEdit())
+                    _pressText = null;
             }
         }
 
