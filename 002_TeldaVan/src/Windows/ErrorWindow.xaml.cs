@@ -56,6 +56,7 @@ namespace TeldaVan.Windows
             // never sends.
             this.AllowSend = false;
             tbxError.Text = message;
+            this._detail = detail;
             tbxDetail.Text = detail;
         }
 
