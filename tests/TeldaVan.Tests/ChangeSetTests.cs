@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using DbShell.Driver.Common.CommonDataLayer;
 using DbShell.Driver.Common.Structure;
@@ -149,6 +150,36 @@ namespace TeldaVan.Tests
             Assert.True(compiled.Updates[0].EvalCondition(bob));
         }
     
+        // J6 key rule: a number key whose text depends on the culture still addresses its own row
+        [Fact]
+        public void NumberKeyIsMatchedWhateverTheCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var db = CreateDb("CREATE TABLE Price (Amount REAL PRIMARY KEY, Label TEXT);INSERT INTO Price VALUES (1.5, 'x'), (2.5, 'x');");
+                var price = db.Structure.FindTableLike(null, "Price");
+                var model = new ChangeSetClientModel();
+                var compiled = new ChangeSetCompiledModel(model);
+                compiled.Recompile(Display(price, db).GetColumnInfos(), db.Structure, db.DatabaseFactory);
+                compiled.UpdateValue(new CdlRow(new CdlTable(price), new object[] { 1.5, "x" }), 1, "y");
+
+                var sw = new StringWriter();
+                model.ChangeSet.DumpSql(db.CreateDumper(sw), db.Structure);
+                using (var conn = db.OpenConnection())
+                using (var runner = new DbCommandsRunner(conn, sw.ToString()))
+                {
+                    runner.Run();
+                }
+                Assert.Equal("y", Scalar(db, "SELECT Label FROM Price WHERE Amount = 1.5"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
         // J6 key rule: a key value that looks like filter syntax (quotes, lists, ranges, NULL) still addresses only its own row
         [Theory]
         [InlineData("say \"hi\"")]

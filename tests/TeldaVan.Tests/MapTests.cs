@@ -43,10 +43,31 @@ namespace TeldaVan.Tests
             Assert.Equal("area", polygon.Points[0].GetValue("Name"));
         }
 
+        // A NULL Type or Marker takes the default instead of failing the whole map
+        [Fact]
+        public void NullTypeOrMarkerTakesTheDefault()
+        {
+            var rows = new DataTable();
+            rows.Columns.Add("Type");
+            rows.Columns.Add("Marker");
+            rows.Columns.Add("Latitude", typeof(double));
+            rows.Columns.Add("Longitude", typeof(double));
+            rows.Rows.Add(null, null, 50.0, 14.0);
+            var ds = new DataSet();
+            ds.Tables.Add(rows);
+
+            var model = GeoObjectBuilder.CreateModel(new DataReaderAdapter(ds.CreateDataReader(), false));
+
+            var points = model.Objects.Single();
+            Assert.Equal(GeoObjectType.Points, points.GeoType);
+            Assert.Equal(MarkerType.Square, points.Marker);
+        }
+
         [Theory]
         [InlineData("POLYGON((1 2, 3 4, 5 6, 1 2), (7 8, 9 10, 7 8))", 2, 2.0)]
         [InlineData("MULTIPOINT((1 2), (3 4))", 2, 2.0)]
         [InlineData("GEOMETRYCOLLECTION(POINT(-1.5 2.5), LINESTRING(3 4, 5 6))", 2, 2.5)]
+        [InlineData("GEOMETRYCOLLECTION(GEOMETRYCOLLECTION(POINT(1 2)), POINT(3 4))", 2, 2.0)]
         [InlineData("POINT Z (1 2 3)", 1, 2.0)]
         [InlineData("point empty", 0, 0.0)]
         public void WktIsParsedIntoObjects(string wkt, int count, double firstLatitude)

@@ -65,6 +65,40 @@ namespace TeldaVan.Tests
         }
 
         [Fact]
+        public void SaveAsToTheSameFileKeepsTheProjectFolderFiles()
+        {
+            var file = NewProjectFile();
+            using (var project = DatabaseProject.Create(file))
+            {
+                var ws = new WorkspaceProjectItem(project) { Name = "a.wspace" };
+                project.AddProjectItem(ws);
+                File.WriteAllText(ws.LayoutFileName, "<Layout />");
+                File.WriteAllText(Path.Combine(project.AutoSaveFolder, "lost.sql"), "select 3");
+                project.SaveAs(file);
+                Assert.True(File.Exists(ws.FullPath));
+                Assert.True(File.Exists(ws.LayoutFileName));
+                Assert.True(File.Exists(Path.Combine(project.AutoSaveFolder, "lost.sql")));
+            }
+        }
+
+        // J2 typed connection string: a round trip through typed mode keeps the login
+        [Fact]
+        public void TypedConnectionStringRoundTripKeepsTheLogin()
+        {
+            var windows = new StoredConnection { IntegratedSecurity = false, Server = "srv", Login = "sa", Password = "pw" };
+            windows.SpecifyConnectionString = true;
+            windows.ConnectionString = "Data Source=srv;Integrated Security=true";
+            windows.SpecifyConnectionString = false;
+            Assert.True(windows.IntegratedSecurity);
+
+            var sql = new StoredConnection { IntegratedSecurity = false, Server = "srv", Login = "sa", Password = "secret" };
+            sql.SpecifyConnectionString = true;
+            sql.SpecifyConnectionString = false;
+            Assert.Equal("secret", sql.Password);
+            Assert.Contains("Password=secret", sql.FullConnectionString);
+        }
+
+        [Fact]
         public void OnlyTheFirstInstanceRestoresAutosavedFiles()
         {
             var file = NewProjectFile();
