@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Data.SQLite;
 using System.Linq;
@@ -70,8 +71,9 @@ namespace TeldaVan.Tests
             }
         }
 
+        // The step's reload continues on the thread that chose the file, as on the WPF dispatcher.
         [Fact]
-        public async Task DataDuplicatorStepOpensAgainAndKeepsItsLookupColumnOnReload()
+        public void DataDuplicatorStepOpensAgainAndKeepsItsLookupColumnOnReload() => DispatcherContext.Run(async () =>
         {
             // J22: a data duplicator step on a chosen file saves and opens again with its tables' settings; choosing its file again keeps them.
             // The step's constructor builds its database chooser, which needs WPF here, so steps are made without it.
@@ -96,7 +98,7 @@ namespace TeldaVan.Tests
             Assert.Equal("code", loaded.Tables.Single().LookupColumn);
             await Reload(step, 1, () => step.SelectedSqliteFile = db);
             Assert.Equal("code", step.Tables.Single().LookupColumn);
-        }
+        });
 
         static Task Reload(DataDuplicatorStep step, int count, Action action)
         {
@@ -104,6 +106,33 @@ namespace TeldaVan.Tests
             step.PropertyChanged += (s, e) => { if (e.PropertyName == "Tables" && Interlocked.Decrement(ref count) == 0) done.SetResult(); };
             action();
             return done.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        }
+
+        /// <summary>Runs posted continuations one at a time on the calling thread, as the WPF dispatcher does.</summary>
+        sealed class DispatcherContext : SynchronizationContext
+        {
+            readonly BlockingCollection<(SendOrPostCallback, object)> _queue = new BlockingCollection<(SendOrPostCallback, object)>();
+
+            public override void Post(SendOrPostCallback d, object state) => _queue.Add((d, state));
+
+            public static void Run(Func<Task> body)
+            {
+                var context = new DispatcherContext();
+                var previous = Current;
+                SetSynchronizationContext(context);
+                try
+                {
+                    var task = body();
+                    task.ContinueWith(_ => context._queue.CompleteAdding(), TaskScheduler.Default);
+                    foreach (var (d, state) in context._queue.GetConsumingEnumerable())
+                        d(state);
+                    task.GetAwaiter().GetResult();
+                }
+                finally
+                {
+                    SetSynchronizationContext(previous);
+                }
+            }
         }
     }
 }
