@@ -67,7 +67,7 @@ namespace TeldaVan.Core.AppObjects
 			return new PortableViewViewModel(this, GetDatabaseConnection());
 		}
 
-		[PopupMenu("Open data", MultiMode = MultipleMode.Sequencable, ImageName = "/Images/table_datasmall.png", Weight = -10)]
+		[PopupMenu("Open data", MultiMode = MultipleMode.Sequencable, ImageName = "/Images/table_datasmall.png", Weight = MenuWeights.OpenData)]
 		public void OpenDataMenu()
 		{
 			OpenData(null);

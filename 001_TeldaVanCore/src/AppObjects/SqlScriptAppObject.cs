@@ -74,10 +74,7 @@ namespace TeldaVan.Core.AppObjects
 
 
 
-		/// <summary>
-		/// Weight -9 matches MenuWeights.Edit1 and sorts after Open Data (-10) within group "1".
-		/// </summary>
-		[PopupMenu("Open SQL", MultiMode = MultipleMode.Sequencable, ImageName = "/Images/editsmall.png", GroupName = "1", Weight = -9)]
+		[PopupMenu("Open SQL", MultiMode = MultipleMode.Sequencable, ImageName = "/Images/editsmall.png", GroupName = "1", Weight = MenuWeights.Edit1)]
 		public void OpenSql()
 		{
 			// Opens against whichever single database is current at click time, which may be null
@@ -91,12 +88,12 @@ namespace TeldaVan.Core.AppObjects
 			// Shown only when both the license feature and the script's editor type allow it.
 			return Licensing.HasFeature(Features.RelatedDataSync) && _editorType == EditorInfoType.RelatedDataSync;
 		}
-		[PopupMenu("Edit data sync...", MultiMode = MultipleMode.Sequencable, ImageName = "/Images/datasync_small.png", GroupName = "1", Weight = -9)]
+		[PopupMenu("Edit data sync...", MultiMode = MultipleMode.Sequencable, ImageName = "/Images/datasync_small.png", GroupName = "1", Weight = MenuWeights.Edit1)]
 		public void EditSyncDefinition()
 		{
 			MainWindowModel.Instance.OpenContentProjectItem(Item, new RelatedDataSync.RelatedDataSyncViewModel());
 		}
-		[PopupMenu("Open Data", MultiMode = MultipleMode.Sequencable, ImageName = "/Images/table_datasmall.png", Weight = -10, GroupName = "1")]
+		[PopupMenu("Open Data", MultiMode = MultipleMode.Sequencable, ImageName = "/Images/table_datasmall.png", Weight = MenuWeights.OpenData, GroupName = "1")]
 		public void OpenData()
 		{
 			// Only reachable usefully when IsValidPortableView is true; OpenDataEnabled gates the
@@ -128,7 +125,7 @@ namespace TeldaVan.Core.AppObjects
 			return IsValidPortableView;
 		}
 
-		[PopupMenu("Quick export", MultiMode = MultipleMode.NativeMulti, ImageName = "/Images/quick_export_small.png", Weight = -8, GroupName = "1")]
+		[PopupMenu("Quick export", MultiMode = MultipleMode.NativeMulti, ImageName = "/Images/quick_export_small.png", Weight = MenuWeights.ExportData, GroupName = "1")]
 		public void QuickExport(object[] objs)
 		{
 			// Same pattern as SaveToLocalStorage: this item's portable view exports every selected

@@ -92,7 +92,7 @@ namespace TeldaVan.Core.AppObjects
                 first = true;
             }
         }
-        [PopupMenu("Alter procedure...", MultiMode = MultipleMode.Sequencable, ImageName = "/Images/editsmall.png", GroupName = "1", Weight = -9)]
+        [PopupMenu("Alter procedure...", MultiMode = MultipleMode.Sequencable, ImageName = "/Images/editsmall.png", GroupName = "1", Weight = MenuWeights.Edit1)]
         public void ChangeDefinition()
         {
             OpenGeneratedSqlTemplate("ALTER");
@@ -105,7 +105,7 @@ namespace TeldaVan.Core.AppObjects
             return Project.Licensing.HasFeature("related_data_sync") && _rdsText != null;
         }
 
-        [PopupMenu("Edit data sync...", MultiMode = MultipleMode.Sequencable, ImageName = "/Images/datasync_small.png", GroupName = "1", Weight = -9)]
+        [PopupMenu("Edit data sync...", MultiMode = MultipleMode.Sequencable, ImageName = "/Images/datasync_small.png", GroupName = "1", Weight = MenuWeights.Edit1)]
         public void EditSyncDefinition()
         {
             MainWindowModel.Instance.NewRelatedDataSyncWindow(_rdsText, new RelatedDataSyncViewModel()

@@ -79,7 +79,7 @@ namespace TeldaVan.Core.AppObjects
             return vm;
         }
 
-        [PopupMenu("Open data", MultiMode = MultipleMode.Sequencable, ImageName = "/Images/table_datasmall.png", GroupName = "1", Weight = -10, IsDefault = true)]
+        [PopupMenu("Open data", MultiMode = MultipleMode.Sequencable, ImageName = "/Images/table_datasmall.png", GroupName = "1", Weight = MenuWeights.OpenData, IsDefault = true)]
         public void OpenDataMenu()
         {
             OpenData(null);
@@ -310,7 +310,7 @@ namespace TeldaVan.Core.AppObjects
             return !IsOnLinkedServer;
         }
 
-        [PopupMenu("Design table", MultiMode = MultipleMode.Sequencable, ImageName = "/Images/table_edit_small.png", GroupName = "1", Weight = -9)]
+        [PopupMenu("Design table", MultiMode = MultipleMode.Sequencable, ImageName = "/Images/table_edit_small.png", GroupName = "1", Weight = MenuWeights.Edit1)]
         public void DesignTable()
         {
             var model = new TableEditorViewModel(Table);

@@ -163,7 +163,7 @@ namespace TeldaVan.Core.AppObjects
             Dialog.GenerateSqlFromData(model);
         }
 
-        [PopupMenu("Export wizard", MultiMode = MultipleMode.NativeMulti, ImageName = "/Images/exportsmall.png", GroupName = "1", Weight = -8)]
+        [PopupMenu("Export wizard", MultiMode = MultipleMode.NativeMulti, ImageName = "/Images/exportsmall.png", GroupName = "1", Weight = MenuWeights.ExportData)]
         public void ExportWizard(object[] xobjs)
         {
             DoExportWizard(xobjs, null);
@@ -192,7 +192,7 @@ namespace TeldaVan.Core.AppObjects
         }
 
         [PopupMenu("Quick export", MultiMode = MultipleMode.NativeMulti, ImageName = "/Images/quick_export_small.png",
-            GroupName = "1", Weight = -8)]
+            GroupName = "1", Weight = MenuWeights.ExportData)]
         public void QuickExport(object[] objs)
         {
             // A single object gets its own name and key as defaults. For several, the "_NAME_"

@@ -66,7 +66,7 @@ namespace TeldaVan.Core.AppObjects
 		/// Weight -9 with group "1" orders this entry among the menu items; it opens the ALTER
 		/// template rather than running anything.
 		/// </summary>
-		[PopupMenu("Alter trigger...", MultiMode = MultipleMode.Sequencable, ImageName = "/Images/editsmall.png", GroupName = "1", Weight = -9)]
+		[PopupMenu("Alter trigger...", MultiMode = MultipleMode.Sequencable, ImageName = "/Images/editsmall.png", GroupName = "1", Weight = MenuWeights.Edit1)]
 		public void ChangeDefinition()
 		{
 			OpenGeneratedSqlTemplate("ALTER");

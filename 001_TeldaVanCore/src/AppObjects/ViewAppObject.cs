@@ -77,7 +77,7 @@ namespace TeldaVan.Core.AppObjects
 
 
 		[PopupMenu("Open data", MultiMode = MultipleMode.Sequencable,ImageName = "/Images/table_datasmall.png",
-			Weight = -10, GroupName = "1",IsDefault = true)]
+			Weight = MenuWeights.OpenData, GroupName = "1",IsDefault = true)]
 		public void OpenDataMenu()
 		{
 			OpenData();
@@ -144,7 +144,7 @@ namespace TeldaVan.Core.AppObjects
 		}
 
 		[PopupMenu("Alter view", MultiMode = MultipleMode.Sequencable,ImageName = "/Images/editsmall.png",
-			Weight = -9, GroupName = "1")]
+			Weight = MenuWeights.Edit1, GroupName = "1")]
 		public void ChangeDefinition()
 		{
 			OpenGeneratedSqlTemplate("ALTER");

@@ -435,8 +435,8 @@ namespace TeldaVan.Core.DialogModels
                     // when it reads the database.
                     fl.FillFromDatabase();
                 }
-                // Opens the editor on the flat mapping tab; related mode below uses tab 3.
-                model.Step.TabIndex = 4;
+                // Opens the editor on the flat mapping tab; related mode below opens the related one.
+                model.Step.TabIndex = RelatedDataSyncStep.TAB_FLAT_MAPPING;
             }
             else
             {
@@ -478,7 +478,7 @@ namespace TeldaVan.Core.DialogModels
                     }
 
                 }
-                model.Step.TabIndex = 3;
+                model.Step.TabIndex = RelatedDataSyncStep.TAB_RELATED_MAPPING;
             }
             model.Step.IsFlatSynchronization = IsFlatSynchronization;
 

@@ -102,7 +102,7 @@ namespace TeldaVan.Core.Jobs
         /// predefined; for example, after both are removed the list is {2, 3} and navigation starts
         /// at the mapping tab.
         /// </summary>
-        private List<int> _tabsToBeDefined = new List<int> { 0, 1, 2, 3 };
+        private List<int> _tabsToBeDefined = new List<int> { TAB_SOURCE, TAB_TARGET, TAB_MAPPING, TAB_SUMMARY };
 
         private int TabRelativeIndex
         {
@@ -118,13 +118,13 @@ namespace TeldaVan.Core.Jobs
         /// </summary>
         public void MarkDefinedSource()
         {
-            _tabsToBeDefined.Remove(0);
+            _tabsToBeDefined.Remove(TAB_SOURCE);
             this.TabIndex = _tabsToBeDefined.First();
         }
 
         public void MarkDefinedTarget()
         {
-            _tabsToBeDefined.Remove(1);
+            _tabsToBeDefined.Remove(TAB_TARGET);
             this.TabIndex = _tabsToBeDefined.First();
         }
 
@@ -139,7 +139,7 @@ namespace TeldaVan.Core.Jobs
         /// </summary>
         protected virtual int TabSummaryIndex
         {
-            get { return 3; }
+            get { return TAB_SUMMARY; }
         }
 
         private int _tabIndex;

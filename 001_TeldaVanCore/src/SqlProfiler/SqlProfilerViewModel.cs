@@ -423,16 +423,16 @@ namespace TeldaVan.Core.SqlProfiler
 		{
 			// The enum value is used directly as an index here, so only conditions 0 to 3 are
 			// valid. Any other value throws IndexOutOfRangeException.
-			int[] conds = { 0, 1, 2, 3 };
-			// A null value adds no filter. The second argument 0 is passed for every filter.
-			if (value != null) _trace.SetFilter(column, 0, conds[(int)condition], (long?)value);
+			int[] conds = { ComparisonOperators.Equal, ComparisonOperators.NotEqual, ComparisonOperators.GreaterThan, ComparisonOperators.LessThan };
+			// A null value adds no filter. Every filter is joined with AND.
+			if (value != null) _trace.SetFilter(column, LogicalOperators.AND, conds[(int)condition], (long?)value);
 		}
 
 		void SetStringFilter(string value, StringFilterCondition condition, int column)
 		{
-			// Null or empty text adds no filter. Like maps to 6, and every other condition maps to
-			// 7.
-			if (!String.IsNullOrEmpty(value)) _trace.SetFilter(column, 0, (condition == StringFilterCondition.Like ? 6 : 7), value);
+			// Null or empty text adds no filter. Like maps to Like, and every other condition maps to
+			// NotLike.
+			if (!String.IsNullOrEmpty(value)) _trace.SetFilter(column, LogicalOperators.AND, (condition == StringFilterCondition.Like ? ComparisonOperators.Like : ComparisonOperators.NotLike), value);
 		}
 
 		public override async void AddedToDocuments()

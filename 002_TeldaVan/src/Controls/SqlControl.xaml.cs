@@ -79,11 +79,11 @@ namespace TeldaVan.Controls
         {
             var model = (SqlViewModel)_bindedModel;
 
-            if (_autoSize && model.CurrentTabIndex == 0)
+            if (_autoSize && model.CurrentTabIndex == SqlViewModel.MessagesTabIndex)
             {
                 layGrid.RowDefinitions[1].Height = new GridLength(this.ActualHeight / 4);
             }
-            if (_autoSize && model.CurrentTabIndex == 1)
+            if (_autoSize && model.CurrentTabIndex == SqlViewModel.ResultsTabIndex)
             {
                 layGrid.RowDefinitions[1].Height = new GridLength(this.ActualHeight / 2);
             }
