@@ -112,9 +112,9 @@ namespace TeldaVan.Core
         }
         public Task<object> ExecuteScalar(string sql)
         {
-            return Task.Run<object>((Func<object>)(() => {
+            return Task.Run<object>(() => {
                 return DoExecuteScalar(sql);
-            }));
+            });
         }
 
         public override string ToString()

@@ -271,7 +271,7 @@ namespace TeldaVan.Core.AppObjects
                             var l = new List<string>();
                             // Every key column must be found in the grid; if any is missing, the
                             // lookup returns and leaves the fields unset.
-                            foreach (var colref in ((ColumnsConstraintInfo)table.Table.PrimaryKey).Columns)
+                            foreach (var colref in table.Table.PrimaryKey.Columns)
                             {
                                 var colobj = new TableColumnAppObject(colref.RefColumn);
                                 if (colobj.FactorClass==null)

@@ -75,8 +75,7 @@ namespace TeldaVan.Core.AppObjects
 
         public override TableDataViewModelBase CreateTableDataViewModel()
         {
-            var vm = new Core.ContentModels.TableViewModel(Table, DatabaseConnection.GetConnection(Connection));
-            return vm;
+            return new Core.ContentModels.TableViewModel(Table, DatabaseConnection.GetConnection(Connection));
         }
 
         [PopupMenu("Open data", MultiMode = MultipleMode.Sequencable, ImageName = "/Images/table_datasmall.png", GroupName = "1", Weight = MenuWeights.OpenData, IsDefault = true)]

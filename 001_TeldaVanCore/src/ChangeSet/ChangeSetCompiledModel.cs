@@ -265,7 +265,7 @@ namespace TeldaVan.Core.ChangeSet
             }
             // A null key value cannot build an equality condition, so rows with any null key part
             // are not editable.
-            return ((object[]) row.GetValuesByCols(key.Select(x => x.Index).ToArray())).All(x => x != null);
+            return row.GetValuesByCols(key.Select(x => x.Index).ToArray()).All(x => x != null);
         }
 
         #endregion Init
@@ -291,7 +291,7 @@ namespace TeldaVan.Core.ChangeSet
             }
             // keyValues follow the order of key, which FillConditions relies on to pair values
             // with column names.
-            var keyValues = (object[]) row.GetValuesByCols(key.Select(x => x.Index).ToArray());
+            var keyValues = row.GetValuesByCols(key.Select(x => x.Index).ToArray());
 
             // Reuses an existing update that already matches this row, so a second edit to the
             // same row adds a column instead of creating a duplicate item.
@@ -351,7 +351,7 @@ namespace TeldaVan.Core.ChangeSet
             {
                 return;
             }
-            var keyValues = (object[]) row.GetValuesByCols(key.Select(x => x.Index).ToArray());
+            var keyValues = row.GetValuesByCols(key.Select(x => x.Index).ToArray());
             var del = new ChangeSetDeleteItem
             {
                 TargetTable = tableName

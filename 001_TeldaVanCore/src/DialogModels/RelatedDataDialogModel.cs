@@ -317,10 +317,10 @@ namespace TeldaVan.Core.DialogModels
         {
             var tinfo = DatabaseConnection.CurrentStructure.FindTable(_cls.TableName);
             var objModel = new AppObjects.TableAppObject(tinfo);
-            var pkcol = new AppObjects.TableColumnAppObject (((ColumnsConstraintInfo)tinfo.PrimaryKey).Columns[0].RefColumn);
+            var pkcol = new AppObjects.TableColumnAppObject (tinfo.PrimaryKey.Columns[0].RefColumn);
             var tabfilter = new Dictionary<AppObjects.ColumnAppObject, string>();
             tabfilter[pkcol] = DbShell.Driver.Common.Utility.FilterParserTool.GetTrasformExpression(DbShell.Driver.Common.Utility.FilterLineTransformation.Equals,
-                _cls.AllInstances.Select(x => ((object[])x.Values)[_cls.SimplePkColIndex].ToString()).CreateDelimitedText("\n"));
+                _cls.AllInstances.Select(x => x.Values[_cls.SimplePkColIndex].ToString()).CreateDelimitedText("\n"));
             objModel.OpenData(tabfilter);
             // With fewer than two tables holding rows there is nothing more to browse, so the
             // dialog closes.

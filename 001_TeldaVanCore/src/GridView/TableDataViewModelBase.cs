@@ -534,8 +534,7 @@ namespace TeldaVan.Core.GridView
                 return null;
             if (keys.Length != 1)
                 return null;
-            var keyValue = row[keys[0]].SafeToString();
-            return keyValue;
+            return row[keys[0]].SafeToString();
         }
 
         /// <summary>

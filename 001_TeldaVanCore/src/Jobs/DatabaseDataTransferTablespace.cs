@@ -433,8 +433,7 @@ namespace TeldaVan.Core.Jobs
 
         public override DataTransferSource CreateSource(DataTransferMapping mapping)
         {
-            var ocn = new TableDataTransferSource(mapping, null, this);
-            return ocn;
+            return new TableDataTransferSource(mapping, null, this);
         }
 
         public override DataTransferSource CreateSource(string inputName)

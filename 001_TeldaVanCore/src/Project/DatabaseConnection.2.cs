@@ -618,8 +618,7 @@ namespace TeldaVan.Core.Project
 
 
 
-            // If closing documents is refused, the abort is requested, but the switch below still
-            // proceeds.
+            // If closing documents is refused, AbortSwitchConnection throws, so the switch stops here.
             if (!MainWindowModel.Instance.AllowCloseConnection(x => x.WillBeClosedOnConnectionSwitch))
             {
                 MainWindowModel.Instance.AbortSwitchConnection();

@@ -157,8 +157,7 @@ namespace TeldaVan.Core.Project
 
         public string DownloadConfig(string url)
         {
-            var xml = XmlTool.DownloadProperties(this, url);
-            return xml;
+            return XmlTool.DownloadProperties(this, url);
         }
 
         public void Download(string url)

@@ -405,7 +405,7 @@ namespace TeldaVan.Core.TableEditor
         {
             // Dumper capabilities always come from the SQL Server factory, whatever the document's
             // connection.
-            var caps = ((SqlServerDatabaseFactory)SqlServerDatabaseFactory.Instance).DumperCaps;
+            var caps = SqlServerDatabaseFactory.Instance.DumperCaps;
             DbDiffOptions opts = new DbDiffOptions();
             // The plan diffs the loaded table against a table rebuilt from the editors; with
             // _table null it describes creating the whole table.

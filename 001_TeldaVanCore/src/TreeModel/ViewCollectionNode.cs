@@ -72,8 +72,7 @@ namespace TeldaVan.Core.TreeModel
 		{
 			foreach (var obj in _collection)
 			{
-				AppObject obj2 = obj;
-				res.Add(new TreeNodeBase(Manager) { AppObject = obj2 });
+				res.Add(new TreeNodeBase(Manager) { AppObject = obj });
 			}
 		}
 	}

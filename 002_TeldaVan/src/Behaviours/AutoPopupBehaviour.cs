@@ -11,7 +11,7 @@ namespace TeldaVan.Behaviours
     {
         public static DependencyProperty AutoPopupMenuProperty = DependencyProperty.RegisterAttached(
             "AutoPopupMenu", typeof(bool), typeof(AutoPopupBehaviour),
-            new FrameworkPropertyMetadata((bool)false,
+            new FrameworkPropertyMetadata(false,
                 new PropertyChangedCallback(OnAutoPopupMenuChanged)));
 
         public static bool GetAutoPopupMenu(DependencyObject target)

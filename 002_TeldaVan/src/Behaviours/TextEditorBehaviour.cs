@@ -215,8 +215,7 @@ namespace TeldaVan.Behaviours
         {
             var dummy = new DummyDO();
             BindingOperations.SetBinding(dummy, DummyDO.ValueProperty, b);
-            var value = dummy.Value;
-            return value;
+            return dummy.Value;
         }
 	}
 }

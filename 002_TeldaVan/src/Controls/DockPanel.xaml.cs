@@ -26,7 +26,7 @@ namespace TeldaVan.Controls
 
         private void dockManager_DocumentClosed(object sender, Xceed.Wpf.AvalonDock.DocumentClosedEventArgs e)
         {
-            Model.ClosedDocument(((LayoutContent)e.Document).Content);
+            Model.ClosedDocument(e.Document.Content);
 
         }
 
@@ -36,7 +36,7 @@ namespace TeldaVan.Controls
         /// </summary>
         private void dockManager_DocumentClosing(object sender, Xceed.Wpf.AvalonDock.DocumentClosingEventArgs e)
         {
-            DocumentViewModel model = ((LayoutContent)e.Document).Content as DocumentViewModel;
+            DocumentViewModel model = e.Document.Content as DocumentViewModel;
             // Content that is not a DocumentViewModel closes with no prompts.
             if (model == null) //means it is a normal layout content
                 return;

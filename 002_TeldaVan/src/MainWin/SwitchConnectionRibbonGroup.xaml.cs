@@ -26,7 +26,7 @@ namespace TeldaVan.MainWin
             if (_contentLoaded)
                 return;
             _contentLoaded = true;
-            Uri resourceLocator = new Uri("/" + "TeldaVan".ToLower() + ";component/mainwin/switchconnectionribbongroup.xaml", UriKind.Relative);
+            Uri resourceLocator = new Uri("/teldavan;component/mainwin/switchconnectionribbongroup.xaml", UriKind.Relative);
             Application.LoadComponent(this, resourceLocator);
         }
     }
