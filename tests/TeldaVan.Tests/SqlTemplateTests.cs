@@ -43,6 +43,21 @@ namespace TeldaVan.Tests
             Assert.True(drop >= 0 && drop < trunc && trunc < add, truncate);
         }
 
+        // J10: a procedure's EXECUTE template passes each parameter, not commented out
+        [Fact]
+        public void ProcedureExecuteTemplatePassesItsParameters()
+        {
+            var proc = new StoredProcedureInfo(new DatabaseInfo()) { FullName = new NameWithSchema("dbo", "AddPet"), CreateSql = "CREATE PROCEDURE AddPet" };
+            proc.Parameters.Add(new ParameterInfo { Name = "@owner", DataType = "int" });
+            proc.Parameters.Add(new ParameterInfo { Name = "@name", DataType = "nvarchar(50)" });
+            var sw = new StringWriter();
+            var factory = SqlServerDatabaseFactory.Instance;
+            new StoredProcedureAppObject(proc).GeneratePredefinedSqlTemplate("EXECUTE", factory.CreateDumper(new SqlOutputStream(factory.CreateDialect(), sw, new SqlFormatProperties()), new SqlFormatProperties()));
+            var lines = sw.ToString().Split('\n').Select(x => x.Trim()).ToList();
+            Assert.Contains("@owner = 0 -- int", lines);
+            Assert.Contains(",@name = '' -- nvarchar(50)", lines);
+        }
+
         // J13: backup table naming (name_bak_yyyyMMdd_HHmmss in the source schema) and recognising backups by name
         [Theory]
         [InlineData("Orders_bak_20200305_140709", "Orders", true)]

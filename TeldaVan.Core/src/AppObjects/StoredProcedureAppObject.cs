@@ -85,7 +85,6 @@ namespace TeldaVan.Core.AppObjects
             foreach (var par in Programmable.Parameters)
             {
                 dmp.Put("&n");
-                dmp.Put("--");
                 if (first) dmp.Put(",");
                 dmp.Put("%s", par.Name);                
                 dmp.Put(" = %s -- %s", GetParameterDefaultValue(par), par.DataType);
