@@ -42,7 +42,7 @@ namespace TeldaVan.Core.Project
             DefaultList = new PackageList();
             try
             {
-                DefaultList.LoadFromUrl("http://www.packages-vendor.example/packages/default.xml");
+                DefaultList.LoadFromUrl("https://www.packages-vendor.example/packages/default.xml");
             }
             catch
             {
