@@ -76,6 +76,7 @@ System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 			if (task.IsCompleted)
 			{
 				MainWindowModel.Instance.DetailsModel.Widget = task.Result;
+				MainWindowModel.Instance.DetailsModel.LoadingWidgetTimestamp = null;
 				Messenger.Default.Send(new WidgetLoaded { Model = task.Result });
 			}
 			else
