@@ -311,7 +311,7 @@ namespace TeldaVan.Core.Maps
             else
             {
                 _writer.Write(@"
-                var newBound = polygonsLayer.getDataExtent();
+                var newBound = polygonsLayer.getDataExtent() || new OpenLayers.Bounds();
                 newBound.extend(linesLayer.getDataExtent());
                 newBound.extend(pointsLayer.getDataExtent());
                 map.zoomToExtent(newBound);");
