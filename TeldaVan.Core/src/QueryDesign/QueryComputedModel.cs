@@ -70,9 +70,9 @@ namespace TeldaVan.Core.QueryDesign
         }
         void AnalyseUnassignedReferences()
         {
-            // Filter-derived joins and links marked as logical separators both count as unassigned
-            // until a component claims them.
-            UnassignedReferences = new List<QueryComputedReference>(References.Values.Where(x => x.BasedOn == null || x.BasedOn.IsLogicalComponentSeparator));
+            // Filter-derived joins, links marked as logical separators and links that joined no
+            // table (such as the one closing a cycle) count as unassigned until a component claims them.
+            UnassignedReferences = new List<QueryComputedReference>(References.Values.Where(x => x.BasedOn == null || x.BasedOn.IsLogicalComponentSeparator || !Tables.Any(t => t.ParentReference == x)));
 
             foreach (var x in Components)            
                 x.TryAssignUnassignedReferences(UnassignedReferences);                

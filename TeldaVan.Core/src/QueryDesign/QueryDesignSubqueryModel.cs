@@ -867,7 +867,7 @@ namespace TeldaVan.Core.QueryDesign
                 if (col.ConditionType != QueryComputedColumnConditionType.Join && col.BasedOn.FilterAndJoinCondition != null)
                     cmd.AddAndCondition(CreateColumnCondition(col));
             }
-            // Join conditions not covered above (e.g. a second link closing a cycle)
+            // Join conditions not covered above (e.g. a join to a component above the parent)
             foreach (var col in (_computed ?? Recompute()).Columns.Where(x => x.ConditionType == QueryComputedColumnConditionType.Join && !emitted.Contains(x) && GetConditionPlace(x) == lc))
                 cmd.AddAndCondition(CreateColumnCondition(col));
 
